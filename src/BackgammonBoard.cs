@@ -11,7 +11,8 @@ public enum AppGameType
     Backgammon,
     King,
     Okey,
-    Okey101
+    Okey101,
+    None
 }
 
 public enum CheckerColor

@@ -301,7 +301,7 @@ namespace BradaRo.Okey
             {
                 var meld = pairs
                     ? OkeyMeldRules.TryMakePair(group, game.OkeyKind)
-                    : OkeyMeldRules.TryMakeMeld(group, game.OkeyKind, requireBase: false);
+                    : OkeyMeldRules.TryMakeMeld(group, game.OkeyKind, aceHigh: false);
                 if (meld != null) { result.Add(group); points += meld.Points; }
             }
             return result;
@@ -415,7 +415,7 @@ namespace BradaRo.Okey
         }
 
         protected override bool CanSelectGroup(List<int> group) =>
-            OkeyMeldRules.TryMakeMeld(group, game.OkeyKind, requireBase: false) != null;
+            OkeyMeldRules.TryMakeMeld(group, game.OkeyKind, aceHigh: false) != null;
 
         protected override void SelectedPushedUp() => OpenMelds(true);
 

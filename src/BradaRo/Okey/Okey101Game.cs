@@ -544,7 +544,7 @@ namespace BradaRo.Okey
             // A run or pair swaps one tile for one wild in place, keeping the run's order. A group
             // drops all its wilds, takes the hand tiles, and has its points recomputed as number
             // times count.
-            if (meld.Kind != OkeyMeldKind.Group)
+            if (meld.Kind != OkeyMeldKind.Set)
             {
                 int idx = meld.Tiles.IndexOf(taken[0]);
                 meld.Tiles[idx] = wilds[0];

@@ -305,7 +305,7 @@ namespace BradaRo.Okey
             if (!onPile && !onIndicator) return false;
             // A drop that does not finish the hand returns false, so the tile goes back rather
             // than being thrown as a plain discard.
-            if (game.FinishKind(0, tile) == OkeyHandResult.Unfinished)
+            if (game.FinishKind(0, tile) == OkeyHandResult.None)
             {
                 hud.ShowToast("Bu taşı atınca elin bitmiyor");
                 return false;
@@ -327,7 +327,7 @@ namespace BradaRo.Okey
             // where a drop would finish.
             if (!NearWorld(point, Okey3DLayout.PileCenter, 0.2f)
                 && !NearWorld(point, Okey3DLayout.IndicatorSpot, 0.16f)) return false;
-            if (game.FinishKind(0, tile) == OkeyHandResult.Unfinished) return false;
+            if (game.FinishKind(0, tile) == OkeyHandResult.None) return false;
             position = Okey3DLayout.FinishSpot;
             return true;
         }
@@ -434,7 +434,7 @@ namespace BradaRo.Okey
         bool CanFinish()
         {
             foreach (int t in game.Hands[0])
-                if (game.FinishKind(0, t) != OkeyHandResult.Unfinished)
+                if (game.FinishKind(0, t) != OkeyHandResult.None)
                     return true;
             return false;
         }

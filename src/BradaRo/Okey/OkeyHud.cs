@@ -2,7 +2,6 @@ using System.Text;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Yanardag.Blackjack;
 
 namespace BradaRo.Okey
 {

@@ -529,7 +529,7 @@ namespace BradaRo.Okey
                     else
                     {
                         OkeyArrangement arrangement = OkeyHandSolver.BestArrangement(
-                            std.Hands[winner], std.OkeyKind, physical: true, smallFirst: false);
+                            std.Hands[winner], std.OkeyKind, aceHigh: true, byPoints: false);
                         foreach (var meld in arrangement.Melds)
                         {
                             reveal.Add(new List<int>(meld.Tiles));
@@ -776,8 +776,8 @@ namespace BradaRo.Okey
                 {
                     // Standard drops in the middle are checked locally first, so a tile that does
                     // not finish the hand is refused before sending.
-                    OkeyFinish finish = std.FinishKind(0, tile);
-                    if (finish == OkeyFinish.None)
+                    OkeyHandResult finish = std.FinishKind(0, tile);
+                    if (finish == OkeyHandResult.None)
                     {
                         hud.ShowToast("Bu taşı atınca elin bitmiyor");
                         return false;
@@ -1243,7 +1243,7 @@ namespace BradaRo.Okey
             {
                 if ((NearWorld(point, Okey3DLayout.PileCenter, 0.2f)
                         || NearWorld(point, Okey3DLayout.IndicatorSpot, 0.16f))
-                    && std.FinishKind(0, tile) != OkeyFinish.None)
+                    && std.FinishKind(0, tile) != OkeyHandResult.None)
                 {
                     position = Okey3DLayout.FinishSpot;
                     scale = 1.9f;
@@ -1596,7 +1596,7 @@ namespace BradaRo.Okey
         {
             foreach (int tile in std.Hands[0])
             {
-                if (std.FinishKind(0, tile) != OkeyFinish.None)
+                if (std.FinishKind(0, tile) != OkeyHandResult.None)
                 {
                     return true;
                 }

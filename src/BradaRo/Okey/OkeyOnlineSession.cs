@@ -114,7 +114,7 @@ namespace BradaRo.Okey
 			if (Is101)
 			{
 				Okey101Game game = YuzBir;
-				if (game.Phase == Okey101Phase.AwaitingDraw)
+				if (game.Phase == OkeyTurnPhase.Draw)
 				{
 					int taken = Okey101Bot.WantsDiscard(game, current) ? game.TakeDiscard() : game.DrawFromPile();
 					// When the chosen source fails, the bot draws from the pile. It gives up only
@@ -147,7 +147,7 @@ namespace BradaRo.Okey
 			else
 			{
 				OkeyGame game = Standard;
-				if (game.Phase == OkeyPhase.AwaitingDraw)
+				if (game.Phase == OkeyTurnPhase.Draw)
 				{
 					bool taken = OkeyBot.ShouldTakeDiscard(game, current)
 						? game.TakeDiscard() >= 0 : game.DrawFromPile() >= 0;

@@ -217,7 +217,7 @@ namespace BradaRo.Okey
             if (session.Is101)
             {
                 var game = session.YuzBir;
-                if (game.Phase == Okey101Phase.WaitingDraw)
+                if (game.Phase == OkeyTurnPhase.Draw)
                 {
                     // If the chosen draw fails, it falls back to the pile.
                     if (Okey101Bot.WantsDiscard(game, seat) ? game.TakeDiscard() < 0 : game.DrawFromPile() < 0) game.DrawFromPile();
@@ -242,7 +242,7 @@ namespace BradaRo.Okey
             else
             {
                 var game = session.Standard;
-                if (game.Phase == OkeyPhase.WaitingDraw)
+                if (game.Phase == OkeyTurnPhase.Draw)
                 {
                     // In the standard game the fallback after a failed draw is taking the discard.
                     if (OkeyBot.ShouldTakeDiscard(game, seat) ? game.TakeDiscard() < 0 : game.DrawFromPile() < 0) game.TakeDiscard();

@@ -14,16 +14,4 @@ namespace BradaRo.Okey
 		void TileDragged(OkeyTileView view, UnityEngine.EventSystems.PointerEventData eventData);
 		void TileDragEnded(OkeyTileView view, UnityEngine.EventSystems.PointerEventData eventData);
 	}
-
-	/// <summary>
-	/// Each member is a coroutine that reports its outcome through the callback passed in.
-	/// </summary>
-	public interface IOkeyOnlineTransport
-	{
-		IEnumerator GetState(Action<OkeyOnlineView> done);
-
-		IEnumerator Send(string action, int tile, string groups, int meldIndex, Action<OkeyOnlineView> done);
-
-		IEnumerator Leave(Action done);
-	}
 }

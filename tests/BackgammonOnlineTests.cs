@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using GameServer;
+using Microsoft.AspNetCore.SignalR.Client;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static Tests.BackgammonKit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Online backgammon against the in-process server: this client plays through its scenes, the other player
+    /// (and a spectated match's players) through plain hub and HTTP calls.
+    /// </summary>
+    public class BackgammonOnlineTests : IDisposable
+    {
+        static readonly HttpClient Http = new HttpClient();
+        static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "CurrentMatchId", "WhitePlayerId", "BlackPlayerId" };
+        readonly ServerState server;
+        readonly System.Collections.Generic.Dictionary<string, string> saved = new System.Collections.Generic.Dictionary<string, string>();
+        readonly System.Collections.Generic.List<HubPlayer> others = new System.Collections.Generic.List<HubPlayer>();
+
+        public BackgammonOnlineTests()
+        {
+            TestKit.Boot();
+            server = TestKit.State;
+            foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
+            PlayerPrefs.SetInt("IsSpectator", 0);
+            PlayerPrefs.DeleteKey("CurrentMatchId");
+            TavlaBotContext.Clear();
+            lock (server.Gate) server.RandomSearchers.Clear();
+        }
+
+        public void Dispose()
+        {
+            foreach (var other in others) other.Dispose();
+            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
+            PlayerPrefs.SetInt("IsSpectator", 0);
+        }
+
+        static (string id, string token) Guest(string device)
+        {
+            var body = new StringContent(JsonSerializer.Serialize(new { guestId = Guid.NewGuid().ToString(), deviceId = device, deviceName = "test" }), Encoding.UTF8, "application/json");
+            var answer = JsonDocument.Parse(Http.PostAsync(TestKit.ServerUrl.TrimEnd('/') + "/api/auth/guest", body).Result.Content.ReadAsStringAsync().Result).RootElement;
+            return (answer.GetProperty("playerId").GetString(), answer.GetProperty("sessionToken").GetString());
+        }
+
+        /// <summary>This client signs in as a new guest, with its hub connection up.</summary>
+        (string id, string token) SignInHere()
+        {
+            var me = Guest("bg-client");
+            PlayerPrefs.SetString("PlayerId", me.id);
+            PlayerPrefs.SetString("AccountSessionToken", me.token);
+            Assert.True(RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected, 30), "no hub connection");
+            return me;
+        }
+
+        HubPlayer Other(string device)
+        {
+            var guest = Guest(device);
+            var other = new HubPlayer(guest.id, guest.token, device);
+            others.Add(other);
+            return other;
+        }
+
+        static string CurrentSnapshot()
+        {
+            var snapshot = new GameSnapshot();
+            Game.WriteToSnapshot(snapshot);
+            Board.WriteToSnapshot(snapshot);
+            return JsonUtility.ToJson(snapshot);
+        }
+
+        /// <summary>The other player's move in the snapshot: its second checker from P01 by the die.</summary>
+        static string MovedWhite(int die, out string target)
+        {
+            var snapshot = JsonUtility.FromJson<GameSnapshot>(CurrentSnapshot());
+            var moved = snapshot.checkers.First(c => c.checkerId == "White_02");
+            target = "P" + (1 + die).ToString("00");
+            moved.location = target;
+            moved.stackIndex = 0;
+            return JsonUtility.ToJson(snapshot);
+        }
+
+        [Fact]
+        public void RandomMatch_IsPlayedOverTheHub_FromReadyToAbandon()
+        {
+            var me = SignInHere();
+            var other = Other("bg-other");
+            Assert.Equal("Searching", other.Hub.InvokeAsync<string>("JoinRandomMatchmaking", other.Guid).Result);
+
+            // MainMenu's RASTGELE RAKİP BUL pairs this client with the waiting player: both go to the game.
+            TestKit.Load("MainMenu");
+            Press("RandomOpponentButton");
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame" && Game != null, 15), "no match found");
+            var found = other.WaitFor("RandomMatchFound");
+            Guid matchId = (Guid)found[0];
+            Assert.Equal(matchId.ToString(), PlayerPrefs.GetString("CurrentMatchId"));
+            Assert.Equal((other.Guid, Guid.Parse(me.id)), ((Guid)found[1], (Guid)found[2]));
+
+            // The loader shows the start button to both seats; this client plays black.
+            var start = Named<Button>("StartButton");
+            Assert.True(RunUntil(() => start.gameObject.activeSelf, 10), "the start button was not shown");
+            Assert.Equal(CheckerColor.Black, ServerConnection.Instance.MyColor);
+            Assert.Equal(30, AllCheckers());
+            start.onClick.Invoke();
+            other.WaitFor("MatchPlayerReady", a => (Guid)a[1] == Guid.Parse(me.id));
+            other.Hub.InvokeAsync("ReadyForMatch", matchId, other.Guid).Wait();
+            var activated = other.WaitFor("MatchActivated");
+            Assert.True(RunUntil(() => Game.CurrentDie1 == (int)activated[1] && !start.gameObject.activeSelf, 10));
+
+            if ((Guid)activated[3] == other.Guid)
+            {
+                // The other player moves: its live board appears here, and ending the turn gives this client dice.
+                int die = (int)activated[1] != 5 ? (int)activated[1] : (int)activated[2];
+                string board = MovedWhite(die, out string target);
+                other.Hub.InvokeAsync("SendLiveBoardStateForMatch", matchId, other.Guid, board).Wait();
+                Assert.True(RunUntil(() => CheckersOn(Board.pointsParent.Find(target)).Any(c => c.checkerId == "White_02"), 10), "the move was not relayed");
+                other.Hub.InvokeAsync("SendBoardSnapshotForMatch", matchId, other.Guid, board).Wait();
+                other.Hub.InvokeAsync("EndTurnForMatch", matchId, other.Guid).Wait();
+            }
+
+            // This client's turn: moves through its checkers, confirmed with AcceptButton; the other side sees
+            // them and gets the next dice.
+            Assert.True(RunUntil(() => Game.CurrentTurn == CheckerColor.Black && Game.IsLocalPlayersTurn() && Game.CurrentDie1 > 0, 10), "no turn for this client");
+            other.Events.Clear();
+            Assert.True(MakeAnyMove(CheckerColor.Black));
+            while (Game.HasAvailableMoveDie() && MakeAnyMove(CheckerColor.Black)) { }
+            other.WaitFor("LiveBoardStateReceived");
+            Press("AcceptButton");
+            other.WaitFor("BoardSnapshotReceived");
+            other.WaitFor("DiceRolledForMatch", a => (Guid)a[3] == other.Guid);
+            Assert.True(RunUntil(() => Game.CurrentTurn == CheckerColor.White && !Game.IsLocalPlayersTurn(), 10));
+
+            // A hand the other player wins with 2 points is scored by the server; the next hand starts with its dice.
+            other.Hub.InvokeAsync("HandFinishedForMatch", matchId, other.Guid, "White", 2).Wait();
+            Assert.Equal(new object[] { "White", 2, 2, 0, false }, other.WaitFor("HandFinished"));
+            Assert.True(RunUntil(() => Text("ScoreText").Contains(" 2 - 0 "), 10), Text("ScoreText"));
+            Assert.True(RunUntil(() => CheckersOn(Point(1)).Count == 2 && !Game.IsGameOver(), 15), "no new hand");
+            other.Hub.InvokeAsync("NewHandDiceForMatch", matchId, other.Guid).Wait();
+            Assert.True(RunUntil(() => Game.CurrentDie1 > 0 && Game.CurrentTurn == CheckerColor.White, 10));
+
+            // Giving up offers the points: refused first, then the other player's own offer is accepted here.
+            Press("GiveUpButton");
+            Press("GiveOnePointButton");
+            var offer = other.WaitFor("ResignOfferReceived");
+            Assert.Equal((Guid.Parse(me.id), 1), ((Guid)offer[1], (int)offer[2]));
+            other.Hub.InvokeAsync("RespondResignOfferForMatch", matchId, other.Guid, Guid.Parse(me.id), 1, false).Wait();
+            Assert.True(RunUntil(() => Text("DiceResultText").Contains("kabul etmedi"), 10));
+            other.Hub.InvokeAsync("OfferResignForMatch", matchId, other.Guid, 2).Wait();
+            Assert.True(RunUntil(() => Named<RectTransform>("ResignOfferPanel").gameObject.activeSelf, 10));
+            Press("AcceptResignButton");
+            Assert.Equal(new object[] { "Black", 2, 2, 2, false }, other.WaitFor("HandFinished", a => (string)a[0] == "Black"));
+
+            // A dropped opponent shows the countdown; its return hides it.
+            other.Hub.StopAsync().Wait();
+            var lost = Named<RectTransform>("ConnectionLostPanel");
+            Assert.True(RunUntil(() => lost.gameObject.activeSelf, 10), "no disconnect notice");
+            var back = new HubPlayer(other.Id, other.Token, "bg-other");
+            others.Add(back);
+            back.Hub.InvokeAsync("ResumeAfterReconnect", matchId, back.Guid).Wait();
+            Assert.True(RunUntil(() => !lost.gameObject.activeSelf, 10), "the return was not shown");
+
+            // Leaving asks first, then abandons: the other player wins the match.
+            Press("BackToLobbyButton");
+            Press("GiveOnePointButton");
+            Assert.Equal(new object[] { "White", 3, 5, 2, true }, back.WaitFor("HandFinished"));
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name != "BackgammonGame", 10));
+            lock (server.Gate) Assert.True(server.Matches[matchId.ToString("D")].IsFinished);
+        }
+
+        [Fact]
+        public void RandomSearch_CanBeCancelledFromTheSameButton()
+        {
+            var me = SignInHere();
+            TestKit.Load("MainMenu");
+            Press("RandomOpponentButton");
+            Assert.True(RunUntil(() => ServerConnection.Instance.IsRandomMatchmaking, 10));
+            Assert.True(RunUntil(() => { lock (server.Gate) return server.RandomSearchers.Contains(me.id); }, 10));
+
+            Press("RandomOpponentButton");
+            Assert.True(RunUntil(() => { lock (server.Gate) return !server.RandomSearchers.Contains(me.id); }, 10));
+            Assert.False(ServerConnection.Instance.IsRandomMatchmaking);
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void Spectator_SeesTheRunningMatch_WithoutPlayerControls()
+        {
+            SignInHere();
+            var white = Other("bg-white");
+            var black = Other("bg-black");
+            white.Hub.InvokeAsync<string>("JoinRandomMatchmaking", white.Guid).Wait();
+            Assert.Equal("Matched", black.Hub.InvokeAsync<string>("JoinRandomMatchmaking", black.Guid).Result);
+            Guid matchId = (Guid)white.WaitFor("RandomMatchFound")[0];
+            white.Hub.InvokeAsync("ReadyForMatch", matchId, white.Guid).Wait();
+            black.Hub.InvokeAsync("ReadyForMatch", matchId, black.Guid).Wait();
+            var activated = white.WaitFor("MatchActivated");
+
+            PlayerPrefs.SetString("CurrentMatchId", matchId.ToString());
+            PlayerPrefs.SetInt("IsSpectator", 1);
+            TestKit.Load("BackgammonGame");
+            Assert.True(RunUntil(() => Game.CurrentDie1 == (int)activated[1] && AllCheckers() == 30, 10), "the match was not loaded");
+            Assert.True(RunUntil(() => { lock (server.Gate) return server.Backgammon[matchId.ToString("D")].Spectators.Count == 1; }, 10));
+            Assert.False(Named<Button>("AcceptButton").gameObject.activeSelf);
+            Assert.False(Named<Button>("GiveUpButton").gameObject.activeSelf);
+
+            // The turn player's board follows here.
+            var mover = (Guid)activated[3] == white.Guid ? white : black;
+            bool whiteMoves = mover == white;
+            var snapshot = JsonUtility.FromJson<GameSnapshot>(CurrentSnapshot());
+            var moved = whiteMoves ? snapshot.checkers.First(c => c.checkerId == "White_02") : snapshot.checkers.First(c => c.color == CheckerColor.Black && c.location == "P13");
+            moved.location = whiteMoves ? "P02" : "P10";
+            moved.stackIndex = 0;
+            mover.Hub.InvokeAsync("SendLiveBoardStateForMatch", matchId, mover.Guid, JsonUtility.ToJson(snapshot)).Wait();
+            Assert.True(RunUntil(() => CheckersOn(Point(whiteMoves ? 2 : 10)).Any(c => c.checkerId == moved.checkerId), 10), "the board did not follow");
+
+            // Leaving as a spectator goes back without touching the match.
+            Press("BackToLobbyButton");
+            Assert.True(RunUntil(() => { lock (server.Gate) return server.Backgammon[matchId.ToString("D")].Spectators.Count == 0; }, 10));
+            lock (server.Gate) Assert.False(server.Matches[matchId.ToString("D")].IsFinished);
+        }
+
+        [Fact]
+        public void Reactions_AreStoredInOrder_AndOnlyFromASignedInPlayer()
+        {
+            var player = Guest("bg-react");
+            string url = TestKit.ServerUrl.TrimEnd('/') + "/api/matches/" + Guid.NewGuid() + "/reactions";
+            HttpResponseMessage Send(string token, int code)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, url)
+                {
+                    Content = new StringContent(JsonSerializer.Serialize(new { playerId = player.id, code }), Encoding.UTF8, "application/json"),
+                };
+                request.Headers.Add("X-Session-Token", token);
+                return Http.Send(request);
+            }
+            Assert.Equal(401, (int)Send("wrong", 1).StatusCode);
+            Assert.Equal(400, (int)Send(player.token, 8).StatusCode);
+            Assert.True(Send(player.token, 3).IsSuccessStatusCode);
+            Assert.True(Send(player.token, 5).IsSuccessStatusCode);
+
+            var list = JsonDocument.Parse(Http.GetStringAsync(url + "?playerId=" + player.id + "&after=1").Result).RootElement;
+            Assert.Equal(2, list.GetProperty("last").GetInt32());
+            var item = Assert.Single(list.GetProperty("items").EnumerateArray());
+            Assert.Equal((2, 5, player.id), (item.GetProperty("seq").GetInt32(), item.GetProperty("code").GetInt32(), item.GetProperty("playerId").GetString()));
+        }
+
+        /// <summary>Another player over a plain hub connection, recording the events it receives.</summary>
+        sealed class HubPlayer : IDisposable
+        {
+            public readonly HubConnection Hub;
+            public readonly string Id, Token;
+            public readonly ConcurrentQueue<(string name, object[] args)> Events = new ConcurrentQueue<(string, object[])>();
+            public Guid Guid => Guid.Parse(Id);
+
+            public HubPlayer(string id, string token, string device)
+            {
+                Id = id;
+                Token = token;
+                Hub = new HubConnectionBuilder().WithUrl(TestKit.ServerUrl.TrimEnd('/') + "/gamehub").Build();
+                Record("RandomMatchFound", typeof(Guid), typeof(Guid), typeof(Guid), typeof(int));
+                Record("MatchPlayerReady", typeof(Guid), typeof(Guid));
+                Record("MatchActivated", typeof(Guid), typeof(int), typeof(int), typeof(Guid), typeof(DateTime), typeof(int));
+                Record("DiceRolledForMatch", typeof(Guid), typeof(int), typeof(int), typeof(Guid), typeof(DateTime), typeof(int));
+                Record("LiveBoardStateReceived", typeof(Guid), typeof(string));
+                Record("BoardSnapshotReceived", typeof(string));
+                Record("HandFinished", typeof(string), typeof(int), typeof(int), typeof(int), typeof(bool));
+                Record("ResignOfferReceived", typeof(Guid), typeof(Guid), typeof(int));
+                Record("ResignOfferRejected");
+                Hub.StartAsync().Wait();
+                Hub.InvokeAsync("RegisterPlayerForDevice", Guid, token, device).Wait();
+            }
+
+            void Record(string name, params Type[] types) =>
+                Hub.On(name, types, args => { Events.Enqueue((name, args)); return System.Threading.Tasks.Task.CompletedTask; });
+
+            /// <summary>The first recorded event of that name (and matching), running the client's frames meanwhile.</summary>
+            public object[] WaitFor(string name, Func<object[], bool> match = null, double seconds = 10)
+            {
+                object[] found = null;
+                bool ok = RunUntil(() =>
+                {
+                    found = Events.FirstOrDefault(e => e.name == name && (match == null || match(e.args))).args;
+                    return found != null;
+                }, seconds);
+                Assert.True(ok, "no " + name);
+                return found;
+            }
+
+            public void Dispose() => Hub.DisposeAsync().AsTask().Wait();
+        }
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using static Tests.BackgammonKit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    /// <summary>
+    /// The move rules the game rests on, tried as the player tries them: a checker dragged on the board of the
+    /// BackgammonGame scene, from a set position with set dice (the computer's driver stopped).
+    /// </summary>
+    public class BackgammonRulesTests : IDisposable
+    {
+        readonly string savedPlayer;
+
+        public BackgammonRulesTests()
+        {
+            TestKit.Boot();
+            savedPlayer = PlayerPrefs.GetString("PlayerId", "");
+            PlayerPrefs.SetString("PlayerId", Guid.NewGuid().ToString());
+            TavlaBotContext.Begin();
+            Time.timeScale = 10f;
+            TestKit.Load("BackgammonGame");
+            Assert.True(RunUntil(() => TavlaBotMatch.Instance != null && Game.CurrentDie1 > 0, 10), "the board was not set up");
+            Object.DestroyImmediate(TavlaBotMatch.Instance);
+        }
+
+        public void Dispose()
+        {
+            Time.timeScale = 1f;
+            TavlaBotContext.Clear();
+            PlayerPrefs.SetString("PlayerId", savedPlayer);
+        }
+
+        static void SetUp(string stacks, int die1, int die2)
+        {
+            var position = Position(stacks, CheckerColor.White, die1, die2);
+            Board.ApplyRemoteBoardState(position);
+            Game.LoadFromSnapshot(position);
+            GameHistoryManager.Instance.ClearHistory();
+            Engine.Run(0.5);
+            Assert.Equal(30, AllCheckers());
+        }
+
+        [Theory]
+        // A blot is hit: the black checker goes to its bar.
+        [InlineData("W:P01:1,W:OFF:14,B:P04:1,B:P06:14", 3, 5, "P01", "P04", "P04", 1)]
+        // A point held by two is blocked.
+        [InlineData("W:P01:1,W:OFF:14,B:P04:2,B:P06:13", 3, 5, "P01", "P04", "P01", 0)]
+        // A distance no die shows is refused.
+        [InlineData("W:P01:1,W:OFF:14,B:P06:15", 3, 5, "P01", "P03", "P01", 0)]
+        // With a checker on the bar only the bar checker moves: the other one is refused...
+        [InlineData("W:BAR:1,W:P01:1,W:OFF:13,B:P10:15", 3, 5, "P01", "P04", "P01", 0)]
+        // ...and the bar checker enters on the die's point.
+        [InlineData("W:BAR:1,W:P01:1,W:OFF:13,B:P10:15", 3, 5, "BAR", "P03", "P03", 0)]
+        // Bearing off needs every checker home (19-24)...
+        [InlineData("W:P20:1,W:P10:1,W:OFF:13,B:P02:15", 5, 3, "P20", "OFF", "P20", 0)]
+        // ...and then takes the checker off.
+        [InlineData("W:P20:1,W:P19:1,W:OFF:13,B:P02:15", 5, 3, "P20", "OFF", "BEAR_OFF_WHITE", 0)]
+        // When either die can be played but not both, the higher one must be: 1 is refused, 6 is played.
+        [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P11", "P10", 0)]
+        [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P16", "P16", 0)]
+        public void ADraggedChecker_MovesOnlyWhereTheRulesAllow(string stacks, int die1, int die2, string from, string to, string endsOn, int blackOnBar)
+        {
+            SetUp(stacks, die1, die2);
+            var checker = Top(from, CheckerColor.White);
+            Drag(checker, to);
+            Assert.Equal(endsOn, checker.currentPointName);
+            Assert.Equal(blackOnBar, CheckersOn(Board.blackBar).Count);
+            Assert.Equal(30, AllCheckers());
+        }
+
+        [Fact]
+        public void ATap_PlaysTheForcedHigherDie()
+        {
+            SetUp("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1);
+            var checker = Top("P10", CheckerColor.White);
+            checker.OnPointerClick(null);
+            Assert.Equal("P16", checker.currentPointName);
+        }
+    }
+}

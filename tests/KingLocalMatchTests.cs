@@ -1,0 +1,202 @@
+using System;
+using System.Linq;
+using BradaRo.King;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    /// <summary>King against the computer, from the King menu's buttons through the KingGame scene.</summary>
+    public class KingLocalMatchTests : IDisposable
+    {
+        public KingLocalMatchTests()
+        {
+            TestKit.Boot();
+            KingBotContext.Match = null;
+            KingBotDriver.AutoPlayHuman = false;
+            KingBotDriver.Worlds = 12;
+            KingBotDriver.ContractWorlds = 12;
+        }
+
+        public void Dispose()
+        {
+            Time.timeScale = 1f;
+            KingBotDriver.AutoPlayHuman = false;
+            KingBotContext.Match = null;
+            KingBotContext.Leave();
+        }
+
+        static Button ButtonAt(Transform root, string path) => root.Find(path).GetComponent<Button>();
+        static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
+
+        static KingGameController OpenGameFromMenu(string expectedLabel)
+        {
+            TestKit.Load("KingMainMenu");
+            var menu = Object.FindFirstObjectByType<KingMainMenuController>();
+            var computer = ButtonAt(menu.transform, "ComputerButton");
+            Assert.Equal(expectedLabel, Label(computer));
+            computer.onClick.Invoke();
+            KingGameController game = null;
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingGame" &&
+                (game = Object.FindFirstObjectByType<KingGameController>()) != null && game.LatestState != null, 10));
+            return game;
+        }
+
+        /// <summary>The hand as RenderHand lays it out: clubs, diamonds, spades, hearts, each high to low.</summary>
+        static KingCardDto[] Ordered(KingInitialStateDto state) => state.hand
+            .OrderBy(c => c.suit == 2 ? 3 : c.suit == 3 ? 2 : c.suit).ThenByDescending(c => c.rank).ToArray();
+
+        [Fact]
+        public void LocalMatch_PlayerChoosesAndPlaysThroughTheSceneButtons()
+        {
+            var game = OpenGameFromMenu("BİLGİSAYARA KARŞI OYNA");
+            var match = KingBotContext.Match;
+            Assert.NotNull(match);
+            Assert.Equal(match.NameOf(0), game.LatestState.participants[0].displayName);
+            Time.timeScale = 40f;
+
+            var root = game.transform;
+            var contractPanel = root.Find("ContractPanel").gameObject;
+            var hand = root.Find("LocalHand");
+            string[] names = { "NoTricks", "NoHearts", "NoQueens", "NoMen", "LastTwo", "Rifki", "Trump" };
+            float panelSeenAt = -1f, clickedAt = 0f;
+            bool chose = false, refused = false;
+            int played = 0, waitingFor = -1;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                var state = game.LatestState;
+                int inHand = match.ViewFor(0, DateTime.UtcNow)?.hand.Count ?? 0;
+                if (chose && played > 0 && state.dealHistory.Any(d => d.isComplete && d.selectorSeat == 0)) return true;
+                if (waitingFor >= 0)
+                {
+                    // The card flies to the table first, then the engine takes it.
+                    if (inHand != waitingFor) { played++; waitingFor = -1; }
+                    else if (Time.unscaledTime - clickedAt > 2f) waitingFor = -1;
+                    return false;
+                }
+                if (contractPanel.activeSelf)
+                {
+                    // The panel ignores taps for its first 0.8 s.
+                    if (panelSeenAt < 0) panelSeenAt = Time.unscaledTime;
+                    if (Time.unscaledTime - panelSeenAt < 0.9f) return false;
+                    panelSeenAt = -1f;
+                    int pick = Array.FindIndex(names, n => n != "Rifki" && ButtonAt(contractPanel.transform, n).interactable);
+                    ButtonAt(contractPanel.transform, names[pick]).onClick.Invoke();
+                    if (names[pick] == "Trump") ButtonAt(root, "TrumpSuitPanel/Spades").onClick.Invoke();
+                    Assert.True(root.Find("ContractConfirmationPanel").gameObject.activeSelf);
+                    ButtonAt(root, "ContractConfirmationPanel/Confirm").onClick.Invoke();
+                    var selection = match.Selections.Last();
+                    Assert.Equal(0, selection.selectorSeat);
+                    Assert.Equal(pick, selection.contract);
+                    Assert.Equal(pick == 6 ? 3 : -1, selection.trumpSuit);
+                    chose = true;
+                    return false;
+                }
+                if (state.legalCards.Length == 0 || state.currentPlayerSeat != 0 ||
+                    state.hand.Length != hand.Cast<Transform>().Count(c => c.gameObject.activeSelf)) return false;
+                var ordered = Ordered(state);
+                bool IsLegal(KingCardDto c) => state.legalCards.Any(l => l.suit == c.suit && l.rank == c.rank);
+                int illegal = Array.FindIndex(ordered, c => !IsLegal(c));
+                if (!refused && illegal >= 0)
+                {
+                    // A card that does not follow suit is explained, not played.
+                    hand.GetChild(illegal).GetComponent<Button>().onClick.Invoke();
+                    Assert.Equal(inHand, match.ViewFor(0, DateTime.UtcNow).hand.Count);
+                    Assert.Equal("BU KARTI OYNAYAMAZSIN • AÇILAN RENGE UYMALISIN", root.Find("GameToast/Message").GetComponent<TMP_Text>().text);
+                    refused = true;
+                }
+                hand.GetChild(Array.FindIndex(ordered, IsLegal)).GetComponent<Button>().onClick.Invoke();
+                waitingFor = inHand;
+                clickedAt = Time.unscaledTime;
+                return false;
+            }, 120), "no deal of the player's contract was scored");
+            var scored = game.LatestState.dealHistory.First(d => d.isComplete && d.selectorSeat == 0);
+            Assert.Equal(new[] { -650, -390, -400, -480, -360, -320, 650 }[scored.contract], scored.scores.Sum());
+            Assert.Equal(match.TotalScores(), game.LatestState.scores);
+        }
+
+        static bool RematchShown(KingGameController game)
+            => game.LatestState != null && game.LatestState.isComplete && game.transform.Find("RematchPanel").gameObject.activeSelf;
+
+        [Fact]
+        public void BotOnlyMatch_RunsToItsEnd_ThenShareAndBackToTheMenu()
+        {
+            KingBotDriver.AutoPlayHuman = true;
+            var game = OpenGameFromMenu("BİLGİSAYARA KARŞI OYNA");
+            var match = KingBotContext.Match;
+            Time.timeScale = 100f;
+            Assert.True(Engine.RunUntil(() => RematchShown(game), 240), "the bot-only match did not end");
+            Time.timeScale = 1f;
+
+            var end = game.LatestState;
+            Assert.Equal(KingLocalMatch.DealCount, end.dealHistory.Length);
+            Assert.All(end.dealHistory, d => Assert.True(d.isComplete));
+            Assert.Equal(0, end.scores.Sum());   // 8 trumps pay what the 12 penalty deals charge
+            Assert.Equal(match.TotalScores(), end.scores);
+            Assert.Equal("KING MAÇI BİTTİ", game.transform.Find("ContractText").GetComponent<TMP_Text>().text);
+
+            ButtonAt(game.transform, "RematchPanel/Share").onClick.Invoke();
+            ButtonAt(game.transform, "RematchPanel/No").onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            Assert.False(KingBotContext.Active);
+            Assert.Null(KingBotContext.Match);
+            Assert.Equal("BİLGİSAYARA KARŞI OYNA", Label(ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, "ComputerButton")));
+        }
+
+        [Fact]
+        public void UnfinishedMatch_ContinuesFromTheMenu_AndRematchStartsANewOne()
+        {
+            // Nineteen deals already played; the last deal waits for its contract.
+            var match = KingRulesTests.NewMatch(21, out var now);
+            KingRulesTests.PlayDeals(match, ref now, new Random(21), KingLocalMatch.DealCount - 1);
+            Assert.Equal(KingLocalMatch.DealCount, match.CurrentDealNumber(DateTime.UtcNow));
+            KingBotContext.Match = match;
+
+            var game = OpenGameFromMenu("BİLGİSAYARLA DEVAM ET");
+            Assert.Same(match, KingBotContext.Match);
+            Assert.Equal(KingLocalMatch.DealCount, game.LatestState.dealNumber);
+            KingBotDriver.AutoPlayHuman = true;
+            Time.timeScale = 100f;
+            Assert.True(Engine.RunUntil(() => RematchShown(game), 60), "the last deal did not end");
+            Time.timeScale = 1f;
+            KingBotDriver.AutoPlayHuman = false;
+
+            ButtonAt(game.transform, "RematchPanel/Yes").onClick.Invoke();
+            KingGameController next = null;
+            Assert.True(Engine.RunUntil(() => (next = Object.FindFirstObjectByType<KingGameController>()) != null &&
+                next != game && next.LatestState != null, 5));
+            Assert.NotSame(match, KingBotContext.Match);
+            Assert.Equal(1, next.LatestState.dealNumber);
+            Assert.Empty(next.LatestState.dealHistory);
+            Assert.False(next.transform.Find("RematchPanel").gameObject.activeSelf);
+
+            // Back to the menu mid-match: the match can be continued from there.
+            ButtonAt(next.transform, "BackButton").onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            Assert.Equal("BİLGİSAYARLA DEVAM ET", Label(ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, "ComputerButton")));
+        }
+
+        [Theory]
+        [InlineData("GroupsButton", 1, "SignUp")]
+        [InlineData("GroupsButton", 0, "KingMyGroups")]
+        [InlineData("SettingsButton", 0, "Settings")]
+        [InlineData("BackToGamesButton", 0, "GameSelection")]
+        public void MenuButtons_OpenTheirScenes(string button, int guest, string scene)
+        {
+            int wasGuest = PlayerPrefs.GetInt("IsGuestAccount", 0);
+            PlayerPrefs.SetInt("IsGuestAccount", guest);
+            try
+            {
+                TestKit.Load("KingMainMenu");
+                ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, button).onClick.Invoke();
+                Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == scene, 5), "not in " + scene);
+            }
+            finally { PlayerPrefs.SetInt("IsGuestAccount", wasGuest); }
+        }
+    }
+}

@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using BradaRo.King;
+using GameServer;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    /// <summary>Online King: a group table from the lobby scenes to a scored deal on the server's KingLocalMatch.</summary>
+    public class KingOnlineTests : IDisposable
+    {
+        static readonly HttpClient Http = new HttpClient();
+        static readonly int[] DealTotals = { -650, -390, -400, -480, -360, -320, 650 };
+        readonly ServerState server;
+        readonly Dictionary<string, string> savedPrefs = new Dictionary<string, string>();
+        static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "PlayerDisplayName", "SelectedGroupId", "SelectedGroupName", "CurrentMatchId", "CurrentGameType" };
+
+        public KingOnlineTests()
+        {
+            TestKit.Boot();
+            server = TestKit.Service<ServerState>();
+            foreach (var key in Prefs) savedPrefs[key] = PlayerPrefs.GetString(key, "");
+            KingBotContext.Leave();
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in savedPrefs) PlayerPrefs.SetString(pair.Key, pair.Value);
+            server.KingTrickShowSeconds = 2; server.KingDealSummarySeconds = 5; server.KingRedealNoticeSeconds = 4;
+        }
+
+        static (int status, JsonElement json, string text) Send(HttpMethod method, string path, object body = null)
+        {
+            var request = new HttpRequestMessage(method, TestKit.ServerUrl.TrimEnd('/') + path);
+            if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+            var response = Http.Send(request);
+            string text = response.Content.ReadAsStringAsync().Result;
+            JsonElement json = default;
+            if (text.StartsWith("{")) json = JsonDocument.Parse(text).RootElement.Clone();
+            return ((int)response.StatusCode, json, text);
+        }
+
+        static JsonElement Post(string path, object body)
+        {
+            var answer = Send(HttpMethod.Post, path, body);
+            Assert.True(answer.status == 200, path + ": " + answer.text);
+            return answer.json;
+        }
+
+        static KingInitialStateDto StateFor(string matchId, string playerId)
+            => JsonUtility.FromJson<KingInitialStateDto>(Send(HttpMethod.Get, $"/api/king-matches/{matchId}/initial-state?playerId={playerId}").text);
+
+        /// <summary>Four guests in one group; the first is the player of this client.</summary>
+        (string[] ids, string[] tokens, string groupId) Players(int count)
+        {
+            var ids = new string[count];
+            var tokens = new string[count];
+            for (int i = 0; i < count; i++)
+            {
+                var guest = Post("/api/auth/guest", new { guestId = Guid.NewGuid().ToString(), deviceId = "king-test-" + i, deviceName = "test" });
+                ids[i] = guest.GetProperty("playerId").GetString();
+                tokens[i] = guest.GetProperty("sessionToken").GetString();
+            }
+            var group = Post("/api/groups/create", new { ownerPlayerId = ids[0], groupName = "King " + Guid.NewGuid().ToString("N").Substring(0, 8) });
+            string groupId = group.GetProperty("groupId").GetString();
+            lock (server.Gate)
+                foreach (var id in ids.Skip(1))
+                    server.Groups[groupId].Members.Add(new GroupMemberRecord { PlayerId = id, Role = "Member", JoinedAt = DateTime.UtcNow });
+            return (ids, tokens, groupId);
+        }
+
+        static Button ButtonAt(Transform root, string path) => root.Find(path).GetComponent<Button>();
+
+        /// <summary>Plays one legal card for whoever's turn it is in the deal; false once the deal is over.</summary>
+        static bool PlayOne(string matchId, string[] seatIds, int deal)
+        {
+            for (int guard = 0; guard < 200; guard++)
+            {
+                var state = StateFor(matchId, seatIds[0]);
+                if (state.dealNumber != deal || !state.hasContractSelection || state.currentPlayerSeat < 0) return false;
+                var mover = StateFor(matchId, seatIds[state.currentPlayerSeat]);
+                if (mover.legalCards.Length == 0) { System.Threading.Thread.Sleep(20); continue; }   // the last trick is on show
+                var card = mover.legalCards[0];
+                Post($"/api/king-matches/{matchId}/play-card", new { playerId = seatIds[state.currentPlayerSeat], suit = card.suit, rank = card.rank });
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>Plays the deal to its end over HTTP, checking the refused plays once on the way.</summary>
+        static void PlayDeal(string matchId, string[] seatIds, int deal, ref bool errorsChecked)
+        {
+            while (PlayOne(matchId, seatIds, deal))
+                if (!errorsChecked) errorsChecked = CheckRefusedCards(matchId, seatIds);
+        }
+
+        [Fact]
+        public void Table_FilledOverHttp_StartsAMatchPlayedFromTheGameButtons()
+        {
+            server.KingTrickShowSeconds = 0.05; server.KingDealSummarySeconds = 0.3; server.KingRedealNoticeSeconds = 0.05;
+            var (ids, tokens, groupId) = Players(5);
+            PlayerPrefs.SetString("PlayerId", ids[0]);
+            PlayerPrefs.SetString("AccountSessionToken", tokens[0]);
+            PlayerPrefs.SetString("SelectedGroupId", groupId);
+            PlayerPrefs.SetString("SelectedGroupName", "KING GRUBU");
+
+            // KingLobby: create a table, open its row.
+            TestKit.Load("KingLobby");
+            var lobby = Object.FindFirstObjectByType<KingLobbyController>().transform;
+            ButtonAt(lobby, "CreateTable15Button").onClick.Invoke();
+            var rows = lobby.Find("TablesContent");
+            Assert.True(Engine.RunUntil(() => rows.childCount == 1 && rows.GetChild(0).name.StartsWith("KingTable_"), 10));
+            Assert.Equal("1 açık King masası", lobby.Find("StatusText").GetComponent<TMP_Text>().text);
+            string challengeId = rows.GetChild(0).name.Substring("KingTable_".Length);
+            rows.GetChild(0).GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingTableLobby", 5));
+
+            // KingTableLobby: the creator's seat and its cancel action; three more players join over HTTP.
+            var table = Object.FindFirstObjectByType<KingTableLobbyController>().transform;
+            Assert.True(Engine.RunUntil(() => table.Find("ActionButton").GetComponentInChildren<TMP_Text>(true).text == "MASAYI İPTAL ET", 5));
+            Assert.StartsWith("KOLTUK 1\n", table.Find("Seat1Text").GetComponent<TMP_Text>().text);
+            Assert.False(Post("/api/groups/challenges/join", new { challengeId, playerId = ids[1] }).GetProperty("isMatchReady").GetBoolean());
+            Assert.Equal(409, Send(HttpMethod.Post, "/api/groups/challenges/join", new { challengeId, playerId = ids[1] }).status);
+            Post("/api/groups/challenges/join", new { challengeId, playerId = ids[2] });
+            var full = Post("/api/groups/challenges/join", new { challengeId, playerId = ids[3] });
+            Assert.True(full.GetProperty("isMatchReady").GetBoolean());
+            string matchId = full.GetProperty("matchId").GetString();
+            var late = Send(HttpMethod.Post, "/api/groups/challenges/join", new { challengeId, playerId = ids[4] });
+            Assert.Equal(404, late.status);   // a full table has started and takes nobody
+
+            // The table lobby sees the started match and opens KingGame.
+            KingGameController game = null;
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingGame" &&
+                (game = Object.FindFirstObjectByType<KingGameController>()) != null && game.LatestState?.participants != null, 15));
+            Assert.Equal(matchId, PlayerPrefs.GetString("CurrentMatchId", ""));
+            Assert.Equal(0, game.LatestState.playerSeat);
+            string[] seatIds = ids.Take(4).ToArray();
+            Assert.Equal(seatIds, game.LatestState.participants.Select(p => p.playerId).ToArray());
+
+            // Deals chosen by the others are played over HTTP until this player chooses.
+            bool errorsChecked = false;
+            var state = StateFor(matchId, ids[0]);
+            while (state.selectorSeat != 0)
+            {
+                int selector = state.selectorSeat, previous = state.dealNumber;
+                var refused = Send(HttpMethod.Post, $"/api/king-matches/{matchId}/contract", new { playerId = ids[(selector + 1) % 4], contract = 6, trumpSuit = 0 });
+                Assert.Equal(400, refused.status);
+                Assert.Equal("Kontrat seçme sırası bu oyuncuda değil.", refused.text);
+                Post($"/api/king-matches/{matchId}/contract", new { playerId = ids[selector], contract = 6, trumpSuit = previous % 4 });
+                PlayDeal(matchId, seatIds, previous, ref errorsChecked);
+                Assert.True(SpinUntil(() => (state = StateFor(matchId, ids[0])).dealNumber > previous, 5));
+            }
+
+            // This player's contract from the ContractPanel, confirmed.
+            var contractPanel = game.transform.Find("ContractPanel").gameObject;
+            Assert.True(Engine.RunUntil(() => contractPanel.activeSelf, 10));
+            Engine.Run(0.9);
+            ButtonAt(contractPanel.transform, "NoTricks").onClick.Invoke();
+            ButtonAt(game.transform, "ContractConfirmationPanel/Confirm").onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => game.LatestState.hasContractSelection, 5));
+            int deal = game.LatestState.dealNumber;
+            Assert.Equal(0, StateFor(matchId, ids[1]).contractSelection.contract);
+            Assert.Equal(ids[0], StateFor(matchId, ids[1]).contractSelection.selectorPlayerId);
+
+            // This player leads: a card from the hand's buttons, answered by the server.
+            var hand = game.transform.Find("LocalHand");
+            Assert.True(Engine.RunUntil(() => game.LatestState.currentPlayerSeat == 0 && game.LatestState.legalCards.Length > 0 &&
+                hand.Cast<Transform>().Count(c => c.gameObject.activeSelf) == 13, 10));
+            hand.GetChild(0).GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => StateFor(matchId, ids[0]).hand.Length == 12, 5));
+
+            // The rest of the deal over HTTP; the client shows it scored.
+            PlayDeal(matchId, seatIds, deal, ref errorsChecked);
+            Assert.True(errorsChecked);
+            Assert.True(Engine.RunUntil(() => game.LatestState.dealHistory.Any(d => d.dealNumber == deal && d.isComplete), 10));
+            var scored = game.LatestState.dealHistory.First(d => d.dealNumber == deal);
+            Assert.Equal(0, scored.contract);
+            Assert.Equal(DealTotals[0], scored.scores.Sum());
+        }
+
+        static bool SpinUntil(Func<bool> condition, double seconds)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until) { if (condition()) return true; Engine.Frame(); System.Threading.Thread.Sleep(5); }
+            return condition();
+        }
+
+        /// <summary>
+        /// Once a trick is under way: a card from a player whose turn it is not, and a card that does
+        /// not follow the led suit, are both refused with the engine's message. False if no such card is seen yet.
+        /// </summary>
+        static bool CheckRefusedCards(string matchId, string[] seatIds)
+        {
+            var state = StateFor(matchId, seatIds[0]);
+            if (state.currentPlayerSeat < 0 || state.currentTrick.Length == 0) return false;
+            int mover = state.currentPlayerSeat;
+            var own = StateFor(matchId, seatIds[mover]);
+            int led = state.currentTrick[0].suit;
+            var off = own.hand.FirstOrDefault(c => c.suit != led && !own.legalCards.Any(l => l.suit == c.suit && l.rank == c.rank));
+            if (off == null) return false;
+            var wrongSuit = Send(HttpMethod.Post, $"/api/king-matches/{matchId}/play-card", new { playerId = seatIds[mover], suit = off.suit, rank = off.rank });
+            Assert.Equal(400, wrongSuit.status);
+            Assert.Equal("Bu kart King kurallarına göre oynanamaz.", wrongSuit.text);
+            int other = (mover + 1) % 4;
+            var card = StateFor(matchId, seatIds[other]).hand[0];
+            var outOfTurn = Send(HttpMethod.Post, $"/api/king-matches/{matchId}/play-card", new { playerId = seatIds[other], suit = card.suit, rank = card.rank });
+            Assert.Equal(400, outOfTurn.status);
+            Assert.Equal("Oyun sırası bu oyuncuda değil.", outOfTurn.text);
+            return true;
+        }
+    }
+}

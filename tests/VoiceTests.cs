@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using GameServer;
+using Microsoft.AspNetCore.SignalR.Client;
+using TMPro;
+using Unity.Services.Authentication;
+using Unity.Services.Vivox;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    /// <summary>
+    /// Voice chat in online backgammon matches against the in-process server: this client enters its match from
+    /// the group lobby (or from a random search) and GameVivoxVoiceController takes it from there; the other
+    /// player acts through plain HTTP and hub calls, and through the Vivox stand-in for its place in the channel.
+    /// </summary>
+    public class VoiceTests : IDisposable
+    {
+        static readonly HttpClient Http = new HttpClient();
+        static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "PlayerDisplayName", "CurrentMatchId" };
+        readonly ServerState server;
+        readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+
+        public VoiceTests()
+        {
+            TestKit.Boot();
+            server = TestKit.State;
+            foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
+            // Each test starts logged out of voice, as after a fresh launch.
+            VivoxService.Instance.LogoutAsync().Wait();
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
+            PlayerPrefs.SetInt("IsSpectator", 0);
+            PlayerPrefs.DeleteKey("IsRandomMatch");
+        }
+
+        [Fact]
+        public void GroupMatch_JoinsTheChannelWithServerTokens_ShowsAndMutesAParticipant_AndReleasesOnLeaving()
+        {
+            var (me, other, matchId) = EnterGroupMatch("Deniz", "Ece");
+            string channel = "match-" + Guid.Parse(matchId).ToString("N");
+            int tokens = VivoxStandIn.TokenActions.Count;
+            Assert.True(Engine.RunUntil(() => VivoxService.Instance.ActiveChannels.ContainsKey(channel), 20), "the match channel was not joined");
+            Engine.Frame();
+
+            // Both the login and the join took their token from voice/token, which gave this player a lease.
+            Assert.Equal(new[] { "login", "join" }, VivoxStandIn.TokenActions.Skip(tokens - 2).ToArray());
+            Assert.Equal(AuthenticationService.Instance.PlayerId, Lease(me.id, matchId).VoicePlayerId);
+            Assert.False(VivoxService.Instance.IsOutputDeviceMuted);
+            Assert.False(VivoxService.Instance.IsInputDeviceMuted);
+
+            // The microphone button mutes and unmutes the input.
+            Press("MicrophoneButton");
+            Assert.True(VivoxService.Instance.IsInputDeviceMuted);
+            Press("MicrophoneButton");
+            Assert.False(VivoxService.Instance.IsInputDeviceMuted);
+
+            // The other player takes voice too (its own lease puts it on the server's roster) and enters the channel.
+            Post("/api/voice/token", other.token, new { playerId = other.id, matchId, voicePlayerId = "ece-voice", action = "join" });
+            var ece = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
+            var grid = Named<RectTransform>("ParticipantGrid");
+            Assert.True(Engine.RunUntil(() => grid.childCount == 1, 10), "the participant is not listed");
+            var row = grid.GetChild(0);
+            Assert.Equal("Ece", row.Find("Name").GetComponent<TMP_Text>().text);
+            Assert.Equal("KİŞİLER (1)", Named<Button>("ParticipantsButton").GetComponentInChildren<TMP_Text>().text);
+
+            // Speaking lights the row.
+            var light = row.Find("Speaking").GetComponent<Image>();
+            var silent = light.color;
+            VivoxStandIn.SetSpeech(ece, true, 0.8);
+            Assert.True(Engine.RunUntil(() => light.color != silent, 5), "speaking is not shown");
+
+            // Muting her is local, and holds when she leaves and comes back.
+            row.Find("MuteButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(ece.IsMuted);
+            VivoxStandIn.RemoveRemoteParticipant(ece);
+            var back = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
+            Assert.True(back.IsMuted);
+
+            // Leaving the game scene leaves the channel and gives the lease back.
+            TestKit.Load("MainMenu");
+            Assert.True(Engine.RunUntil(() => !HasLease(me.id, matchId), 10), "the lease was not released");
+            Assert.False(VivoxService.Instance.ActiveChannels.ContainsKey(channel));
+        }
+
+        [Fact]
+        public void RefusedHeartbeat_SwitchesVoiceOff_ForTheRestOfTheMatch()
+        {
+            var (me, _, matchId) = EnterGroupMatch("Filiz", "Gül");
+            string channel = "match-" + Guid.Parse(matchId).ToString("N");
+            Assert.True(Engine.RunUntil(() => VivoxService.Instance.ActiveChannels.ContainsKey(channel), 20), "the match channel was not joined");
+            Engine.Frame();
+
+            // The server drops the lease; the heartbeat 30 s after the join is refused and voice goes off.
+            lock (server.Gate) server.VoiceLeases.Remove(Lease(me.id, matchId).LeaseId);
+            Assert.True(Engine.RunUntil(() => !VivoxService.Instance.ActiveChannels.ContainsKey(channel), 45), "voice stayed on");
+            Assert.True(VivoxService.Instance.IsInputDeviceMuted);
+
+            // From then on the microphone button no longer opens the input.
+            Press("MicrophoneButton");
+            Press("MicrophoneButton");
+            Assert.False(GameVoicePanel.Instance.IsMicrophoneMuted);
+            Assert.True(VivoxService.Instance.IsInputDeviceMuted);
+            TestKit.Load("MainMenu");
+        }
+
+        [Fact]
+        public void RandomMatch_GetsNoVoice()
+        {
+            var me = Guest("voice-random");
+            PlayerPrefs.SetString("PlayerId", me.id);
+            PlayerPrefs.SetString("AccountSessionToken", me.token);
+            PlayerPrefs.SetInt("IsSpectator", 0);
+            TavlaBotContext.Clear();
+            Assert.True(Engine.RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected, 30), "no hub connection");
+            var other = Guest("voice-random-other");
+            var hub = new HubConnectionBuilder().WithUrl(TestKit.ServerUrl.TrimEnd('/') + "/gamehub").Build();
+            try
+            {
+                hub.StartAsync().Wait();
+                hub.InvokeAsync("RegisterPlayerForDevice", Guid.Parse(other.id), other.token, "voice-random-other").Wait();
+                Assert.Equal("Searching", hub.InvokeAsync<string>("JoinRandomMatchmaking", Guid.Parse(other.id)).Result);
+
+                TestKit.Load("MainMenu");
+                Press("RandomOpponentButton");
+                Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame" && GameController.Instance != null, 15), "no match found");
+                string matchId = PlayerPrefs.GetString("CurrentMatchId");
+                Engine.Run(1.0);
+                Assert.Null(Object.FindFirstObjectByType<GameVivoxVoiceController>());
+                Assert.False(HasLease(me.id, matchId));
+
+                // The other player leaves, which ends the match.
+                Assert.True(hub.InvokeAsync<bool>("AbandonMatch", Guid.Parse(matchId), Guid.Parse(other.id)).Result);
+            }
+            finally
+            {
+                hub.DisposeAsync().AsTask().Wait();
+            }
+            TestKit.Load("MainMenu");
+        }
+
+        // ------------------------------------------------------------------ helpers
+
+        sealed class Member { public string id, token, name; }
+
+        /// <summary>
+        /// Two registered members of a new group; the other one opens a Tavla challenge and this client accepts it in
+        /// the group lobby, which opens the game scene of the match.
+        /// </summary>
+        (Member me, Member other, string matchId) EnterGroupMatch(string myName, string otherName)
+        {
+            var me = Register(myName);
+            var other = Register(otherName);
+            string groupId = Post("/api/groups/create", null, new { ownerPlayerId = me.id, groupName = "Ses " + Guid.NewGuid().ToString("N").Substring(0, 6) })
+                .GetProperty("groupId").GetString();
+            Post("/api/groups/join", null, new { groupId, playerId = other.id });
+            string requestId;
+            lock (server.Gate) requestId = server.Groups[groupId].Requests.Single(r => r.PlayerId == other.id).RequestId;
+            Post("/api/groups/approve-request", null, new { requestId, ownerPlayerId = me.id });
+            string challengeId = Post("/api/groups/challenges/create", null, new { groupId, playerId = other.id, validMinutes = 15, gameType = "Backgammon" })
+                .GetProperty("challengeId").GetString();
+
+            PlayerPrefs.SetString("PlayerId", me.id);
+            PlayerPrefs.SetString("AccountSessionToken", me.token);
+            PlayerPrefs.SetString("PlayerDisplayName", me.name);
+            PlayerPrefs.SetInt("IsGuestAccount", 0);
+            PlayerPrefs.SetInt("IsSpectator", 0);
+            TavlaBotContext.Clear();
+            GroupNavigationContext.OpenForGame();
+            SelectedGameContext.Select(AppGameType.Backgammon);
+            PlayerPrefs.SetString("SelectedGroupId", groupId);
+            lock (server.Gate) PlayerPrefs.SetString("SelectedGroupName", server.Groups[groupId].Name);
+            TestKit.Load("GroupLobby");
+
+            var rows = GameObject.Find("ChallengesContent").transform;
+            Assert.True(Engine.RunUntil(() => rows.childCount == 1, 15), "the challenge is not listed");
+            rows.GetChild(0).Find("ActionButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame", 10), "the match did not open");
+            string matchId;
+            lock (server.Gate) matchId = server.Challenges[challengeId].MatchId;
+            Assert.Equal(matchId, PlayerPrefs.GetString("CurrentMatchId"));
+            return (me, other, matchId);
+        }
+
+        VoiceLease Lease(string playerId, string matchId)
+        {
+            lock (server.Gate)
+                return server.VoiceLeases.Values.Single(l => l.PlayerId == Guid.Parse(playerId) && l.MatchId == Guid.Parse(matchId));
+        }
+
+        bool HasLease(string playerId, string matchId)
+        {
+            lock (server.Gate)
+                return server.VoiceLeases.Values.Any(l => l.PlayerId == Guid.Parse(playerId) && l.MatchId == Guid.Parse(matchId));
+        }
+
+        Member Register(string name)
+        {
+            string email = "v" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
+            Post("/api/auth/register", null, new { email, displayName = name, deviceId = "voice-test", deviceName = "test" });
+            var auth = Post("/api/auth/verify-registration", null, new { email, code = server.LastMailTo(email), deviceId = "voice-test", deviceName = "test" });
+            return new Member { id = auth.GetProperty("playerId").GetString(), token = auth.GetProperty("sessionToken").GetString(), name = name };
+        }
+
+        static (string id, string token) Guest(string device)
+        {
+            var auth = Post("/api/auth/guest", null, new { guestId = Guid.NewGuid().ToString(), deviceId = device, deviceName = "test" });
+            return (auth.GetProperty("playerId").GetString(), auth.GetProperty("sessionToken").GetString());
+        }
+
+        static JsonElement Post(string path, string sessionToken, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, TestKit.ServerUrl.TrimEnd('/') + path)
+            {
+                Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),
+            };
+            if (sessionToken != null) request.Headers.Add("X-Session-Token", sessionToken);
+            var response = Http.Send(request);
+            string text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, path + ": " + text);
+            return JsonDocument.Parse(text).RootElement.Clone();
+        }
+
+        static T Named<T>(string name) where T : Component =>
+            Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(c => c.name == name);
+
+        static void Press(string name) => Named<Button>(name).onClick.Invoke();
+    }
+}
