@@ -189,7 +189,7 @@ namespace Player
         }
 
         /// <summary>A popup's button wired to the controller; returns its label, which the controller binds.</summary>
-        static TMP_Text PopupButton(Transform popup, string name, object target, string method)
+        static TMP_Text PopupButton(Transform popup, string name, UnityEngine.Object target, string method)
         {
             var button = SceneKit.Button(name, popup);
             SceneKit.Wire(button, target, method);

@@ -30,7 +30,7 @@ namespace Tests
         public AccountsTests()
         {
             TestKit.Boot();
-            server = TestKit.State;
+            server = TestKit.Service<ServerState>();
             hasActiveMatch = server.HasActiveMatch;
             Fresh();
         }
@@ -398,8 +398,7 @@ namespace Tests
         /// <summary>A new install: no stored account (the long-polling choice of an earlier launch stays).</summary>
         static void Fresh()
         {
-            PlayerPrefs.DeleteAll();
-            PlayerPrefs.SetInt("SignalRUzunYoklama", 1);
+            TestKit.ClearPrefs();
             PlayerPrefs.SetInt("HowToPlayShown", 1);
             PlayerPrefs.Save();
         }

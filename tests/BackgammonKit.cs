@@ -16,14 +16,8 @@ namespace Tests
         public static GameController Game => GameController.Instance;
         public static BoardSetup Board => BoardSetup.Instance;
 
-        /// <summary>Presses a button of the active scene found by name (inactive ones too).</summary>
-        public static void Press(string name)
-        {
-            var button = Object.FindObjectsByType<Button>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-                .FirstOrDefault(b => b.name == name);
-            if (button == null) throw new InvalidOperationException("no button " + name);
-            button.onClick.Invoke();
-        }
+        /// <summary>Presses an active, interactable button of the scene by name, as a tap does.</summary>
+        public static void Press(string name) => TestKit.Press(name);
 
         public static T Named<T>(string name) where T : Component =>
             Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault(c => c.name == name);

@@ -29,7 +29,7 @@ namespace Tests
         public BackgammonOnlineTests()
         {
             TestKit.Boot();
-            server = TestKit.State;
+            server = TestKit.Service<ServerState>();
             foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
             PlayerPrefs.SetInt("IsSpectator", 0);
             PlayerPrefs.DeleteKey("CurrentMatchId");

@@ -25,6 +25,8 @@ namespace Tests
             TestKit.Load("BackgammonGame");
             Assert.True(RunUntil(() => TavlaBotMatch.Instance != null && Game.CurrentDie1 > 0, 10), "the board was not set up");
             Object.DestroyImmediate(TavlaBotMatch.Instance);
+            // Drops resolve their point through the 3D board view.
+            Assert.NotNull(Board3DView.Instance);
         }
 
         public void Dispose()

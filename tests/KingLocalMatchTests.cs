@@ -40,7 +40,7 @@ namespace Tests
             var menu = Object.FindFirstObjectByType<KingMainMenuController>();
             var computer = ButtonAt(menu.transform, "ComputerButton");
             Assert.Equal(expectedLabel, Label(computer));
-            computer.onClick.Invoke();
+            TestKit.Press(computer);
             KingGameController game = null;
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingGame" &&
                 (game = Object.FindFirstObjectByType<KingGameController>()) != null && game.LatestState != null, 10));
@@ -86,10 +86,10 @@ namespace Tests
                     if (Time.unscaledTime - panelSeenAt < 0.9f) return false;
                     panelSeenAt = -1f;
                     int pick = Array.FindIndex(names, n => n != "Rifki" && ButtonAt(contractPanel.transform, n).interactable);
-                    ButtonAt(contractPanel.transform, names[pick]).onClick.Invoke();
-                    if (names[pick] == "Trump") ButtonAt(root, "TrumpSuitPanel/Spades").onClick.Invoke();
+                    TestKit.Press(ButtonAt(contractPanel.transform, names[pick]));
+                    if (names[pick] == "Trump") TestKit.Press(ButtonAt(root, "TrumpSuitPanel/Spades"));
                     Assert.True(root.Find("ContractConfirmationPanel").gameObject.activeSelf);
-                    ButtonAt(root, "ContractConfirmationPanel/Confirm").onClick.Invoke();
+                    TestKit.Press(ButtonAt(root, "ContractConfirmationPanel/Confirm"));
                     var selection = match.Selections.Last();
                     Assert.Equal(0, selection.selectorSeat);
                     Assert.Equal(pick, selection.contract);
@@ -105,12 +105,12 @@ namespace Tests
                 if (!refused && illegal >= 0)
                 {
                     // A card that does not follow suit is explained, not played.
-                    hand.GetChild(illegal).GetComponent<Button>().onClick.Invoke();
+                    TestKit.Press(hand.GetChild(illegal).GetComponent<Button>());
                     Assert.Equal(inHand, match.ViewFor(0, DateTime.UtcNow).hand.Count);
                     Assert.Equal("BU KARTI OYNAYAMAZSIN • AÇILAN RENGE UYMALISIN", root.Find("GameToast/Message").GetComponent<TMP_Text>().text);
                     refused = true;
                 }
-                hand.GetChild(Array.FindIndex(ordered, IsLegal)).GetComponent<Button>().onClick.Invoke();
+                TestKit.Press(hand.GetChild(Array.FindIndex(ordered, IsLegal)).GetComponent<Button>());
                 waitingFor = inHand;
                 clickedAt = Time.unscaledTime;
                 return false;
@@ -140,9 +140,10 @@ namespace Tests
             Assert.Equal(match.TotalScores(), end.scores);
             Assert.Equal("KING MAÇI BİTTİ", game.transform.Find("ContractText").GetComponent<TMP_Text>().text);
 
-            ButtonAt(game.transform, "RematchPanel/Share").onClick.Invoke();
-            ButtonAt(game.transform, "RematchPanel/No").onClick.Invoke();
+            TestKit.Press(ButtonAt(game.transform, "RematchPanel/Share"));
+            TestKit.Press(ButtonAt(game.transform, "RematchPanel/No"));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            TestKit.Frames(3);
             Assert.False(KingBotContext.Active);
             Assert.Null(KingBotContext.Match);
             Assert.Equal("BİLGİSAYARA KARŞI OYNA", Label(ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, "ComputerButton")));
@@ -153,7 +154,7 @@ namespace Tests
         {
             // Nineteen deals already played; the last deal waits for its contract.
             var match = KingRulesTests.NewMatch(21, out var now);
-            KingRulesTests.PlayDeals(match, ref now, new Random(21), KingLocalMatch.DealCount - 1);
+            KingRulesTests.PlayDeals(match, ref now, new System.Random(21), KingLocalMatch.DealCount - 1);
             Assert.Equal(KingLocalMatch.DealCount, match.CurrentDealNumber(DateTime.UtcNow));
             KingBotContext.Match = match;
 
@@ -166,7 +167,7 @@ namespace Tests
             Time.timeScale = 1f;
             KingBotDriver.AutoPlayHuman = false;
 
-            ButtonAt(game.transform, "RematchPanel/Yes").onClick.Invoke();
+            TestKit.Press(ButtonAt(game.transform, "RematchPanel/Yes"));
             KingGameController next = null;
             Assert.True(Engine.RunUntil(() => (next = Object.FindFirstObjectByType<KingGameController>()) != null &&
                 next != game && next.LatestState != null, 5));
@@ -176,8 +177,9 @@ namespace Tests
             Assert.False(next.transform.Find("RematchPanel").gameObject.activeSelf);
 
             // Back to the menu mid-match: the match can be continued from there.
-            ButtonAt(next.transform, "BackButton").onClick.Invoke();
+            TestKit.Press(ButtonAt(next.transform, "BackButton"));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            TestKit.Frames(3);
             Assert.Equal("BİLGİSAYARLA DEVAM ET", Label(ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, "ComputerButton")));
         }
 
@@ -193,7 +195,7 @@ namespace Tests
             try
             {
                 TestKit.Load("KingMainMenu");
-                ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, button).onClick.Invoke();
+                TestKit.Press(ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, button));
                 Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == scene, 5), "not in " + scene);
             }
             finally { PlayerPrefs.SetInt("IsGuestAccount", wasGuest); }

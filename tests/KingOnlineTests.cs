@@ -117,12 +117,12 @@ namespace Tests
             // KingLobby: create a table, open its row.
             TestKit.Load("KingLobby");
             var lobby = Object.FindFirstObjectByType<KingLobbyController>().transform;
-            ButtonAt(lobby, "CreateTable15Button").onClick.Invoke();
+            TestKit.Press(ButtonAt(lobby, "CreateTable15Button"));
             var rows = lobby.Find("TablesContent");
             Assert.True(Engine.RunUntil(() => rows.childCount == 1 && rows.GetChild(0).name.StartsWith("KingTable_"), 10));
             Assert.Equal("1 açık King masası", lobby.Find("StatusText").GetComponent<TMP_Text>().text);
             string challengeId = rows.GetChild(0).name.Substring("KingTable_".Length);
-            rows.GetChild(0).GetComponent<Button>().onClick.Invoke();
+            TestKit.Press(rows.GetChild(0).GetComponent<Button>());
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingTableLobby", 5));
 
             // KingTableLobby: the creator's seat and its cancel action; three more players join over HTTP.
@@ -165,8 +165,8 @@ namespace Tests
             var contractPanel = game.transform.Find("ContractPanel").gameObject;
             Assert.True(Engine.RunUntil(() => contractPanel.activeSelf, 10));
             Engine.Run(0.9);
-            ButtonAt(contractPanel.transform, "NoTricks").onClick.Invoke();
-            ButtonAt(game.transform, "ContractConfirmationPanel/Confirm").onClick.Invoke();
+            TestKit.Press(ButtonAt(contractPanel.transform, "NoTricks"));
+            TestKit.Press(ButtonAt(game.transform, "ContractConfirmationPanel/Confirm"));
             Assert.True(Engine.RunUntil(() => game.LatestState.hasContractSelection, 5));
             int deal = game.LatestState.dealNumber;
             Assert.Equal(0, StateFor(matchId, ids[1]).contractSelection.contract);
@@ -176,7 +176,7 @@ namespace Tests
             var hand = game.transform.Find("LocalHand");
             Assert.True(Engine.RunUntil(() => game.LatestState.currentPlayerSeat == 0 && game.LatestState.legalCards.Length > 0 &&
                 hand.Cast<Transform>().Count(c => c.gameObject.activeSelf) == 13, 10));
-            hand.GetChild(0).GetComponent<Button>().onClick.Invoke();
+            TestKit.Press(hand.GetChild(0).GetComponent<Button>());
             Assert.True(Engine.RunUntil(() => StateFor(matchId, ids[0]).hand.Length == 12, 5));
 
             // The rest of the deal over HTTP; the client shows it scored.

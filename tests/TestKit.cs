@@ -47,6 +47,9 @@ namespace Tests
         /// <summary>The server's own services (its in-memory state), for tests that look behind the client.</summary>
         public static T Service<T>() => (T)server.Services.GetService(typeof(T));
 
+        /// <summary>The server's in-memory state.</summary>
+        public static GameServer.ServerState State { get { Boot(); return Service<GameServer.ServerState>(); } }
+
         /// <summary>Loads a scene through the player's table and runs frames until it is up.</summary>
         public static void Load(string scene)
         {

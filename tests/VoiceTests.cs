@@ -49,14 +49,14 @@ namespace Tests
         [Fact]
         public void GroupMatch_JoinsTheChannelWithServerTokens_ShowsAndMutesAParticipant_AndReleasesOnLeaving()
         {
+            int tokens = VivoxStandIn.TokenActions.Count;
             var (me, other, matchId) = EnterGroupMatch("Deniz", "Ece");
             string channel = "match-" + Guid.Parse(matchId).ToString("N");
-            int tokens = VivoxStandIn.TokenActions.Count;
             Assert.True(Engine.RunUntil(() => VivoxService.Instance.ActiveChannels.ContainsKey(channel), 20), "the match channel was not joined");
             Engine.Frame();
 
             // Both the login and the join took their token from voice/token, which gave this player a lease.
-            Assert.Equal(new[] { "login", "join" }, VivoxStandIn.TokenActions.Skip(tokens - 2).ToArray());
+            Assert.Equal(new[] { "login", "join" }, VivoxStandIn.TokenActions.Skip(tokens).ToArray());
             Assert.Equal(AuthenticationService.Instance.PlayerId, Lease(me.id, matchId).VoicePlayerId);
             Assert.False(VivoxService.Instance.IsOutputDeviceMuted);
             Assert.False(VivoxService.Instance.IsInputDeviceMuted);
@@ -67,11 +67,14 @@ namespace Tests
             Press("MicrophoneButton");
             Assert.False(VivoxService.Instance.IsInputDeviceMuted);
 
-            // The other player takes voice too (its own lease puts it on the server's roster) and enters the channel.
+            // The other player takes voice too (its own lease puts it on the server's roster) and enters the channel;
+            // the list drops down from the panel's header.
             Post("/api/voice/token", other.token, new { playerId = other.id, matchId, voicePlayerId = "ece-voice", action = "join" });
             var ece = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
             var grid = Named<RectTransform>("ParticipantGrid");
             Assert.True(Engine.RunUntil(() => grid.childCount == 1, 10), "the participant is not listed");
+            Press("ParticipantsButton");
+            Assert.True(grid.gameObject.activeSelf);
             var row = grid.GetChild(0);
             Assert.Equal("Ece", row.Find("Name").GetComponent<TMP_Text>().text);
             Assert.Equal("KİŞİLER (1)", Named<Button>("ParticipantsButton").GetComponentInChildren<TMP_Text>().text);
@@ -126,6 +129,7 @@ namespace Tests
             TavlaBotContext.Clear();
             Assert.True(Engine.RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected, 30), "no hub connection");
             var other = Guest("voice-random-other");
+            lock (server.Gate) server.RandomSearchers.Clear();
             var hub = new HubConnectionBuilder().WithUrl(TestKit.ServerUrl.TrimEnd('/') + "/gamehub").Build();
             try
             {

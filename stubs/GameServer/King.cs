@@ -4,10 +4,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
 using BradaRo.King;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using static GameServer.GroupsHttp;
 
 namespace GameServer
 {
@@ -57,6 +58,18 @@ namespace GameServer
 
     public static partial class Endpoints
     {
+        static readonly JsonSerializerOptions KingFields = new JsonSerializerOptions { IncludeFields = true };
+
+        static string KingId(string text) => Guid.TryParse(text, out var id) ? id.ToString("D") : null;
+        static IResult KingText(int status, string message) => Results.Text(message, "text/plain; charset=utf-8", null, status);
+        static IResult KingJson(object value) => Results.Json(value, KingFields);
+
+        static async Task<KingBody> ReadKingBody(HttpRequest request)
+        {
+            try { return await JsonSerializer.DeserializeAsync<KingBody>(request.Body, KingFields) ?? new KingBody(); }
+            catch (JsonException) { return new KingBody(); }
+        }
+
         public sealed class KingBody
         {
             public string playerId = "", reason = "";
@@ -105,14 +118,23 @@ namespace GameServer
                     challenge.GroupId, challenge.Id).Id;
             };
 
+            // A player seated at a running King table has an active match.
+            var otherAreas = state.HasActiveMatch;
+            state.HasActiveMatch = player =>
+            {
+                if (otherAreas(player)) return true;
+                string id = player.ToString("D");
+                lock (state.Gate) return state.KingMatches.Values.Any(m => m.SeatOf(id) >= 0 && !m.IsOver(DateTime.UtcNow));
+            };
+
             // Runs one request against a match, under the lock; a seat is required unless seated is false.
             IResult WithMatch(string matchId, string playerId, bool seated, Func<KingServerMatch, int, IResult> act)
             {
                 lock (state.Gate)
                 {
-                    if (!state.KingMatches.TryGetValue(Id(matchId) ?? "", out var m)) return Text(404, "King maçı bulunamadı.");
-                    int seat = m.SeatOf(Id(playerId) ?? "");
-                    if (seated && seat < 0) return Text(403, "Bu maçta oyuncu değilsiniz.");
+                    if (!state.KingMatches.TryGetValue(KingId(matchId) ?? "", out var m)) return KingText(404, "King maçı bulunamadı.");
+                    int seat = m.SeatOf(KingId(playerId) ?? "");
+                    if (seated && seat < 0) return KingText(403, "Bu maçta oyuncu değilsiniz.");
                     var result = act(m, seat);
                     // The stored match ends with its scores once the table is over (cancelled: no winner).
                     var now = DateTime.UtcNow;
@@ -128,35 +150,35 @@ namespace GameServer
             }
 
             app.MapGet("/api/king-matches/{id}/initial-state", (string id, string playerId) =>
-                WithMatch(id, playerId, false, (m, seat) => Json(KingSnapshot(m, Id(playerId) ?? "", DateTime.UtcNow))));
+                WithMatch(id, playerId, false, (m, seat) => KingJson(KingSnapshot(m, KingId(playerId) ?? "", DateTime.UtcNow))));
 
             app.MapPost("/api/king-matches/{id}/contract", async (string id, HttpRequest request) =>
             {
-                var body = await Body<KingBody>(request);
+                var body = await ReadKingBody(request);
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
-                    if (m.Cancelled) return Text(409, "Maç iptal edildi.");
+                    if (m.Cancelled) return KingText(409, "Maç iptal edildi.");
                     string error = m.Match.SelectContract(seat, body.contract, body.trumpSuit, DateTime.UtcNow, out bool redealt);
-                    return error != null ? Text(400, error) : Json(new { redealt });
+                    return error != null ? KingText(400, error) : KingJson(new { redealt });
                 });
             });
 
             app.MapPost("/api/king-matches/{id}/play-card", async (string id, HttpRequest request) =>
             {
-                var body = await Body<KingBody>(request);
+                var body = await ReadKingBody(request);
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
-                    if (m.Cancelled) return Text(409, "Maç iptal edildi.");
+                    if (m.Cancelled) return KingText(409, "Maç iptal edildi.");
                     string error = m.Match.PlayCard(seat, body.suit, body.rank, DateTime.UtcNow, out bool redealt);
                     // A deal voided because every seat took one queen is reported by its reason.
-                    return error != null ? Text(400, error) : Json(new { redealt, redealReason = redealt ? "QueensSplitEqually" : "" });
+                    return error != null ? KingText(400, error) : KingJson(new { redealt, redealReason = redealt ? "QueensSplitEqually" : "" });
                 });
             });
 
             // Toggles the player's vote to end the match; three of the four votes cancel it.
             app.MapPost("/api/king-matches/{id}/end-vote", async (string id, HttpRequest request) =>
             {
-                var body = await Body<KingBody>(request);
+                var body = await ReadKingBody(request);
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
                     string me = m.PlayerIds[seat];
@@ -165,50 +187,50 @@ namespace GameServer
                         if (!m.EndVoters.Remove(me)) m.EndVoters.Add(me);
                         if (m.EndVoters.Count >= 3) { m.Cancelled = true; m.CancellationReason = "end-vote"; }
                     }
-                    return Json(KingVotes(m));
+                    return KingJson(KingVotes(m));
                 });
             });
 
             // Rejecting a proposal withdraws it: every vote is dropped.
             app.MapPost("/api/king-matches/{id}/reject-end-vote", async (string id, HttpRequest request) =>
             {
-                var body = await Body<KingBody>(request);
+                var body = await ReadKingBody(request);
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
                     if (!m.Cancelled) m.EndVoters.Clear();
-                    return Json(KingVotes(m));
+                    return KingJson(KingVotes(m));
                 });
             });
 
             // A player leaves for good; when a second one leaves the match is closed.
             app.MapPost("/api/king-matches/{id}/leave", async (string id, HttpRequest request) =>
             {
-                var body = await Body<KingBody>(request);
+                var body = await ReadKingBody(request);
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
                     string me = m.PlayerIds[seat];
                     if (!m.IsOver(DateTime.UtcNow) && m.Exited.All(e => e.playerId != me))
                     {
-                        m.Exited.Add(new KingAbsentPlayerDto { playerId = me, displayName = m.Names[seat], warningStartedAt = Iso(DateTime.UtcNow) });
+                        m.Exited.Add(new KingAbsentPlayerDto { playerId = me, displayName = m.Names[seat], warningStartedAt = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture) });
                         if (m.Exited.Count >= 2) { m.Cancelled = true; m.CancellationReason = "players-left"; }
                     }
-                    return Json(new { exited = m.Exited.Count });
+                    return KingJson(new { exited = m.Exited.Count });
                 });
             });
 
             // After the match: when all four say yes, a new match with the same seats starts.
             app.MapPost("/api/king-matches/{id}/rematch-vote", async (string id, HttpRequest request) =>
             {
-                var body = await Body<KingBody>(request);
+                var body = await ReadKingBody(request);
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
-                    if (!m.Match.IsMatchComplete(DateTime.UtcNow)) return Text(409, "Maç henüz bitmedi.");
+                    if (!m.Match.IsMatchComplete(DateTime.UtcNow)) return KingText(409, "Maç henüz bitmedi.");
                     string me = m.PlayerIds[seat];
                     m.RematchYes.Remove(me); m.RematchNo.Remove(me);
                     (body.accept ? m.RematchYes : m.RematchNo).Add(me);
                     if (m.RematchYes.Count == 4 && m.RematchMatchId.Length == 0)
                         m.RematchMatchId = state.NewKingMatch(m.PlayerIds, m.Names, m.GroupId, null).Id;
-                    return Json(new KingRematchVoteResponseDto
+                    return KingJson(new KingRematchVoteResponseDto
                     {
                         yesCount = m.RematchYes.Count, noCount = m.RematchNo.Count, rematchMatchId = m.RematchMatchId
                     });

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
+using static GameServer.Endpoints;
 using static GameServer.GroupsHttp;
 
 namespace GameServer
@@ -56,7 +57,7 @@ namespace GameServer
 
             app.MapPost("/api/matches/{matchId:guid}/reactions", async (Guid matchId, HttpRequest http) =>
             {
-                var body = await Body<ReactionBody>(http);
+                var body = await BodyAsync<ReactionBody>(http);
                 if (!Guid.TryParse(body.playerId, out var player) ||
                     !state.IsValidSession(player, http.Headers["X-Session-Token"].ToString()))
                     return Text(401, "Hesap oturumu doğrulanamadı.");
@@ -136,7 +137,7 @@ namespace GameServer
                 dto.currentTurnPlayerId = play.TurnPlayerId;
                 dto.currentDice1 = play.Die1;
                 dto.currentDice2 = play.Die2;
-                dto.turnStartedAt = play.TurnStartedAt;
+                dto.turnStartedAtUtc = Iso(play.TurnStartedAt);
             }
             return dto;
         }
