@@ -78,7 +78,8 @@ namespace Player
             camera.tag = "MainCamera";
             camera.transform.position = new Vector3(0f, 6f, -4f);
             camera.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
-            SceneKit.Obj("Table Cloth", null, typeof(MeshFilter), typeof(MeshRenderer));
+            var cloth = SceneKit.Obj("Table Cloth", null, typeof(MeshFilter), typeof(MeshRenderer));
+            cloth.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
             var viewObject = SceneKit.Obj("King3DView");
             viewObject.SetActive(false);
             var view = viewObject.AddComponent<King3DView>();

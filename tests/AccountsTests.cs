@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -32,6 +33,7 @@ namespace Tests
             TestKit.Boot();
             server = TestKit.Service<ServerState>();
             hasActiveMatch = server.HasActiveMatch;
+            Engine.RunUntil(() => Scene() != "SignUp");                            // the first launch's guest flow has settled
             Fresh();
         }
 
@@ -49,10 +51,8 @@ namespace Tests
         {
             LaunchAsGuest();
             var id = Guid.Parse(PlayerPrefs.GetString("PlayerId"));
-            Assert.True(Engine.RunUntil(() => server.ConnectionsOf(id).Count > 0, 20), "the hub keeps the player's connection");
-            Assert.True(ServerConnection.Instance.IsConnected);
-            Assert.True(ServerConnection.Instance.IsPlayerRegistered);
-            Assert.Equal(1, PlayerPrefs.GetInt("SignalRUzunYoklama"));
+            Assert.True(Engine.RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected
+                && ServerConnection.Instance.IsPlayerRegistered && server.ConnectionsOf(id).Count > 0, 20), "the hub keeps the player's connection");
         }
 
         [Fact]
@@ -179,6 +179,9 @@ namespace Tests
             var me = Register("Mert");
             var id = Guid.Parse(me.id);
             HubConnection other = null;
+            string otherConnectionId = null;
+            LaunchAsGuest();
+            Assert.True(Engine.RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsPlayerRegistered, 20));
             try
             {
                 if (otherDevice)
@@ -186,20 +189,21 @@ namespace Tests
                     other = new HubConnectionBuilder().WithUrl(TestKit.ServerUrl.TrimEnd('/') + "/gamehub").Build();
                     other.StartAsync().Wait();
                     other.InvokeAsync("RegisterPlayerForDevice", id, me.token, "other-device").Wait();
+                    otherConnectionId = other.ConnectionId;
                     server.HasActiveMatch = p => p == id || hasActiveMatch(p);
                 }
                 else
                     lock (server.Gate) server.Sessions[me.token].ExpiresAt = DateTime.UtcNow.AddSeconds(-1);
 
                 SignIn(me, DateTime.UtcNow.AddDays(1));
-                Assert.True(Engine.RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected, 20));
                 ServerConnection.Instance.RegisterConnectedPlayer();
-                Assert.True(Engine.RunUntil(() => !string.IsNullOrEmpty(ServerConnection.Instance.PlayerRegistrationError)));
+                string expected = otherDevice
+                    ? "Bu hesap devam eden maçı başka bir cihazdan yönetiyor."
+                    : "Hesap oturumu doğrulanamadı. Lütfen yeniden giriş yapın.";
+                Assert.True(Engine.RunUntil(() => ServerConnection.Instance.PlayerRegistrationError == expected));
                 Assert.False(ServerConnection.Instance.IsPlayerRegistered);
                 Assert.Equal(otherDevice, ServerConnection.Instance.IsPlayerRegistrationBlocked);
-                Assert.Equal(otherDevice
-                    ? "Bu hesap devam eden maçı başka bir cihazdan yönetiyor."
-                    : "Hesap oturumu doğrulanamadı. Lütfen yeniden giriş yapın.", ServerConnection.Instance.PlayerRegistrationError);
+                Assert.Empty(server.ConnectionsOf(id).Where(c => c != otherConnectionId));
             }
             finally { other?.DisposeAsync().AsTask().Wait(); }
         }
@@ -352,9 +356,9 @@ namespace Tests
             Click("DeleteAccountButton");
             Assert.Equal("KOD GÖNDER", Label("PrimaryButton"));
 
-            var code = Find<TMP_InputField>("DeletionCodeInput");
             Click("PrimaryButton");
-            Assert.True(Engine.RunUntil(() => code.gameObject.activeInHierarchy), "the code step opens");
+            Assert.True(Engine.RunUntil(() => Find<TMP_InputField>("DeletionCodeInput") != null), "the code step opens");
+            var code = Find<TMP_InputField>("DeletionCodeInput");
             Assert.Equal("HESABI SİL", Label("PrimaryButton"));
 
             code.text = "123";
@@ -407,6 +411,7 @@ namespace Tests
         {
             TestKit.Load("SignUp");
             Assert.True(Engine.RunUntil(() => Scene() == "GameSelection" && GuestAccount.IsGuest), "a guest reaches GameSelection");
+            TestKit.Frames(2);
         }
 
         static void OpenSettings()

@@ -52,6 +52,8 @@ namespace Tests
         {
             StartFromMainMenu();
             Assert.Equal(CheckerColor.White, ServerConnection.Instance.MyColor);
+            // The voice panel is hidden in a match against the computer.
+            Assert.True(RunUntil(() => !Named<RectTransform>("VoiceParticipantsPanel").gameObject.activeSelf, 5));
             Time.timeScale = 40f;
             bool undone = false;
             var winner = Named<TMPro.TMP_Text>("WinnerText");
@@ -61,7 +63,7 @@ namespace Tests
             {
                 if (winner.gameObject.activeSelf)
                 {
-                    whiteOff = Board.whiteBearOffArea.childCount > 0 ? CheckersOn(Board.whiteBearOffArea).Count : 0;
+                    whiteOff = CheckersOn(Board.whiteBearOffArea).Count;
                     blackOff = CheckersOn(Board.blackBearOffArea).Count;
                     return true;
                 }
@@ -121,6 +123,7 @@ namespace Tests
             Assert.True(Directory.Exists(card) && Directory.GetFiles(card, "*.png").Length == 1);
 
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 15));
+            TestKit.Frames(2);
             Assert.False(TavlaBotContext.Active);
         }
 

@@ -54,10 +54,12 @@ namespace Tests
         /// <summary>This client signs in as a new guest, with its hub connection up.</summary>
         (string id, string token) SignInHere()
         {
+            // The first launch signs in as a guest of its own first; this one replaces it.
+            Assert.True(RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected
+                && SceneManager.GetActiveScene().name != "SignUp", 30), "no hub connection");
             var me = Guest("bg-client");
             PlayerPrefs.SetString("PlayerId", me.id);
             PlayerPrefs.SetString("AccountSessionToken", me.token);
-            Assert.True(RunUntil(() => ServerConnection.Instance != null && ServerConnection.Instance.IsConnected, 30), "no hub connection");
             return me;
         }
 
@@ -106,7 +108,7 @@ namespace Tests
 
             // The loader shows the start button to both seats; this client plays black.
             var start = Named<Button>("StartButton");
-            Assert.True(RunUntil(() => start.gameObject.activeSelf, 10), "the start button was not shown");
+            Assert.True(RunUntil(() => start.gameObject.activeSelf && Text("DiceResultText").StartsWith("Başlamak için"), 10), "the start button was not shown");
             Assert.Equal(CheckerColor.Black, ServerConnection.Instance.MyColor);
             Assert.Equal(30, AllCheckers());
             start.onClick.Invoke();
@@ -223,7 +225,8 @@ namespace Tests
 
             // Leaving as a spectator goes back without touching the match.
             Press("BackToLobbyButton");
-            Assert.True(RunUntil(() => { lock (server.Gate) return server.Backgammon[matchId.ToString("D")].Spectators.Count == 0; }, 10));
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "GroupLobby", 10));
+            lock (server.Gate) Assert.Empty(server.Backgammon[matchId.ToString("D")].Spectators);
             lock (server.Gate) Assert.False(server.Matches[matchId.ToString("D")].IsFinished);
         }
 

@@ -20,6 +20,8 @@ namespace Tests
             TestKit.Boot();
             savedPlayer = PlayerPrefs.GetString("PlayerId", "");
             PlayerPrefs.SetString("PlayerId", Guid.NewGuid().ToString());
+            // A menu left open by an earlier test clears the bot mode in its Start: let it run first.
+            TestKit.Frames(3);
             TavlaBotContext.Begin();
             Time.timeScale = 10f;
             TestKit.Load("BackgammonGame");

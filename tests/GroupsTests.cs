@@ -20,21 +20,36 @@ namespace Tests
     /// group lobby (challenges, running matches, members), game nights and the mastery certificate.
     /// This client is one registered member; the others act through plain HTTP.
     /// </summary>
-    public class GroupsTests
+    public class GroupsTests : IDisposable
     {
         static readonly HttpClient Http = new HttpClient();
+        static readonly string[] TextPrefs = { "PlayerId", "AccountSessionToken", "PlayerDisplayName", "SelectedGroupId", "SelectedGroupName", "GroupNavigationMode", "CurrentMatchId" };
+        static readonly string[] IntPrefs = { "IsGuestAccount", "IsSpectator" };
         readonly ServerState server;
+        readonly Dictionary<string, string> savedText = new Dictionary<string, string>();
+        readonly Dictionary<string, int> savedInt = new Dictionary<string, int>();
 
         public GroupsTests()
         {
             TestKit.Boot();
             server = TestKit.State;
+            Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp");     // the first launch's guest flow has settled
+            TestKit.Frames(2);                                                          // and the last test's scene has started
+            foreach (var key in TextPrefs) savedText[key] = PlayerPrefs.GetString(key, "");
+            foreach (var key in IntPrefs) savedInt[key] = PlayerPrefs.GetInt(key, 0);
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in savedText) PlayerPrefs.SetString(pair.Key, pair.Value);
+            foreach (var pair in savedInt) PlayerPrefs.SetInt(pair.Key, pair.Value);
+            PlayerPrefs.Save();
         }
 
         // ------------------------------------------------------------------ jobs through the scenes
 
         [Fact]
-        public void MyGroups_ListsCountsAndBadges_AndARowOpensTheLobby()
+        public void MyGroups_FromMainMenusBadge_ListsCountsAndBadges_AndARowOpensTheLobby()
         {
             var me = Register("Ayşe");
             var other = Register("Bora");
@@ -44,11 +59,15 @@ namespace Tests
             Post("/api/groups/join", new { groupId = mine, playerId = other.id });                  // a request awaiting me
             Post("/api/groups/challenges/create", new { groupId = theirs, playerId = other.id, validMinutes = 15, gameType = "Backgammon" });
 
+            // MainMenu's badge and the app icon count the same notifications; its GRUPLARIM opens the list.
             SignIn(me);
-            GroupNavigationContext.OpenForGame();
             SelectedGameContext.Select(AppGameType.Backgammon);
-            TestKit.Load("MyGroups");
-            var content = GameObject.Find("GroupsScrollView").transform.Find("Viewport/Content");
+            TestKit.Load("MainMenu");
+            Assert.True(Engine.RunUntil(() => GameObject.Find("GroupsBadge") != null && Find<TMP_Text>("Count").text == "2"));
+            Assert.Equal(2, PushNotificationManager.PlatformPushService.IconBadge);
+            Click("MyGroupsButton");
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MyGroups"));
+            var content = Find<Transform>("GroupsScrollView").Find("Viewport/Content");
             Assert.True(Engine.RunUntil(() => content.childCount == 2), "the two groups are listed");
 
             var rows = Enumerable.Range(0, content.childCount).Select(i => content.GetChild(i).gameObject).ToList();
@@ -63,6 +82,25 @@ namespace Tests
             mineRow.GetComponent<Button>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "GroupLobby"));
             Assert.Equal(mine, PlayerPrefs.GetString("SelectedGroupId"));
+        }
+
+        [Theory]
+        [InlineData(AppGameType.King, "KingMyGroups", "KingLobby")]
+        [InlineData(AppGameType.Okey, "KingMyGroups", "OkeyLobby")]
+        public void MyGroups_OfKingAndOkey_OpenTheirGamesLobby(AppGameType game, string myGroups, string lobby)
+        {
+            var me = Register("Filiz");
+            string groupId = CreateGroup(me, game.ToString());
+            SignIn(me);
+            GroupNavigationContext.OpenForGame();
+            SelectedGameContext.Select(game);
+            Assert.Equal(myGroups, SelectedGameContext.MyGroupsScene);
+            TestKit.Load(myGroups);
+            var content = Find<Transform>("GroupsScrollView").Find("Viewport/Content");
+            Assert.True(Engine.RunUntil(() => content.childCount == 1));
+            content.GetChild(0).GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == lobby));
+            Assert.Equal(groupId, PlayerPrefs.GetString("SelectedGroupId"));
         }
 
         [Fact]
@@ -158,7 +196,8 @@ namespace Tests
 
             string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = other.id, validMinutes = 15, gameType = "Backgammon" })
                 .GetProperty("challengeId").GetString();
-            Assert.True(Engine.RunUntil(() => ActionCaptions(rows).SequenceEqual(new[] { "KABUL ET" }), 15), "the other's challenge shows");
+            // Well before the lobby's 10 s refresh: the hub's ChallengeListChanged reloads the list.
+            Assert.True(Engine.RunUntil(() => ActionCaptions(rows).SequenceEqual(new[] { "KABUL ET" }), 8), "the other's challenge shows");
             rows.GetChild(0).Find("ActionButton").GetComponent<Button>().onClick.Invoke();
 
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame"));
@@ -168,6 +207,26 @@ namespace Tests
             Assert.Equal((other.id, me.id), (match.WhitePlayerId, match.BlackPlayerId));
             Assert.Equal(groupId, match.GroupId);
             Assert.Empty(Open(groupId));
+        }
+
+        [Fact]
+        public void Lobby_TheCreatorEntersTheMatch_WhenAnotherMemberAccepts()
+        {
+            var me = Register("Deniz");
+            var other = Register("Emre");
+            string groupId = CreateGroup(me, "Bekleyen");
+            AddMember(groupId, other);
+            OpenLobby(me, groupId);
+
+            Click("ChallengeButton");
+            Click("Duration15Button");
+            Assert.True(Engine.RunUntil(() => Open(groupId).Any()));
+            string matchId = Post("/api/groups/challenges/accept", new { challengeId = Open(groupId).Single().Id, playerId = other.id })
+                .GetProperty("matchId").GetString();
+
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame"));
+            Assert.Equal(matchId, PlayerPrefs.GetString("CurrentMatchId"));
+            Assert.Equal(0, PlayerPrefs.GetInt("IsSpectator"));
         }
 
         [Fact]
@@ -232,7 +291,8 @@ namespace Tests
             Assert.True(Engine.RunUntil(() => Nights(groupId).Count == 2), "forced past the conflict");
 
             var shown = Nights(groupId).Single(n => n.Id != first.Id);     // the new night is selected
-            Assert.True(Engine.RunUntil(() => Label(primary) == "GELİYORSUN • VAZGEÇ"));
+            Assert.True(Engine.RunUntil(() => GameObject.Find("Next") != null), "the strip browses two nights");
+            Assert.Equal("GELİYORSUN • VAZGEÇ", Label(primary));
             primary.onClick.Invoke();
             Assert.True(Engine.RunUntil(() => !Nights(groupId).Single(n => n.Id == shown.Id).Going.Contains(me.id)));
             Assert.True(Engine.RunUntil(() => Label(primary) == "GELİYORUM"));
@@ -402,6 +462,8 @@ namespace Tests
             PlayerPrefs.SetString("SelectedGroupId", groupId);
             lock (server.Gate) PlayerPrefs.SetString("SelectedGroupName", server.Groups[groupId].Name);
             TestKit.Load("GroupLobby");
+            // The lobby registers this player on the hub, which the server's events need.
+            Assert.True(Engine.RunUntil(() => server.IsOnline(Guid.Parse(me.id))), "registered on the hub");
         }
 
         /// <summary>Names are made unique per test, since group names are unique on the server.</summary>

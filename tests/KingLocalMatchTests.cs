@@ -17,6 +17,9 @@ namespace Tests
         public KingLocalMatchTests()
         {
             TestKit.Boot();
+            // A first start signs in as a guest and moves on; that finishes before this test sets its prefs.
+            if (SceneManager.GetActiveScene().name == "SignUp" && !GuestAccount.IsGuest)
+                TestKit.Until(() => SceneManager.GetActiveScene().name != "SignUp", 5);
             KingBotContext.Match = null;
             KingBotDriver.AutoPlayHuman = false;
             KingBotDriver.Worlds = 12;
@@ -130,8 +133,8 @@ namespace Tests
             var game = OpenGameFromMenu("BİLGİSAYARA KARŞI OYNA");
             var match = KingBotContext.Match;
             Time.timeScale = 100f;
+            // The time scale stays: at scale 1 the last deal's windows would be long again and reopen it.
             Assert.True(Engine.RunUntil(() => RematchShown(game), 240), "the bot-only match did not end");
-            Time.timeScale = 1f;
 
             var end = game.LatestState;
             Assert.Equal(KingLocalMatch.DealCount, end.dealHistory.Length);
@@ -164,10 +167,10 @@ namespace Tests
             KingBotDriver.AutoPlayHuman = true;
             Time.timeScale = 100f;
             Assert.True(Engine.RunUntil(() => RematchShown(game), 60), "the last deal did not end");
-            Time.timeScale = 1f;
             KingBotDriver.AutoPlayHuman = false;
 
             TestKit.Press(ButtonAt(game.transform, "RematchPanel/Yes"));
+            Time.timeScale = 1f;
             KingGameController next = null;
             Assert.True(Engine.RunUntil(() => (next = Object.FindFirstObjectByType<KingGameController>()) != null &&
                 next != game && next.LatestState != null, 5));
@@ -197,6 +200,7 @@ namespace Tests
                 TestKit.Load("KingMainMenu");
                 TestKit.Press(ButtonAt(Object.FindFirstObjectByType<KingMainMenuController>().transform, button));
                 Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == scene, 5), "not in " + scene);
+                TestKit.Frames(3);   // the scene starts before the account state is put back
             }
             finally { PlayerPrefs.SetInt("IsGuestAccount", wasGuest); }
         }

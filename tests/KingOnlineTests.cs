@@ -28,6 +28,9 @@ namespace Tests
         public KingOnlineTests()
         {
             TestKit.Boot();
+            // A first start signs in as a guest and moves on; that finishes before this test sets its prefs.
+            if (SceneManager.GetActiveScene().name == "SignUp" && !GuestAccount.IsGuest)
+                TestKit.Until(() => SceneManager.GetActiveScene().name != "SignUp", 5);
             server = TestKit.Service<ServerState>();
             foreach (var key in Prefs) savedPrefs[key] = PlayerPrefs.GetString(key, "");
             KingBotContext.Leave();
@@ -186,6 +189,51 @@ namespace Tests
             var scored = game.LatestState.dealHistory.First(d => d.dealNumber == deal);
             Assert.Equal(0, scored.contract);
             Assert.Equal(DealTotals[0], scored.scores.Sum());
+
+            // Leaving through the back button: the server records it and the King menu opens.
+            TestKit.Press(ButtonAt(game.transform, "BackButton"));
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            Assert.Equal(ids[0], StateFor(matchId, ids[1]).exitedPlayers.Single().playerId);
+        }
+
+        [Fact]
+        public void TableLobby_CreatorCancels_OthersJoinFromTheActionButton()
+        {
+            var (ids, tokens, groupId) = Players(2);
+            PlayerPrefs.SetString("PlayerId", ids[0]);
+            PlayerPrefs.SetString("AccountSessionToken", tokens[0]);
+            PlayerPrefs.SetString("SelectedGroupId", groupId);
+
+            // The creator opens a table and cancels it from its table lobby.
+            TestKit.Load("KingLobby");
+            var lobby = Object.FindFirstObjectByType<KingLobbyController>().transform;
+            TestKit.Press(ButtonAt(lobby, "CreateTable30Button"));
+            var rows = lobby.Find("TablesContent");
+            Assert.True(Engine.RunUntil(() => rows.childCount == 1, 10));
+            TestKit.Press(rows.GetChild(0).GetComponent<Button>());
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingTableLobby", 5));
+            var table = Object.FindFirstObjectByType<KingTableLobbyController>().transform;
+            var action = ButtonAt(table, "ActionButton");
+            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASAYI İPTAL ET", 5));
+            TestKit.Press(action);
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingLobby", 5));
+            lobby = Object.FindFirstObjectByType<KingLobbyController>().transform;
+            Assert.True(Engine.RunUntil(() => lobby.Find("StatusText").GetComponent<TMP_Text>().text == "Açık King masası yok. Yeni bir masa açabilirsin.", 5));
+
+            // Another member's table: this player takes a seat with the action button.
+            Post("/api/groups/challenges/create", new { groupId, playerId = ids[1], validMinutes = 15, gameType = "King" });
+            rows = lobby.Find("TablesContent");
+            Assert.True(Engine.RunUntil(() => rows.Cast<Transform>().Count(r => r.gameObject.activeSelf) == 1, 10));
+            TestKit.Press(rows.Cast<Transform>().First(r => r.gameObject.activeSelf).GetComponent<Button>());
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingTableLobby", 5));
+            table = Object.FindFirstObjectByType<KingTableLobbyController>().transform;
+            action = ButtonAt(table, "ActionButton");
+            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASAYA KATIL", 5));
+            TestKit.Press(action);
+            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASADA", 5));
+            Assert.False(action.interactable);
+            Assert.Equal("2/4 oyuncu", table.Find("StatusText").GetComponent<TMP_Text>().text.Split(" • ")[0]);
+            Assert.EndsWith("\n" + server.DisplayNameOf(ids[0]), table.Find("Seat2Text").GetComponent<TMP_Text>().text);
         }
 
         static bool SpinUntil(Func<bool> condition, double seconds)

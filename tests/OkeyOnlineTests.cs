@@ -21,13 +21,15 @@ namespace Tests
     public class OkeyOnlineTests : IDisposable
     {
         static readonly HttpClient Http = new HttpClient();
-        static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "SelectedGroupId", "SelectedGroupName", "SelectedOkeyChallengeId" };
+        static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "AccountSessionExpiresAt", "SelectedGroupId", "SelectedGroupName", "SelectedOkeyChallengeId" };
         readonly ServerState server;
         readonly Dictionary<string, string> savedPrefs = new Dictionary<string, string>();
 
         public OkeyOnlineTests()
         {
             TestKit.Boot();
+            // The first launch signs in as a guest of its own first; the tests set their player after it.
+            Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp", 15);
             server = TestKit.State;
             foreach (var key in Prefs) savedPrefs[key] = PlayerPrefs.GetString(key, "");
             server.OkeyBotStepSeconds = 0.05;
@@ -82,6 +84,7 @@ namespace Tests
                     server.Groups[groupId].Members.Add(new GroupMemberRecord { PlayerId = id, Role = "Member", JoinedAt = DateTime.UtcNow });
             PlayerPrefs.SetString("PlayerId", me);
             PlayerPrefs.SetString("AccountSessionToken", token);
+            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
             PlayerPrefs.SetString("SelectedGroupId", groupId);
             PlayerPrefs.SetString("SelectedGroupName", "OKEY GRUBU");
             PlayerPrefs.SetInt("OkeyLobbyVariant", (int)OkeyVariant.Standard);
@@ -127,7 +130,7 @@ namespace Tests
             Assert.Equal("NotYourTurn", refused.error);
 
             // The other player leaves; this player lets the computer play for them.
-            Post($"/api/okey-matches/{matchId}/leave", new { playerId = other, action = "leave", tile = 0, groups = "", meldIndex = 0 });
+            Assert.Equal(200, Send(HttpMethod.Post, $"/api/okey-matches/{matchId}/leave", new { playerId = other, action = "leave", tile = 0, groups = "", meldIndex = 0 }).status);
             Assert.True(Engine.RunUntil(() => hud.DialogOpen && DialogTitle(hud) == "Oyuncu ayrıldı", 10));
             Press(hud, "Dialog/Box/Primary");
 
@@ -158,6 +161,7 @@ namespace Tests
             var (me, token) = Guest();
             PlayerPrefs.SetString("PlayerId", me);
             PlayerPrefs.SetString("AccountSessionToken", token);
+            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
             TestKit.Load("GameSelection");
             var selection = Object.FindFirstObjectByType<GameSelectionController>().transform;
             selection.Find("OkeyButton").GetComponent<Button>().onClick.Invoke();

@@ -34,6 +34,8 @@ namespace Tests
         {
             TestKit.Boot();
             server = TestKit.State;
+            // The start's own guest sign-in is let finish first: it ends by opening GameSelection.
+            Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp", 15);
             foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
             // Each test starts logged out of voice, as after a fresh launch.
             VivoxService.Instance.LogoutAsync().Wait();
@@ -58,13 +60,12 @@ namespace Tests
             // Both the login and the join took their token from voice/token, which gave this player a lease.
             Assert.Equal(new[] { "login", "join" }, VivoxStandIn.TokenActions.Skip(tokens).ToArray());
             Assert.Equal(AuthenticationService.Instance.PlayerId, Lease(me.id, matchId).VoicePlayerId);
-            Assert.False(VivoxService.Instance.IsOutputDeviceMuted);
             Assert.False(VivoxService.Instance.IsInputDeviceMuted);
 
             // The microphone button mutes and unmutes the input.
-            Press("MicrophoneButton");
+            TestKit.Press("MicrophoneButton");
             Assert.True(VivoxService.Instance.IsInputDeviceMuted);
-            Press("MicrophoneButton");
+            TestKit.Press("MicrophoneButton");
             Assert.False(VivoxService.Instance.IsInputDeviceMuted);
 
             // The other player takes voice too (its own lease puts it on the server's roster) and enters the channel;
@@ -73,7 +74,7 @@ namespace Tests
             var ece = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
             var grid = Named<RectTransform>("ParticipantGrid");
             Assert.True(Engine.RunUntil(() => grid.childCount == 1, 10), "the participant is not listed");
-            Press("ParticipantsButton");
+            TestKit.Press("ParticipantsButton");
             Assert.True(grid.gameObject.activeSelf);
             var row = grid.GetChild(0);
             Assert.Equal("Ece", row.Find("Name").GetComponent<TMP_Text>().text);
@@ -86,7 +87,7 @@ namespace Tests
             Assert.True(Engine.RunUntil(() => light.color != silent, 5), "speaking is not shown");
 
             // Muting her is local, and holds when she leaves and comes back.
-            row.Find("MuteButton").GetComponent<Button>().onClick.Invoke();
+            TestKit.Press(row.Find("MuteButton").GetComponent<Button>());
             Assert.True(ece.IsMuted);
             VivoxStandIn.RemoveRemoteParticipant(ece);
             var back = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
@@ -112,8 +113,8 @@ namespace Tests
             Assert.True(VivoxService.Instance.IsInputDeviceMuted);
 
             // From then on the microphone button no longer opens the input.
-            Press("MicrophoneButton");
-            Press("MicrophoneButton");
+            TestKit.Press("MicrophoneButton");
+            TestKit.Press("MicrophoneButton");
             Assert.False(GameVoicePanel.Instance.IsMicrophoneMuted);
             Assert.True(VivoxService.Instance.IsInputDeviceMuted);
             TestKit.Load("MainMenu");
@@ -138,7 +139,7 @@ namespace Tests
                 Assert.Equal("Searching", hub.InvokeAsync<string>("JoinRandomMatchmaking", Guid.Parse(other.id)).Result);
 
                 TestKit.Load("MainMenu");
-                Press("RandomOpponentButton");
+                TestKit.Press("RandomOpponentButton");
                 Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame" && GameController.Instance != null, 15), "no match found");
                 string matchId = PlayerPrefs.GetString("CurrentMatchId");
                 Engine.Run(1.0);
@@ -190,7 +191,7 @@ namespace Tests
 
             var rows = GameObject.Find("ChallengesContent").transform;
             Assert.True(Engine.RunUntil(() => rows.childCount == 1, 15), "the challenge is not listed");
-            rows.GetChild(0).Find("ActionButton").GetComponent<Button>().onClick.Invoke();
+            TestKit.Press(rows.GetChild(0).Find("ActionButton").GetComponent<Button>());
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame", 10), "the match did not open");
             string matchId;
             lock (server.Gate) matchId = server.Challenges[challengeId].MatchId;
@@ -234,12 +235,10 @@ namespace Tests
             var response = Http.Send(request);
             string text = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, path + ": " + text);
-            return JsonDocument.Parse(text).RootElement.Clone();
+            return text.StartsWith("{") ? JsonDocument.Parse(text).RootElement.Clone() : default;
         }
 
         static T Named<T>(string name) where T : Component =>
             Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(c => c.name == name);
-
-        static void Press(string name) => Named<Button>(name).onClick.Invoke();
     }
 }

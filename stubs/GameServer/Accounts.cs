@@ -46,7 +46,7 @@ namespace GameServer
 
     public sealed partial class ServerState
     {
-        public static readonly TimeSpan SessionLifetime = TimeSpan.FromDays(30);
+        static readonly TimeSpan SessionLifetime = TimeSpan.FromDays(30);
         static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(15);
 
         public readonly Dictionary<Guid, Account> Accounts = new Dictionary<Guid, Account>();
@@ -54,9 +54,9 @@ namespace GameServer
         public readonly Dictionary<string, AccountSession> Sessions = new Dictionary<string, AccountSession>();
         /// <summary>Push devices by (player, device id).</summary>
         public readonly Dictionary<(Guid, string), PushDevice> PushDevices = new Dictionary<(Guid, string), PushDevice>();
-        readonly Dictionary<string, PendingCode> pendingRegistrations = new Dictionary<string, PendingCode>();
-        readonly Dictionary<string, PendingCode> loginCodes = new Dictionary<string, PendingCode>();
-        readonly Dictionary<Guid, PendingCode> deletionCodes = new Dictionary<Guid, PendingCode>();
+        internal readonly Dictionary<string, PendingCode> PendingRegistrations = new Dictionary<string, PendingCode>();
+        internal readonly Dictionary<string, PendingCode> LoginCodes = new Dictionary<string, PendingCode>();
+        internal readonly Dictionary<Guid, PendingCode> DeletionCodes = new Dictionary<Guid, PendingCode>();
         readonly Dictionary<string, string> mailbox = new Dictionary<string, string>();
 
         /// <summary>Raised (under Gate) when an account is deleted, so other areas can drop what the player held.</summary>
@@ -67,18 +67,6 @@ namespace GameServer
         {
             lock (Gate)
                 return token != null && Sessions.TryGetValue(token, out var s) && s.PlayerId == playerId && s.ExpiresAt > DateTime.UtcNow;
-        }
-
-        /// <summary>The player of a live session token (as sent in X-Session-Token).</summary>
-        public bool TryGetSessionPlayer(string token, out Guid playerId)
-        {
-            lock (Gate)
-            {
-                playerId = Guid.Empty;
-                if (token == null || !Sessions.TryGetValue(token, out var s) || s.ExpiresAt <= DateTime.UtcNow) return false;
-                playerId = s.PlayerId;
-                return true;
-            }
         }
 
         public string DisplayNameOf(Guid playerId)
@@ -128,13 +116,9 @@ namespace GameServer
             Accounts.Remove(playerId);
             foreach (var token in Sessions.Where(p => p.Value.PlayerId == playerId).Select(p => p.Key).ToList()) Sessions.Remove(token);
             foreach (var key in PushDevices.Keys.Where(k => k.Item1 == playerId).ToList()) PushDevices.Remove(key);
-            deletionCodes.Remove(playerId);
+            DeletionCodes.Remove(playerId);
             AccountDeleted?.Invoke(playerId);
         }
-
-        internal Dictionary<string, PendingCode> PendingRegistrations => pendingRegistrations;
-        internal Dictionary<string, PendingCode> LoginCodes => loginCodes;
-        internal Dictionary<Guid, PendingCode> DeletionCodes => deletionCodes;
     }
 
     public static partial class Endpoints

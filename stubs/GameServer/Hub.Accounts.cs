@@ -14,7 +14,7 @@ namespace GameServer
         public const string OtherDeviceError = "Bu hesap devam eden maçı başka bir cihazdan yönetiyor.";
         public const string SessionError = "Hesap oturumu doğrulanamadı, lütfen yeniden giriş yapın.";
 
-        readonly Dictionary<string, (Guid player, string device)> connections = new Dictionary<string, (Guid, string)>();
+        readonly Dictionary<string, (Guid player, string device)> playerConnections = new Dictionary<string, (Guid, string)>();
 
         /// <summary>Set by the match areas: whether the player has a match in progress (tied to its device).</summary>
         public Func<Guid, bool> HasActiveMatch = _ => false;
@@ -26,14 +26,14 @@ namespace GameServer
         public IReadOnlyList<string> ConnectionsOf(Guid playerId)
         {
             lock (Gate)
-                return connections.Where(c => c.Value.player == playerId).Select(c => c.Key).ToList();
+                return playerConnections.Where(c => c.Value.player == playerId).Select(c => c.Key).ToList();
         }
 
         public bool TryGetPlayerOfConnection(string connectionId, out Guid playerId)
         {
             lock (Gate)
             {
-                bool found = connections.TryGetValue(connectionId, out var entry);
+                bool found = playerConnections.TryGetValue(connectionId, out var entry);
                 playerId = found ? entry.player : Guid.Empty;
                 return found;
             }
@@ -46,11 +46,11 @@ namespace GameServer
             lock (Gate)
             {
                 if (!IsValidSession(playerId, sessionToken)) throw new HubException(SessionError);
-                bool otherDeviceOnline = connections.Any(c => c.Key != connectionId && c.Value.player == playerId && c.Value.device != deviceId);
+                bool otherDeviceOnline = playerConnections.Any(c => c.Key != connectionId && c.Value.player == playerId && c.Value.device != deviceId);
                 if (otherDeviceOnline && HasActiveMatch(playerId)) throw new HubException(OtherDeviceError);
                 // A connection re-registered for another player (account switched) leaves the old one.
-                if (connections.TryGetValue(connectionId, out var old) && old.player != playerId) ForgetConnection(connectionId);
-                connections[connectionId] = (playerId, deviceId ?? "");
+                if (playerConnections.TryGetValue(connectionId, out var old) && old.player != playerId) ForgetConnection(connectionId);
+                playerConnections[connectionId] = (playerId, deviceId ?? "");
             }
         }
 
@@ -58,8 +58,8 @@ namespace GameServer
         {
             lock (Gate)
             {
-                if (!connections.Remove(connectionId, out var entry)) return;
-                PlayerConnectionClosed?.Invoke(entry.player, connectionId, !connections.Values.Any(c => c.player == entry.player));
+                if (!playerConnections.Remove(connectionId, out var entry)) return;
+                PlayerConnectionClosed?.Invoke(entry.player, connectionId, !playerConnections.Values.Any(c => c.player == entry.player));
             }
         }
     }

@@ -60,6 +60,8 @@ namespace UnityEngine.StandIn
             lastFrameReal = now;
             Time.Advance(dt);
 
+            // Destroy calls made outside a frame (a scene built by the player, a test) take effect first.
+            DestroyDue();
             context.Pump();
             RunInvokes();
             foreach (var b in behaviours.ToList())
@@ -107,7 +109,7 @@ namespace UnityEngine.StandIn
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) { yield return go; continue; }
                 foreach (var c in go.components.ToList())
-                    if (!c.destroyed && type.IsInstanceOfType(c) && (includeInactive || !(c is Behaviour b) || b.enabled)) yield return c;
+                    if (!c.destroyed && type.IsInstanceOfType(c)) yield return c;
             }
         }
 
@@ -242,11 +244,18 @@ namespace UnityEngine.StandIn
 
         static void EndOfFrame()
         {
+            DestroyDue();
+            SceneManager.ProcessPendingLoad();
+            // What the new scene's Awake destroyed is gone before its first Start.
+            DestroyDue();
+        }
+
+        static void DestroyDue()
+        {
             double now = Time.timeAsDouble;
             var due = pendingDestroy.Where(p => p.at <= now).ToList();
             pendingDestroy.RemoveAll(p => p.at <= now);
             foreach (var p in due) DestroyNow(p.obj);
-            SceneManager.ProcessPendingLoad();
         }
 
         /// <summary>Destroys the roots of a scene (scene unload).</summary>

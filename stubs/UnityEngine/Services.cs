@@ -2,8 +2,8 @@
 // com.unity.services.core, .authentication and .vivox). Plain and in memory, no audio: initialisation,
 // anonymous sign-in with a player id, Vivox login and channel join that ask the registered
 // IVivoxTokenProvider for a token as the service does, participants reported through the added/removed
-// events, mute calls that change state. Only the members src calls, plus VivoxStandIn (below) by which a
-// test plays the other people in a channel.
+// events, mute calls that change state. Only the members src calls, the service's own state readers and
+// LogoutAsync that tests use, and VivoxStandIn (below), by which a test plays the other people in a channel.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -43,7 +43,7 @@ namespace Unity.Services.Authentication
 {
     using Unity.Services.Core;
 
-    public class SignInOptions { public bool CreateAccount { get; set; } }
+    public class SignInOptions { }
 
     public interface IAuthenticationService
     {
@@ -142,7 +142,6 @@ namespace Unity.Services.Vivox
         Task LogoutAsync();
         void MuteInputDevice();
         void UnmuteInputDevice();
-        void MuteOutputDevice();
         void UnmuteOutputDevice();
     }
 
@@ -234,7 +233,6 @@ namespace Unity.Services.Vivox
 
         public void MuteInputDevice() => IsInputDeviceMuted = true;
         public void UnmuteInputDevice() => IsInputDeviceMuted = false;
-        public void MuteOutputDevice() => IsOutputDeviceMuted = true;
         public void UnmuteOutputDevice() => IsOutputDeviceMuted = false;
 
         private async Task RequestTokenAsync(string action, string channelUri, string fromUserUri)

@@ -244,7 +244,7 @@ namespace BradaRo.Okey
 
         public static void SetCaption(Button button, string caption)
         {
-            button.GetComponentInChildren<TMP_Text>().text = caption;
+            button.GetComponentInChildren<TMP_Text>(true).text = caption;
         }
 
         public void SetSeat(int seat, string text, bool active)
@@ -416,7 +416,7 @@ namespace BradaRo.Okey
 
         private void SetDialogButton(Button button, string caption, System.Action action)
         {
-            button.GetComponentInChildren<TMP_Text>().text = caption;
+            button.GetComponentInChildren<TMP_Text>(true).text = caption;
             // The buttons are reused across prompts, so old listeners must be removed. Otherwise
             // earlier callbacks would fire too.
             button.onClick.RemoveAllListeners();

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using GameServer;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static Tests.BackgammonKit;
+
+namespace Tests
+{
+    /// <summary>The Tavla menu's own buttons and badge, and the game's sounds at the saved effects volume.</summary>
+    public class BackgammonMenuTests : IDisposable
+    {
+        static readonly string[] Prefs = { "PlayerId", "IsGuestAccount", "EffectsVolume" };
+        readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+        readonly string me = Guid.NewGuid().ToString("D");
+
+        public BackgammonMenuTests()
+        {
+            TestKit.Boot();
+            foreach (var key in Prefs) saved[key] = PlayerPrefs.HasKey(key) ? PlayerPrefs.GetString(key, PlayerPrefs.GetInt(key, 0).ToString()) : null;
+            PlayerPrefs.SetString("PlayerId", me);
+            PlayerPrefs.SetInt("IsGuestAccount", 0);
+        }
+
+        public void Dispose()
+        {
+            PlayerPrefs.SetInt("IsGuestAccount", saved["IsGuestAccount"] == "1" ? 1 : 0);
+            if (saved["PlayerId"] != null) PlayerPrefs.SetString("PlayerId", saved["PlayerId"]);
+            AppPreferences.SetEffectsVolume(0.8f);
+        }
+
+        static string Label(string button) => Named<Button>(button).GetComponentInChildren<TMP_Text>(true).text;
+
+        [Fact]
+        public void MainMenu_BuildsItsButtonsFromTheScene_AndGoesBackToGameSelection()
+        {
+            TestKit.Load("MainMenu");
+            Assert.Equal("RASTGELE RAKİP BUL", Label("RandomOpponentButton"));
+            Assert.Equal("BİLGİSAYARA KARŞI OYNA", Label("ComputerOpponentButton"));
+            Assert.Equal("ANA MENÜ", Label("BackToGameSelectionButton"));
+            Assert.False(Named<Button>("CreateGroupButton").gameObject.activeSelf);
+            Assert.Null(Named<Button>("FindFriendsButton"));
+
+            Press("BackToGameSelectionButton");
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "GameSelection", 5));
+            TestKit.Frames(3);
+        }
+
+        [Fact]
+        public void TheGroupsBadge_CountsTheRequestsAwaitingTheOwner()
+        {
+            var server = TestKit.Service<ServerState>();
+            var group = new GroupRecord { Id = Guid.NewGuid().ToString("D"), Name = "Rozet", OwnerId = me, InviteCode = "ROZET1" };
+            group.Members.Add(new GroupMemberRecord { PlayerId = me, Role = "Owner", JoinedAt = DateTime.UtcNow });
+            for (int i = 0; i < 2; i++)
+                group.Requests.Add(new GroupJoinRequest { RequestId = Guid.NewGuid().ToString("D"), PlayerId = Guid.NewGuid().ToString("D"), CreatedAt = DateTime.UtcNow });
+            lock (server.Gate) server.Groups[group.Id] = group;
+            try
+            {
+                TestKit.Load("MainMenu");
+                var badge = Named<RectTransform>("GroupsBadge");
+                Assert.True(RunUntil(() => badge.gameObject.activeSelf, 10), "the badge stayed hidden");
+                Assert.Equal("2", badge.GetComponentInChildren<TMP_Text>(true).text);
+            }
+            finally
+            {
+                lock (server.Gate) server.Groups.Remove(group.Id);
+            }
+        }
+
+        [Theory]
+        [InlineData(true, "SignUp")]
+        [InlineData(false, "MyGroups")]
+        public void MyGroups_SendsAGuestToSignUpFirst(bool guest, string opens)
+        {
+            PlayerPrefs.SetInt("IsGuestAccount", guest ? 1 : 0);
+            TestKit.Load("MainMenu");
+            Press("MyGroupsButton");
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == opens, 5), SceneManager.GetActiveScene().name);
+            TestKit.Frames(3);
+        }
+
+        [Fact]
+        public void Sounds_PlayAtTheSavedEffectsVolume_AndFollowItsChanges()
+        {
+            AppPreferences.SetEffectsVolume(0.5f);
+            var clip = AudioClip.Create("zar", 441, 1, 44100, false);
+            GameAudio.PlaySfx(null);
+            GameAudio.PlaySfx(clip);
+            AppPreferences.SetEffectsVolume(0.25f);
+            GameAudio.PlaySfx(clip);
+
+            var source = GameObject.Find("GameAudio").GetComponent<AudioSource>();
+            Assert.Equal(new[] { (clip, 0.5f), (clip, 0.25f) }, source.PlayedOneShots.GetRange(source.PlayedOneShots.Count - 2, 2));
+        }
+    }
+}
