@@ -16,6 +16,7 @@ namespace Player
     {
         public const string FirstScene = "SignUp";
         static bool booted;
+        public static bool Booted => booted;
 
         public static void Main(string[] args)
         {

@@ -109,7 +109,7 @@ namespace Tests
         {
             TavlaBotMatch.AutoPlayHuman = true;
             StartFromMainMenu();
-            Time.timeScale = 60f;
+            Time.timeScale = 120f;
 
             Assert.True(RunUntil(() => Game.IsMatchFinished, 300), "the match did not finish");
             var (white, black) = Score();

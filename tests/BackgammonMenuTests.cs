@@ -13,22 +13,24 @@ namespace Tests
     /// <summary>The Tavla menu's own buttons and badge, and the game's sounds at the saved effects volume.</summary>
     public class BackgammonMenuTests : IDisposable
     {
-        static readonly string[] Prefs = { "PlayerId", "IsGuestAccount", "EffectsVolume" };
+        static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "AccountSessionExpiresAt", "PlayerDisplayName" };
         readonly Dictionary<string, string> saved = new Dictionary<string, string>();
         readonly string me = Guid.NewGuid().ToString("D");
+        readonly int savedGuest;
 
         public BackgammonMenuTests()
         {
             TestKit.Boot();
-            foreach (var key in Prefs) saved[key] = PlayerPrefs.HasKey(key) ? PlayerPrefs.GetString(key, PlayerPrefs.GetInt(key, 0).ToString()) : null;
+            foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
+            savedGuest = PlayerPrefs.GetInt("IsGuestAccount", 0);
             PlayerPrefs.SetString("PlayerId", me);
             PlayerPrefs.SetInt("IsGuestAccount", 0);
         }
 
         public void Dispose()
         {
-            PlayerPrefs.SetInt("IsGuestAccount", saved["IsGuestAccount"] == "1" ? 1 : 0);
-            if (saved["PlayerId"] != null) PlayerPrefs.SetString("PlayerId", saved["PlayerId"]);
+            PlayerPrefs.SetInt("IsGuestAccount", savedGuest);
+            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
             AppPreferences.SetEffectsVolume(0.8f);
         }
 
@@ -76,7 +78,13 @@ namespace Tests
         [InlineData(false, "MyGroups")]
         public void MyGroups_SendsAGuestToSignUpFirst(bool guest, string opens)
         {
-            PlayerPrefs.SetInt("IsGuestAccount", guest ? 1 : 0);
+            if (guest)
+            {
+                // A live guest session, so SignUp offers registration instead of making a new guest.
+                var body = new System.Net.Http.StringContent("{\"guestId\":\"" + Guid.NewGuid() + "\",\"deviceId\":\"bg-menu\",\"deviceName\":\"test\"}", System.Text.Encoding.UTF8, "application/json");
+                string json = new System.Net.Http.HttpClient().PostAsync(TestKit.ServerUrl.TrimEnd('/') + "/api/auth/guest", body).Result.Content.ReadAsStringAsync().Result;
+                GuestAccount.StoreGuestSession(JsonUtility.FromJson<PlayerAuthResponse>(json));
+            }
             TestKit.Load("MainMenu");
             Press("MyGroupsButton");
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == opens, 5), SceneManager.GetActiveScene().name);

@@ -40,7 +40,13 @@ namespace Tests
                     PlayerPrefs.Save();
                 }
                 Engine.Init();
-                PlayerHost.Boot();
+                if (!PlayerHost.Booted)
+                {
+                    PlayerHost.Boot();
+                    // The player's own start (a guest session, then GameSelection) finishes before any test goes on.
+                    Engine.RunUntil(() => SceneManager.GetActiveScene().name != PlayerHost.FirstScene, 15);
+                    Frames(3);
+                }
             }
         }
 

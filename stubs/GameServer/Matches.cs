@@ -111,7 +111,7 @@ namespace GameServer
             if (connections.Count > 0) _ = hub.Clients.Clients(connections).SendAsync("OpponentDisconnected", ReturnSeconds);
         }
 
-        /// <summary>The match as the game scene reads it; dice and turn only once both players are ready.</summary>
+        /// <summary>The match as the game scene reads it; dice and turn only once both players were ready.</summary>
         static OnlineMatchDto Dto(ServerState state, StoredMatch match, BackgammonPlay play)
         {
             var between = state.Matches.Values.Where(m => m.GameType == "Backgammon" && m.IsFinished &&
@@ -132,7 +132,7 @@ namespace GameServer
                 turnDurationSeconds = BackgammonPlay.TurnSeconds,
                 participants = match.Players.Select(p => new OnlineMatchParticipantDto { playerId = p.PlayerId }).ToArray(),
             };
-            if (play.Active)
+            if (play.TurnPlayerId != null)
             {
                 dto.currentTurnPlayerId = play.TurnPlayerId;
                 dto.currentDice1 = play.Die1;
