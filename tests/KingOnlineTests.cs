@@ -230,7 +230,9 @@ namespace Tests
             action = ButtonAt(table, "ActionButton");
             Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASAYA KATIL", 5));
             TestKit.Press(action);
-            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASADA", 5));
+            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASADA", 5),
+                action.GetComponentInChildren<TMP_Text>(true).text + " / " + table.Find("StatusText").GetComponent<TMP_Text>().text + " / " +
+                Send(HttpMethod.Post, "/api/groups/challenges/join", new { challengeId = PlayerPrefs.GetString("SelectedKingChallengeId", ""), playerId = ids[0] }).text);
             Assert.False(action.interactable);
             Assert.Equal("2/4 oyuncu", table.Find("StatusText").GetComponent<TMP_Text>().text.Split(" • ")[0]);
             Assert.EndsWith("\n" + server.DisplayNameOf(ids[0]), table.Find("Seat2Text").GetComponent<TMP_Text>().text);
