@@ -44,7 +44,10 @@ namespace Player
 
         static void BuildKingGame()
         {
-            var content = KingContent("KingGame", out _);
+            var content = KingContent("KingGame", out var canvas);
+            // Under the canvas: the content stays inactive while the controller is bound, and the
+            // voice controller waits for GameVoicePanel.Instance, set when the panel wakes.
+            SceneKit.Obj("VoiceParticipantsPanel", canvas.transform, typeof(RectTransform)).AddComponent<GameVoicePanel>();
             var game = content.gameObject.AddComponent<KingGameController>();
             foreach (var name in new[] { "PlayerBottom", "PlayerRight", "PlayerTop", "PlayerLeft" })
                 SceneKit.Text("Name", SceneKit.Panel(name, content), name);

@@ -8,6 +8,7 @@ using GameServer;
 using Microsoft.AspNetCore.SignalR.Client;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 using static Tests.BackgammonKit;
@@ -223,11 +224,41 @@ namespace Tests
             mover.Hub.InvokeAsync("SendLiveBoardStateForMatch", matchId, mover.Guid, JsonUtility.ToJson(snapshot)).Wait();
             Assert.True(RunUntil(() => CheckersOn(Point(whiteMoves ? 2 : 10)).Any(c => c.checkerId == moved.checkerId), 10), "the board did not follow");
 
+            // A turn missed while the connection was down is taken from the server after the reconnect.
+            lock (server.Gate) server.Backgammon[matchId.ToString("D")].Spectators.Clear();
+            mover.Hub.InvokeAsync("EndTurnForMatch", matchId, mover.Guid).Wait();
+            var next = mover.WaitFor("DiceRolledForMatch");
+            var nextTurn = whiteMoves ? CheckerColor.Black : CheckerColor.White;
+            Engine.Run(0.3);
+            Assert.NotEqual(nextTurn, Game.CurrentTurn);
+            UnityEngine.Object.FindFirstObjectByType<OnlineMatchLoader>().RefreshAfterReconnect();
+            Assert.True(RunUntil(() => Game.CurrentTurn == nextTurn && Game.CurrentDie1 == (int)next[1] && Game.CurrentDie2 == (int)next[2], 10), "the missed turn was not taken up");
+
             // Leaving as a spectator goes back without touching the match.
             Press("BackToLobbyButton");
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "GroupLobby", 10));
             lock (server.Gate) Assert.Empty(server.Backgammon[matchId.ToString("D")].Spectators);
             lock (server.Gate) Assert.False(server.Matches[matchId.ToString("D")].IsFinished);
+        }
+
+        [Fact]
+        public void OnlyThePlayerOnTurn_EndsIt_AndATimeoutPassesItOnlyOnceTheTimeIsUp()
+        {
+            var white = Other("bg-timer-white");
+            var black = Other("bg-timer-black");
+            white.Hub.InvokeAsync<string>("JoinRandomMatchmaking", white.Guid).Wait();
+            black.Hub.InvokeAsync<string>("JoinRandomMatchmaking", black.Guid).Wait();
+            Guid matchId = (Guid)white.WaitFor("RandomMatchFound")[0];
+            white.Hub.InvokeAsync("ReadyForMatch", matchId, white.Guid).Wait();
+            black.Hub.InvokeAsync("ReadyForMatch", matchId, black.Guid).Wait();
+            var turn = (Guid)white.WaitFor("MatchActivated")[3] == white.Guid ? white : black;
+            var waiting = turn == white ? black : white;
+
+            Assert.Throws<AggregateException>(() => waiting.Hub.InvokeAsync("EndTurnForMatch", matchId, waiting.Guid).Wait());
+            Assert.Throws<AggregateException>(() => turn.Hub.InvokeAsync("TurnTimeoutForMatch", matchId, turn.Guid).Wait());
+            lock (server.Gate) server.Backgammon[matchId.ToString("D")].TurnStartedAt -= TimeSpan.FromSeconds(BackgammonPlay.TurnSeconds);
+            turn.Hub.InvokeAsync("TurnTimeoutForMatch", matchId, turn.Guid).Wait();
+            Assert.Equal(waiting.Guid, (Guid)waiting.WaitFor("DiceRolledForMatch")[3]);
         }
 
         [Fact]

@@ -228,13 +228,13 @@ namespace Tests
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingTableLobby", 5));
             table = Object.FindFirstObjectByType<KingTableLobbyController>().transform;
             action = ButtonAt(table, "ActionButton");
-            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASAYA KATIL", 5));
+            var status = table.Find("StatusText").GetComponent<TMP_Text>();
+            Assert.True(Engine.RunUntil(() => status.text.StartsWith("1/4 oyuncu"), 5));
+            Assert.Equal("MASAYA KATIL", action.GetComponentInChildren<TMP_Text>(true).text);
             TestKit.Press(action);
-            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASADA", 5),
-                action.GetComponentInChildren<TMP_Text>(true).text + " / " + table.Find("StatusText").GetComponent<TMP_Text>().text + " / " +
-                Send(HttpMethod.Post, "/api/groups/challenges/join", new { challengeId = PlayerPrefs.GetString("SelectedKingChallengeId", ""), playerId = ids[0] }).text);
+            Assert.True(Engine.RunUntil(() => action.GetComponentInChildren<TMP_Text>(true).text == "MASADA", 5));
             Assert.False(action.interactable);
-            Assert.Equal("2/4 oyuncu", table.Find("StatusText").GetComponent<TMP_Text>().text.Split(" • ")[0]);
+            Assert.StartsWith("2/4 oyuncu", status.text);
             Assert.EndsWith("\n" + server.DisplayNameOf(ids[0]), table.Find("Seat2Text").GetComponent<TMP_Text>().text);
         }
 

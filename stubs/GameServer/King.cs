@@ -84,7 +84,8 @@ namespace GameServer
             var state = m.Match.BuildState(Math.Max(seat, 0), now);
             state.matchId = m.Id;
             state.isSpectator = seat < 0;
-            if (seat < 0) state.legalCards = new KingCardDto[0];
+            // A spectator sees seat 0's table with its cards face down.
+            if (seat < 0) { state.legalCards = new KingCardDto[0]; state.hand = state.hand.Select(_ => new KingCardDto()).ToArray(); }
             state.participants = Enumerable.Range(0, 4).Select(s => new OnlineMatchParticipantDto
             {
                 playerId = m.PlayerIds[s], displayName = m.Names[s], seatIndex = s
