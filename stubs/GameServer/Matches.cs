@@ -50,8 +50,16 @@ namespace GameServer
             {
                 lock (state.Gate)
                 {
-                    if (!state.TryGetBackgammon(matchId, out var match, out var play)) return Text(404, "Maç bulunamadı.");
-                    return Json(Dto(state, match, play));
+                    if (state.TryGetBackgammon(matchId, out var match, out var play)) return Json(Dto(state, match, play));
+                    // Another game's match: who sits where, and whether it is over.
+                    if (!state.Matches.TryGetValue(matchId.ToString("D"), out match)) return Text(404, "Maç bulunamadı.");
+                    return Json(new OnlineMatchDto
+                    {
+                        matchId = match.Id,
+                        gameType = match.GameType,
+                        status = match.IsFinished ? "Finished" : "Active",
+                        participants = match.Players.Select((p, seat) => new OnlineMatchParticipantDto { playerId = p.PlayerId, displayName = p.DisplayName, seatIndex = seat }).ToArray(),
+                    });
                 }
             });
 
