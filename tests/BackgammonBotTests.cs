@@ -127,16 +127,19 @@ namespace Tests
             Assert.False(TavlaBotContext.Active);
         }
 
-        [Fact]
-        public void GivingUp_EndsTheHandForTheChosenPoints_AndLeavingReturnsToMainMenu()
+        [Theory]
+        [InlineData("GiveOnePointButton", 1)]
+        [InlineData("GiveTwoPointsButton", 2)]
+        [InlineData("CancelButton", 0)]
+        public void GivingUp_EndsTheHandForTheChosenPoints_AndLeavingReturnsToMainMenu(string choice, int points)
         {
             StartFromMainMenu();
             Assert.True(RunUntil(() => Game.CurrentDie1 > 0, 10));
             Press("GiveUpButton");
             Assert.True(Named<RectTransform>("GiveUpPanel").gameObject.activeSelf);
-            Press("GiveTwoPointsButton");
-            // In a bot match the computer takes the hand.
-            Assert.True(RunUntil(() => Score() == (0, 2), 5), Text("ScoreText"));
+            Press(choice);
+            // In a bot match the computer takes the hand; cancelling leaves it running.
+            Assert.True(RunUntil(() => Score() == (0, points), 5), Text("ScoreText"));
             Assert.False(Named<RectTransform>("GiveUpPanel").gameObject.activeSelf);
 
             Press("BackToLobbyButton");

@@ -52,6 +52,31 @@ namespace Tests
         }
 
         [Fact]
+        public void MainMenu_WarnsWhileNoHubConnectionComesUp_AndHidesTheWarningOnceItDoes()
+        {
+            // The network goes away: every request finds no server, and the hub connection drops.
+            var hub = (Microsoft.AspNetCore.SignalR.Client.HubConnection)typeof(ServerConnection)
+                .GetField("connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(ServerConnection.Instance);
+            Environment.SetEnvironmentVariable("GAME_SERVER_URL", "http://127.0.0.1:9");
+            try
+            {
+                var stop = hub.StopAsync();
+                Assert.True(RunUntil(() => stop.IsCompleted, 10));
+                TestKit.Load("MainMenu");
+                Assert.False(ServerConnection.Instance.IsConnected);
+                Assert.True(RunUntil(() => GameObject.Find("InternetWarningPanel") != null, 6), "no connection warning");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GAME_SERVER_URL", TestKit.ServerUrl);
+            }
+
+            // The connection's own retries bring it back, and the warning goes.
+            Assert.True(RunUntil(() => ServerConnection.Instance.IsConnected && GameObject.Find("InternetWarningPanel") == null, 30), "the warning stayed");
+        }
+
+        [Fact]
         public void TheGroupsBadge_CountsTheRequestsAwaitingTheOwner()
         {
             var server = TestKit.Service<ServerState>();

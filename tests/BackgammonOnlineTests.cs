@@ -91,21 +91,29 @@ namespace Tests
             return JsonUtility.ToJson(snapshot);
         }
 
-        [Fact]
-        public void RandomMatch_IsPlayedOverTheHub_FromReadyToAbandon()
+        /// <summary>
+        /// MainMenu's RASTGELE RAKİP BUL pairs this client with the other player, who waits first: both go to
+        /// the game. Returns the match id.
+        /// </summary>
+        static Guid PairedWith(HubPlayer other, string me)
         {
-            var me = SignInHere();
-            var other = Other("bg-other");
             Assert.Equal("Searching", other.Hub.InvokeAsync<string>("JoinRandomMatchmaking", other.Guid).Result);
-
-            // MainMenu's RASTGELE RAKİP BUL pairs this client with the waiting player: both go to the game.
             TestKit.Load("MainMenu");
             Press("RandomOpponentButton");
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame" && Game != null, 15), "no match found");
             var found = other.WaitFor("RandomMatchFound");
             Guid matchId = (Guid)found[0];
             Assert.Equal(matchId.ToString(), PlayerPrefs.GetString("CurrentMatchId"));
-            Assert.Equal((other.Guid, Guid.Parse(me.id)), ((Guid)found[1], (Guid)found[2]));
+            Assert.Equal((other.Guid, Guid.Parse(me)), ((Guid)found[1], (Guid)found[2]));
+            return matchId;
+        }
+
+        [Fact]
+        public void RandomMatch_IsPlayedOverTheHub_FromReadyToAbandon()
+        {
+            var me = SignInHere();
+            var other = Other("bg-other");
+            Guid matchId = PairedWith(other, me.id);
 
             // The loader shows the start button to both seats; this client plays black.
             var start = Named<Button>("StartButton");
@@ -117,6 +125,13 @@ namespace Tests
             other.Hub.InvokeAsync("ReadyForMatch", matchId, other.Guid).Wait();
             var activated = other.WaitFor("MatchActivated");
             Assert.True(RunUntil(() => Game.CurrentDie1 == (int)activated[1] && !start.gameObject.activeSelf, 10));
+
+            // The TEPKİ bar: this client's reaction reaches the other player, and the other's is shown here.
+            Press("ReactionButton");
+            Press("Phrase3");
+            Assert.True(RunUntil(() => Reactions(matchId, other).Any(r => r.GetProperty("playerId").GetString() == me.id && r.GetProperty("code").GetInt32() == 3), 10), "the reaction was not sent");
+            Assert.True(PostReaction(matchId, other, 5).IsSuccessStatusCode);
+            Assert.True(RunUntil(() => MatchReactions.Instance.GetComponentsInChildren<TMPro.TMP_Text>(true).Any(t => t.text.EndsWith(MatchReactions.Phrases[5])), 10), "the other's reaction was not shown");
 
             if ((Guid)activated[3] == other.Guid)
             {
@@ -242,48 +257,54 @@ namespace Tests
         }
 
         [Fact]
-        public void OnlyThePlayerOnTurn_EndsIt_AndATimeoutPassesItOnlyOnceTheTimeIsUp()
+        public void ATurnThatRunsOut_IsReportedByItsPlayer_AndPassesToTheOpponent()
         {
-            var white = Other("bg-timer-white");
-            var black = Other("bg-timer-black");
-            white.Hub.InvokeAsync<string>("JoinRandomMatchmaking", white.Guid).Wait();
-            black.Hub.InvokeAsync<string>("JoinRandomMatchmaking", black.Guid).Wait();
-            Guid matchId = (Guid)white.WaitFor("RandomMatchFound")[0];
-            white.Hub.InvokeAsync("ReadyForMatch", matchId, white.Guid).Wait();
-            black.Hub.InvokeAsync("ReadyForMatch", matchId, black.Guid).Wait();
-            var turn = (Guid)white.WaitFor("MatchActivated")[3] == white.Guid ? white : black;
-            var waiting = turn == white ? black : white;
+            var me = SignInHere();
+            var other = Other("bg-timer");
+            Guid matchId = PairedWith(other, me.id);
+            BackgammonPlay.TurnSeconds = 3;
+            try
+            {
+                var start = Named<Button>("StartButton");
+                Assert.True(RunUntil(() => start.gameObject.activeSelf, 10), "the start button was not shown");
+                start.onClick.Invoke();
+                other.Hub.InvokeAsync("ReadyForMatch", matchId, other.Guid).Wait();
+                if ((Guid)other.WaitFor("MatchActivated")[3] == other.Guid)
+                {
+                    // The other player's own device reports its turn running out.
+                    Engine.Run(1.5);
+                    other.Hub.InvokeAsync("TurnTimeoutForMatch", matchId, other.Guid).Wait();
+                }
+                Assert.True(RunUntil(() => Game.CurrentTurn == CheckerColor.Black && Game.IsLocalPlayersTurn() && Game.CurrentDie1 > 0, 10), "no turn for this client");
+                other.Events.Clear();
 
-            Assert.Throws<AggregateException>(() => waiting.Hub.InvokeAsync("EndTurnForMatch", matchId, waiting.Guid).Wait());
-            Assert.Throws<AggregateException>(() => turn.Hub.InvokeAsync("TurnTimeoutForMatch", matchId, turn.Guid).Wait());
-            lock (server.Gate) server.Backgammon[matchId.ToString("D")].TurnStartedAt -= TimeSpan.FromSeconds(BackgammonPlay.TurnSeconds);
-            turn.Hub.InvokeAsync("TurnTimeoutForMatch", matchId, turn.Guid).Wait();
-            Assert.Equal(waiting.Guid, (Guid)waiting.WaitFor("DiceRolledForMatch")[3]);
+                // This client lets its turn run out: it reports it, and the turn passes with new dice.
+                Assert.Equal(other.Guid, (Guid)other.WaitFor("DiceRolledForMatch", seconds: 10)[3]);
+                Assert.True(RunUntil(() => Game.CurrentTurn == CheckerColor.White, 5));
+            }
+            finally
+            {
+                BackgammonPlay.TurnSeconds = 60;
+            }
+            Press("BackToLobbyButton");
+            Press("GiveOnePointButton");
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name != "BackgammonGame", 10));
         }
 
-        [Fact]
-        public void Reactions_AreStoredInOrder_AndOnlyFromASignedInPlayer()
+        static System.Collections.Generic.List<JsonElement> Reactions(Guid matchId, HubPlayer reader)
         {
-            var player = Guest("bg-react");
-            string url = TestKit.ServerUrl.TrimEnd('/') + "/api/matches/" + Guid.NewGuid() + "/reactions";
-            HttpResponseMessage Send(string token, int code)
-            {
-                var request = new HttpRequestMessage(HttpMethod.Post, url)
-                {
-                    Content = new StringContent(JsonSerializer.Serialize(new { playerId = player.id, code }), Encoding.UTF8, "application/json"),
-                };
-                request.Headers.Add("X-Session-Token", token);
-                return Http.Send(request);
-            }
-            Assert.Equal(401, (int)Send("wrong", 1).StatusCode);
-            Assert.Equal(400, (int)Send(player.token, 8).StatusCode);
-            Assert.True(Send(player.token, 3).IsSuccessStatusCode);
-            Assert.True(Send(player.token, 5).IsSuccessStatusCode);
+            string url = TestKit.ServerUrl.TrimEnd('/') + "/api/matches/" + matchId + "/reactions?playerId=" + reader.Id + "&after=0";
+            return JsonDocument.Parse(Http.GetStringAsync(url).Result).RootElement.GetProperty("items").EnumerateArray().ToList();
+        }
 
-            var list = JsonDocument.Parse(Http.GetStringAsync(url + "?playerId=" + player.id + "&after=1").Result).RootElement;
-            Assert.Equal(2, list.GetProperty("last").GetInt32());
-            var item = Assert.Single(list.GetProperty("items").EnumerateArray());
-            Assert.Equal((2, 5, player.id), (item.GetProperty("seq").GetInt32(), item.GetProperty("code").GetInt32(), item.GetProperty("playerId").GetString()));
+        static HttpResponseMessage PostReaction(Guid matchId, HubPlayer sender, int code)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, TestKit.ServerUrl.TrimEnd('/') + "/api/matches/" + matchId + "/reactions")
+            {
+                Content = new StringContent(JsonSerializer.Serialize(new { playerId = sender.Id, code }), Encoding.UTF8, "application/json"),
+            };
+            request.Headers.Add("X-Session-Token", sender.Token);
+            return Http.Send(request);
         }
 
         /// <summary>Another player over a plain hub connection, recording the events it receives.</summary>

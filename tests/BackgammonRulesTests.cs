@@ -55,34 +55,43 @@ namespace Tests
         [InlineData("W:P01:1,W:OFF:14,B:P04:2,B:P06:13", 3, 5, "P01", "P04", "P01", 0)]
         // A distance no die shows is refused.
         [InlineData("W:P01:1,W:OFF:14,B:P06:15", 3, 5, "P01", "P03", "P01", 0)]
-        // With a checker on the bar only the bar checker moves: the other one is refused...
+        // With a checker on the bar only the bar checker moves: the other one is refused, by drag and by tap...
         [InlineData("W:BAR:1,W:P01:1,W:OFF:13,B:P10:15", 3, 5, "P01", "P04", "P01", 0)]
-        // ...and the bar checker enters on the die's point.
+        [InlineData("W:BAR:1,W:P01:1,W:OFF:13,B:P10:15", 3, 5, "P01", "TAP", "P01", 0)]
+        // ...and the bar checker enters on the die's point (a tap plays the higher die).
         [InlineData("W:BAR:1,W:P01:1,W:OFF:13,B:P10:15", 3, 5, "BAR", "P03", "P03", 0)]
+        [InlineData("W:BAR:1,W:P01:1,W:OFF:13,B:P10:15", 3, 5, "BAR", "TAP", "P05", 0)]
         // Bearing off needs every checker home (19-24)...
         [InlineData("W:P20:1,W:P10:1,W:OFF:13,B:P02:15", 5, 3, "P20", "OFF", "P20", 0)]
-        // ...and then takes the checker off.
+        // ...and then takes the checker off, by drag or by tap.
         [InlineData("W:P20:1,W:P19:1,W:OFF:13,B:P02:15", 5, 3, "P20", "OFF", "BEAR_OFF_WHITE", 0)]
-        // When either die can be played but not both, the higher one must be: 1 is refused, 6 is played.
+        [InlineData("W:P20:1,W:P19:1,W:OFF:13,B:P02:15", 5, 3, "P20", "TAP", "BEAR_OFF_WHITE", 0)]
+        // When either die can be played but not both, the higher one must be: 1 is refused, 6 is played,
+        // and a tap plays the 6.
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P11", "P10", 0)]
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P16", "P16", 0)]
-        public void ADraggedChecker_MovesOnlyWhereTheRulesAllow(string stacks, int die1, int die2, string from, string to, string endsOn, int blackOnBar)
+        [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 1, 6, "P10", "TAP", "P16", 0)]
+        public void ACheckerDraggedOrTapped_MovesOnlyWhereTheRulesAllow(string stacks, int die1, int die2, string from, string to, string endsOn, int blackOnBar)
         {
             SetUp(stacks, die1, die2);
             var checker = Top(from, CheckerColor.White);
-            Drag(checker, to);
+            if (to == "TAP") checker.OnPointerClick(null);
+            else Drag(checker, to);
             Assert.Equal(endsOn, checker.currentPointName);
             Assert.Equal(blackOnBar, CheckersOn(Board.blackBar).Count);
             Assert.Equal(30, AllCheckers());
         }
 
-        [Fact]
-        public void ATap_PlaysTheForcedHigherDie()
+        [Theory]
+        // The last white checker off: 2 points when black bore off none, else 1.
+        [InlineData("W:P24:1,W:OFF:14,B:P06:15", "2 - 0")]
+        [InlineData("W:P24:1,W:OFF:14,B:P06:14,B:OFF:1", "1 - 0")]
+        public void TheLastCheckerOff_EndsTheHand_ForTwoPointsOnlyWhenTheLoserBoreOffNone(string stacks, string score)
         {
-            SetUp("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1);
-            var checker = Top("P10", CheckerColor.White);
-            checker.OnPointerClick(null);
-            Assert.Equal("P16", checker.currentPointName);
+            SetUp(stacks, 1, 2);
+            Drag(Top("P24", CheckerColor.White), "OFF");
+            Assert.True(Game.IsGameOver());
+            Assert.Contains(" " + score + " ", Text("ScoreText"));
         }
     }
 }

@@ -104,13 +104,16 @@ namespace Tests
         }
 
         [Fact]
-        public void Management_CreatesAGroup_ApprovesAndRemovesAMember_AndCopiesTheInviteLink()
+        public void Management_CreatesAGroup_AnswersRequests_RemovesAMember_AndCopiesTheInviteLink()
         {
             var me = Register("Ece");
             var other = Register("Fırat");
+            var third = Register("Gizem");
             SignIn(me);
-            GroupNavigationContext.OpenManagement();
-            TestKit.Load("MyGroups");
+            TestKit.Load("GameSelection");
+            Click("GroupsButton");                                        // GRUPLAR: the management mode
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MyGroups"));
+            Assert.Equal("GRUP YÖNETİMİ", Find<TMP_Text>("TitleText").text);
             Click("CreateGroupCommonButton");
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "CreateGroup"));
 
@@ -124,16 +127,22 @@ namespace Tests
             lock (server.Gate) Assert.Equal(name, server.Groups[groupId].Name);
 
             Post("/api/groups/join", new { groupId, playerId = other.id });
+            Post("/api/groups/join", new { groupId, playerId = third.id });
             var content = GameObject.Find("GroupsScrollView").transform.Find("Viewport/Content");
             Assert.True(Engine.RunUntil(() => content.childCount == 1));
             content.GetChild(0).GetComponent<Button>().onClick.Invoke();  // management: opens the overlay
 
-            Assert.True(Engine.RunUntil(() => GameObject.Find("KABULButton") != null), "the owner sees the request");
-            Click("KABULButton");
-            Assert.True(Engine.RunUntil(() => IsMember(groupId, other.id)));
+            var rows = Find<Transform>("GroupManagementOverlay");
+            Assert.True(Engine.RunUntil(() => MemberRow(rows, "Gizem • KATILMA İSTEĞİ") != null), "the owner sees the requests");
+            MemberRow(rows, "Fırat • KATILMA İSTEĞİ").transform.Find("KABULButton").GetComponent<Button>().onClick.Invoke();
+            MemberRow(rows, "Gizem • KATILMA İSTEĞİ").transform.Find("REDDETButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => IsMember(groupId, other.id) && Requests(groupId) == 0));
+            Assert.False(IsMember(groupId, third.id));
 
-            Assert.True(Engine.RunUntil(() => GameObject.Find("ÇIKARButton") != null), "the new member can be removed");
-            Click("ÇIKARButton");
+            Assert.True(Engine.RunUntil(() => MemberRow(rows, "Fırat") != null), "the new member can be removed");
+            MemberRow(rows, "Fırat").transform.Find("ÇIKARButton").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal("Fırat gruptan çıkarılsın mı?", Find<Transform>("ConfirmRemoveButton").parent.Find("Message").GetComponent<TMP_Text>().text);
+            Assert.True(IsMember(groupId, other.id));                     // not before the confirmation
             Click("ConfirmRemoveButton");
             Assert.True(Engine.RunUntil(() => !IsMember(groupId, other.id)));
 
@@ -156,7 +165,9 @@ namespace Tests
             lock (server.Gate) name = server.Groups[groupId].Name;
             SignIn(me);
             GroupNavigationContext.OpenManagement();
-            TestKit.Load("FindFriends");
+            TestKit.Load("MyGroups");
+            Click("FindGroupCommonButton");                               // GRUP BUL
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "FindFriends"));
             var input = Find<TMP_InputField>("GroupNameInput");
             var result = Find<TMP_Text>("ResultText");
 
@@ -182,7 +193,9 @@ namespace Tests
             AddMember(groupId, other);
             OpenLobby(me, groupId);
 
-            Click("ChallengeButton");
+            Click("ChallengeButton");                                     // the duration popup, styled from it
+            var offered = Find<Transform>("DurationPanel").GetComponentsInChildren<Button>().Select(b => b.name);
+            Assert.Equal(new[] { "Duration15Button", "Duration30Button", "Duration45Button", "Duration60Button" }, offered);
             Click("Duration30Button");
             Assert.True(Engine.RunUntil(() => Open(groupId).Any()), "the challenge is on the server");
             var mineOnServer = Open(groupId).Single();
@@ -194,10 +207,12 @@ namespace Tests
             rows.GetChild(0).Find("ActionButton").GetComponent<Button>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => !Open(groupId).Any()), "cancelled");
 
+            // The lobby reloads by itself every 10 s from its start; well before the next reload, the
+            // hub's ChallengeListChanged brings the other member's new challenge.
+            Assert.True(Engine.RunUntil(() => Time.timeSinceLevelLoad % 10 is > 0.5f and < 4f, 12));
             string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = other.id, validMinutes = 15, gameType = "Backgammon" })
                 .GetProperty("challengeId").GetString();
-            // Well before the lobby's 10 s refresh: the hub's ChallengeListChanged reloads the list.
-            Assert.True(Engine.RunUntil(() => ActionCaptions(rows).SequenceEqual(new[] { "KABUL ET" }), 8), "the other's challenge shows");
+            Assert.True(Engine.RunUntil(() => ActionCaptions(rows).SequenceEqual(new[] { "KABUL ET" }), 4), "the other's challenge shows");
             rows.GetChild(0).Find("ActionButton").GetComponent<Button>().onClick.Invoke();
 
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame"));
@@ -230,33 +245,38 @@ namespace Tests
         }
 
         [Fact]
-        public void Lobby_ListsRunningMatchesToWatch_AndTheOwnerApprovesFromTheMembersPanel()
+        public void Lobby_TheOwnerAnswersRequestsFromTheMembersPanel_AndARunningMatchIsListedToWatch()
         {
             var me = Register("Kaan");
             var white = Register("Leyla");
             var black = Register("Mert");
             var newcomer = Register("Nil");
+            var refused = Register("Oğuz");
             string groupId = CreateGroup(me, "İzleyiciler");
             AddMember(groupId, white);
             AddMember(groupId, black);
-            string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = white.id, validMinutes = 15, gameType = "Backgammon" })
-                .GetProperty("challengeId").GetString();
-            string matchId = Post("/api/groups/challenges/accept", new { challengeId, playerId = black.id }).GetProperty("matchId").GetString();
             Post("/api/groups/join", new { groupId, playerId = newcomer.id });
+            Post("/api/groups/join", new { groupId, playerId = refused.id });
 
             OpenLobby(me, groupId);
             Click("MembersButton");
             Assert.True(Find<Transform>("GroupMembersPanel").gameObject.activeSelf);
             var members = Find<Transform>("GroupMembersContent");
-            Assert.True(Engine.RunUntil(() => Names(members).Contains("Nil  •  KATILMA İSTEĞİ")));
+            Assert.True(Engine.RunUntil(() => Names(members).Contains("Nil  •  KATILMA İSTEĞİ") && Names(members).Contains("Oğuz  •  KATILMA İSTEĞİ")));
             Assert.Contains("Kaan  •  GRUP SAHİBİ", Names(members));
-            var requestRow = Rows(members).First(r => TextOf(r, "PlayerNameText").StartsWith("Nil"));
-            requestRow.transform.Find("ApproveButton").GetComponent<Button>().onClick.Invoke();
-            Assert.True(Engine.RunUntil(() => IsMember(groupId, newcomer.id)));
-            Assert.True(Engine.RunUntil(() => Names(members).Contains("Nil")));
+            Rows(members).First(r => TextOf(r, "PlayerNameText").StartsWith("Nil")).transform.Find("ApproveButton").GetComponent<Button>().onClick.Invoke();
+            Rows(members).First(r => TextOf(r, "PlayerNameText").StartsWith("Oğuz")).transform.Find("RejectButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => IsMember(groupId, newcomer.id) && Requests(groupId) == 0));
+            Assert.False(IsMember(groupId, refused.id));
+            Assert.True(Engine.RunUntil(() => Names(members).Contains("Nil") && !Names(members).Any(n => n.StartsWith("Oğuz"))));
 
+            // Two other members start a match while this lobby is open: its own 10 s reload lists it.
             var matches = Find<Transform>("MatchesContent");
-            Assert.True(Engine.RunUntil(() => matches.childCount == 1));
+            Assert.Equal(0, matches.childCount);
+            string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = white.id, validMinutes = 15, gameType = "Backgammon" })
+                .GetProperty("challengeId").GetString();
+            string matchId = Post("/api/groups/challenges/accept", new { challengeId, playerId = black.id }).GetProperty("matchId").GetString();
+            Assert.True(Engine.RunUntil(() => matches.childCount == 1, 12), "the lobby reloaded its match list");
             Assert.Equal("Leyla vs Mert", TextOf(matches.GetChild(0).gameObject, "PlayersText"));
             matches.GetChild(0).GetComponentInChildren<Button>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame"));
@@ -265,7 +285,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GameNight_PlansConfirmsPastAConflict_AnswersAndCancels()
+        public void GameNight_PlansConfirmsPastAConflict_AnswersBrowsesAndCancels()
         {
             var me = Register("Oya");
             string groupId = CreateGroup(me, "Geceler");
@@ -291,11 +311,21 @@ namespace Tests
             Assert.True(Engine.RunUntil(() => Nights(groupId).Count == 2), "forced past the conflict");
 
             var shown = Nights(groupId).Single(n => n.Id != first.Id);     // the new night is selected
-            Assert.True(Engine.RunUntil(() => GameObject.Find("Next") != null), "the strip browses two nights");
+            var strip = Find<Transform>("Strip").Find("Text").GetComponent<TMP_Text>();
+            Assert.True(Engine.RunUntil(() => strip.text.Contains("(2/2)")), "the strip shows the second of two nights");
+            Assert.Contains("21:30", strip.text);
             Assert.Equal("GELİYORSUN • VAZGEÇ", Label(primary));
             primary.onClick.Invoke();
             Assert.True(Engine.RunUntil(() => !Nights(groupId).Single(n => n.Id == shown.Id).Going.Contains(me.id)));
             Assert.True(Engine.RunUntil(() => Label(primary) == "GELİYORUM"));
+
+            Click("Next");                                                 // browses round to the first night
+            Assert.Contains("(1/2)", strip.text);
+            Assert.Contains("21:00", strip.text);
+            Assert.Equal("GELİYORSUN • VAZGEÇ", Label(primary));
+            Click("Next");
+            Assert.Contains("(2/2)", strip.text);
+            Assert.Equal("GELİYORUM", Label(primary));
 
             Click("Cancel");
             Assert.True(Engine.RunUntil(() => Nights(groupId).Count == 1));
@@ -508,6 +538,15 @@ namespace Tests
         {
             lock (server.Gate) return server.GameNights.Where(n => n.GroupId == groupId).OrderBy(n => n.StartsAt).ToList();
         }
+
+        int Requests(string groupId)
+        {
+            lock (server.Gate) return server.Groups[groupId].Requests.Count;
+        }
+
+        /// <summary>The overlay's row showing exactly this text, or null.</summary>
+        static GameObject MemberRow(Transform overlay, string text) =>
+            overlay.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => t.name == "PlayerNameText" && t.text == text)?.transform.parent.gameObject;
 
         bool IsMember(string groupId, string playerId)
         {

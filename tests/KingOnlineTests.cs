@@ -83,6 +83,25 @@ namespace Tests
         }
 
         static Button ButtonAt(Transform root, string path) => root.Find(path).GetComponent<Button>();
+        static string Caption(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
+
+        /// <summary>A table of the group opened by the first player and filled by the next three over HTTP; the started match.</summary>
+        static string StartedMatch(string[] ids, string groupId)
+        {
+            string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = ids[0], validMinutes = 15, gameType = "King" }).GetProperty("challengeId").GetString();
+            JsonElement joined = default;
+            foreach (var id in ids.Skip(1).Take(3)) joined = Post("/api/groups/challenges/join", new { challengeId, playerId = id });
+            return joined.GetProperty("matchId").GetString();
+        }
+
+        /// <summary>This client signed in as the player, with the King match stored as the game keeps it.</summary>
+        static void StoreKingMatch(string playerId, string token, string matchId)
+        {
+            PlayerPrefs.SetString("PlayerId", playerId);
+            PlayerPrefs.SetString("AccountSessionToken", token);
+            PlayerPrefs.SetString("CurrentGameType", "King");
+            PlayerPrefs.SetString("CurrentMatchId", matchId);
+        }
 
         /// <summary>Plays one legal card for whoever's turn it is in the deal; false once the deal is over.</summary>
         static bool PlayOne(string matchId, string[] seatIds, int deal)
@@ -236,6 +255,68 @@ namespace Tests
             Assert.False(action.interactable);
             Assert.StartsWith("2/4 oyuncu", status.text);
             Assert.EndsWith("\n" + server.DisplayNameOf(ids[0]), table.Find("Seat2Text").GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void KingMainMenu_StoredMatch_EndingProposedAcceptedRejected_ThenContinued()
+        {
+            var (ids, tokens, groupId) = Players(4);
+            string matchId = StartedMatch(ids, groupId);
+            StoreKingMatch(ids[0], tokens[0], matchId);
+            TestKit.Load("KingMainMenu");
+            var menu = Object.FindFirstObjectByType<KingMainMenuController>().transform;
+            var continueButton = ButtonAt(menu, "ContinueButton");
+            var endMatch = ButtonAt(menu, "EndMatchButton");
+            var panel = menu.Find("EndProposalPanel").gameObject;
+            Assert.True(Engine.RunUntil(() => continueButton.gameObject.activeSelf && endMatch.gameObject.activeSelf, 5));
+
+            // This player proposes ending, then withdraws the proposal.
+            TestKit.Press(endMatch);
+            Assert.True(Engine.RunUntil(() => Caption(endMatch) == "ÖNERİYİ GERİ AL (1/3)", 5));
+            Assert.Equal(new[] { ids[0] }, StateFor(matchId, ids[1]).endVoterPlayerIds);
+            TestKit.Press(endMatch);
+            Assert.True(Engine.RunUntil(() => Caption(endMatch) == "MAÇI BİTİRMEYİ ÖNER", 5));
+            Assert.Empty(StateFor(matchId, ids[1]).endVoterPlayerIds);
+
+            // Another player's proposal shows in the panel; accepted there, then rejected.
+            Post($"/api/king-matches/{matchId}/end-vote", new { playerId = ids[1], reason = "" });
+            Assert.True(Engine.RunUntil(() => panel.activeSelf && !endMatch.gameObject.activeSelf, 5));
+            Assert.Equal(server.DisplayNameOf(ids[1]) + " oyuncusu maçı bitirmeyi öneriyor", panel.transform.Find("Message").GetComponent<TMP_Text>().text);
+            var accept = ButtonAt(panel.transform, "Accept");
+            TestKit.Press(accept);
+            Assert.True(Engine.RunUntil(() => !accept.interactable && Caption(accept) == "KABUL EDİLDİ", 5));
+            Assert.Equal(new[] { ids[1], ids[0] }, StateFor(matchId, ids[2]).endVoterPlayerIds);
+            TestKit.Press(ButtonAt(panel.transform, "Reject"));
+            Assert.True(Engine.RunUntil(() => !panel.activeSelf && endMatch.gameObject.activeSelf, 5));
+            Assert.Empty(StateFor(matchId, ids[2]).endVoterPlayerIds);
+
+            // Continue opens the stored match as its seat-0 player.
+            TestKit.Press(continueButton);
+            KingGameController game = null;
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingGame" &&
+                (game = Object.FindFirstObjectByType<KingGameController>()) != null && game.LatestState?.participants != null, 10));
+            Assert.Equal(matchId, game.LatestState.matchId);
+            Assert.Equal(0, game.LatestState.playerSeat);
+            Assert.False(game.LatestState.isCancelled);
+        }
+
+        [Theory]
+        [InlineData(true)]    // the match was ended by three votes
+        [InlineData(false)]   // the stored player does not sit at it
+        public void KingMainMenu_StoredMatchNotResumable_ContinueHiddenAndStoredIdCleared(bool ended)
+        {
+            var (ids, tokens, groupId) = Players(5);
+            string matchId = StartedMatch(ids, groupId);
+            if (ended)
+                foreach (var id in ids.Take(3)) Post($"/api/king-matches/{matchId}/end-vote", new { playerId = id, reason = "" });
+            int me = ended ? 0 : 4;
+            StoreKingMatch(ids[me], tokens[me], matchId);
+            TestKit.Load("KingMainMenu");
+            Assert.True(Engine.RunUntil(() => !PlayerPrefs.HasKey("CurrentMatchId"), 5));
+            Assert.False(PlayerPrefs.HasKey("CurrentGameType"));
+            var menu = Object.FindFirstObjectByType<KingMainMenuController>().transform;
+            Assert.False(menu.Find("ContinueButton").gameObject.activeSelf);
+            Assert.False(menu.Find("EndMatchButton").gameObject.activeSelf);
         }
 
         static bool SpinUntil(Func<bool> condition, double seconds)

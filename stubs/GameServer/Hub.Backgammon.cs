@@ -13,7 +13,8 @@ namespace GameServer
     public sealed class BackgammonPlay
     {
         public const int TargetScore = 5;
-        public const int TurnSeconds = 60;
+        /// <summary>Seconds of a turn; a test may shorten it to see a turn run out.</summary>
+        public static int TurnSeconds = 60;
 
         public readonly HashSet<string> Ready = new HashSet<string>();
         public bool Active, HandOver;

@@ -64,12 +64,11 @@ namespace UnityEngine.StandIn
             DestroyDue();
             context.Pump();
             RunInvokes();
+            // As in Unity, every pending Start runs before any Update of the frame.
             foreach (var b in behaviours.ToList())
-            {
-                if (b.destroyed || !b.isActiveAndEnabled) continue;
-                if (!started.Contains(b)) { started.Add(b); Call(b, "Start"); if (b.destroyed || !b.isActiveAndEnabled) continue; }
-                Call(b, "Update");
-            }
+                if (!b.destroyed && b.isActiveAndEnabled && !started.Contains(b)) { started.Add(b); Call(b, "Start"); }
+            foreach (var b in behaviours.ToList())
+                if (!b.destroyed && b.isActiveAndEnabled && started.Contains(b)) Call(b, "Update");
             context.Pump();
             StepCoroutines(false);
             foreach (var b in behaviours.ToList())
@@ -175,9 +174,14 @@ namespace UnityEngine.StandIn
         internal static void HierarchyActiveChanged(GameObject go, bool active)
         {
             if (go.isAsset) return;
-            var comps = go.transform.SelfAndDescendants(true)
-                .Where(t => t.gameObject == go || t.gameObject.activeSelf)
-                .SelectMany(t => t.gameObject.components).ToList();
+            // The object and the descendants whose active state follows it (none under an inactive one between).
+            var comps = new List<Component>();
+            void Collect(Transform t)
+            {
+                comps.AddRange(t.gameObject.components);
+                foreach (var c in t.children.ToList()) if (c.gameObject.activeSelf) Collect(c);
+            }
+            Collect(go.transform);
             if (active)
             {
                 if (deferDepth > 0) { deferred.AddRange(comps.Where(c => !deferred.Contains(c))); return; }

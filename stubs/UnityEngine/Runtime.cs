@@ -144,14 +144,14 @@ namespace UnityEngine
 
     public static partial class SystemInfo
     {
+        internal const string DeviceIdKey = "__standin_device_id";
         /// <summary>Stable per PlayerPrefs store: kept in it under a key of the stand-in's own.</summary>
         public static string deviceUniqueIdentifier
         {
             get
             {
-                const string key = "__standin_device_id";
-                var id = PlayerPrefs.GetString(key, "");
-                if (id.Length == 0) { id = Guid.NewGuid().ToString("N"); PlayerPrefs.SetString(key, id); PlayerPrefs.Save(); }
+                var id = PlayerPrefs.GetString(DeviceIdKey, "");
+                if (id.Length == 0) { id = Guid.NewGuid().ToString("N"); PlayerPrefs.SetString(DeviceIdKey, id); PlayerPrefs.Save(); }
                 return id;
             }
         }
@@ -197,7 +197,16 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue) { lock (gate) return Store.TryGetValue(key, out var v) && (v.Type == JTokenType.Float || v.Type == JTokenType.Integer) ? (float)v : defaultValue; }
         public static bool HasKey(string key) { lock (gate) return Store.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (gate) Store.Remove(key); }
-        public static void DeleteAll() { lock (gate) Store.Clear(); }
+        /// <summary>Clears the store; the device id kept in it stays, as a device's id outlives its PlayerPrefs.</summary>
+        public static void DeleteAll()
+        {
+            lock (gate)
+            {
+                Store.TryGetValue(SystemInfo.DeviceIdKey, out var device);
+                Store.Clear();
+                if (device != null) Store[SystemInfo.DeviceIdKey] = device;
+            }
+        }
         public static void Save()
         {
             lock (gate)
