@@ -196,14 +196,14 @@ namespace Tests
                     lock (server.Gate) server.Sessions[me.token].ExpiresAt = DateTime.UtcNow.AddSeconds(-1);
 
                 SignIn(me, DateTime.UtcNow.AddDays(1));
-                ServerConnection.Instance.RegisterConnectedPlayer();
+                TestKit.Load("SignUp");                                             // a launch with the stored session registers the player
                 string expected = otherDevice
                     ? "Bu hesap devam eden maçı başka bir cihazdan yönetiyor."
                     : "Hesap oturumu doğrulanamadı. Lütfen yeniden giriş yapın.";
                 Assert.True(Engine.RunUntil(() => ServerConnection.Instance.PlayerRegistrationError == expected));
                 Assert.False(ServerConnection.Instance.IsPlayerRegistered);
                 Assert.Equal(otherDevice, ServerConnection.Instance.IsPlayerRegistrationBlocked);
-                Assert.Empty(server.ConnectionsOf(id).Where(c => c != otherConnectionId));
+                Assert.DoesNotContain(server.ConnectionsOf(id), c => c != otherConnectionId);
             }
             finally { other?.DisposeAsync().AsTask().Wait(); }
         }

@@ -37,7 +37,7 @@ namespace Tests
         static string Label(string button) => Named<Button>(button).GetComponentInChildren<TMP_Text>(true).text;
 
         [Fact]
-        public void MainMenu_BuildsItsButtonsFromTheScene_AndGoesBackToGameSelection()
+        public void MainMenu_BuildsItsButtonsFromTheScene()
         {
             TestKit.Load("MainMenu");
             Assert.Equal("RASTGELE RAKİP BUL", Label("RandomOpponentButton"));
@@ -45,10 +45,6 @@ namespace Tests
             Assert.Equal("ANA MENÜ", Label("BackToGameSelectionButton"));
             Assert.False(Named<Button>("CreateGroupButton").gameObject.activeSelf);
             Assert.Null(Named<Button>("FindFriendsButton"));
-
-            Press("BackToGameSelectionButton");
-            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "GameSelection", 5));
-            TestKit.Frames(3);
         }
 
         [Fact]
@@ -99,9 +95,11 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(true, "SignUp")]
-        [InlineData(false, "MyGroups")]
-        public void MyGroups_SendsAGuestToSignUpFirst(bool guest, string opens)
+        [InlineData("MyGroupsButton", true, "SignUp")]
+        [InlineData("MyGroupsButton", false, "MyGroups")]
+        [InlineData("SettingsButton", false, "Settings")]
+        [InlineData("BackToGameSelectionButton", false, "GameSelection")]
+        public void MenuButtons_OpenTheirScenes_AndMyGroupsSendsAGuestToSignUpFirst(string button, bool guest, string opens)
         {
             if (guest)
             {
@@ -111,7 +109,7 @@ namespace Tests
                 GuestAccount.StoreGuestSession(JsonUtility.FromJson<PlayerAuthResponse>(json));
             }
             TestKit.Load("MainMenu");
-            Press("MyGroupsButton");
+            Press(button);
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == opens, 5), SceneManager.GetActiveScene().name);
             TestKit.Frames(3);
         }

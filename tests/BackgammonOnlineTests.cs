@@ -257,7 +257,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ATurnThatRunsOut_IsReportedByItsPlayer_AndPassesToTheOpponent()
+        public void ATurnThatRunsOut_PassesToTheOpponent_AndAnOpponentLeavingEndsTheMatch()
         {
             var me = SignInHere();
             var other = Other("bg-timer");
@@ -266,8 +266,9 @@ namespace Tests
             try
             {
                 var start = Named<Button>("StartButton");
-                Assert.True(RunUntil(() => start.gameObject.activeSelf, 10), "the start button was not shown");
+                Assert.True(RunUntil(() => start.gameObject.activeSelf && Text("DiceResultText").StartsWith("Başlamak için"), 10), "the start button was not shown");
                 start.onClick.Invoke();
+                other.WaitFor("MatchPlayerReady", a => (Guid)a[1] == Guid.Parse(me.id));
                 other.Hub.InvokeAsync("ReadyForMatch", matchId, other.Guid).Wait();
                 if ((Guid)other.WaitFor("MatchActivated")[3] == other.Guid)
                 {
@@ -286,8 +287,11 @@ namespace Tests
             {
                 BackgammonPlay.TurnSeconds = 60;
             }
+
+            // The other player leaves: this client wins the match at 5 and leaves without being asked.
+            Assert.True(other.Hub.InvokeAsync<bool>("AbandonMatch", matchId, other.Guid).Result);
+            Assert.True(RunUntil(() => Text("WinnerText").Contains("MAÇI KAZANDI") && Text("ScoreText").Contains(" 0 - 5 "), 10), Text("ScoreText"));
             Press("BackToLobbyButton");
-            Press("GiveOnePointButton");
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name != "BackgammonGame", 10));
         }
 

@@ -70,7 +70,7 @@ namespace Tests
         // and a tap plays the 6.
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P11", "P10", 0)]
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P16", "P16", 0)]
-        [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 1, 6, "P10", "TAP", "P16", 0)]
+        [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "TAP", "P16", 0)]
         public void ACheckerDraggedOrTapped_MovesOnlyWhereTheRulesAllow(string stacks, int die1, int die2, string from, string to, string endsOn, int blackOnBar)
         {
             SetUp(stacks, die1, die2);

@@ -79,6 +79,11 @@ namespace Tests
             Assert.Equal("1", TextOf(theirsRow, "ChallengeBadgeText"));   // the other's challenge
             Assert.True(mineRow.transform.Find("ChallengeBadge").gameObject.activeSelf);
 
+            // The list reloads itself every 10 s: a second request to my group shows on its badge.
+            Post("/api/groups/join", new { groupId = mine, playerId = Register("Cem").id });
+            Assert.True(Engine.RunUntil(() => Rows(content).Any(r => TextOf(r, "GroupNameText").StartsWith("Ayşenin") && TextOf(r, "ChallengeBadgeText") == "2"), 12));
+            mineRow = Rows(content).Single(r => TextOf(r, "GroupNameText").StartsWith("Ayşenin"));
+
             mineRow.GetComponent<Button>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "GroupLobby"));
             Assert.Equal(mine, PlayerPrefs.GetString("SelectedGroupId"));
@@ -113,7 +118,8 @@ namespace Tests
             TestKit.Load("GameSelection");
             Click("GroupsButton");                                        // GRUPLAR: the management mode
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MyGroups"));
-            Assert.Equal("GRUP YÖNETİMİ", Find<TMP_Text>("TitleText").text);
+            var title = Find<TMP_Text>("TitleText");
+            Assert.True(Engine.RunUntil(() => title.text == "GRUP YÖNETİMİ"));
             Click("CreateGroupCommonButton");
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "CreateGroup"));
 
@@ -194,7 +200,8 @@ namespace Tests
             OpenLobby(me, groupId);
 
             Click("ChallengeButton");                                     // the duration popup, styled from it
-            var offered = Find<Transform>("DurationPanel").GetComponentsInChildren<Button>().Select(b => b.name);
+            var popup = Find<Transform>("DurationPanel");
+            var offered = popup.GetComponentsInChildren<Button>().Where(b => b.transform != popup).Select(b => b.name);
             Assert.Equal(new[] { "Duration15Button", "Duration30Button", "Duration45Button", "Duration60Button" }, offered);
             Click("Duration30Button");
             Assert.True(Engine.RunUntil(() => Open(groupId).Any()), "the challenge is on the server");

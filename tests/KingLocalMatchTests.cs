@@ -51,7 +51,7 @@ namespace Tests
         }
 
         /// <summary>The hand as RenderHand lays it out: clubs, diamonds, spades, hearts, each high to low.</summary>
-        static KingCardDto[] Ordered(KingInitialStateDto state) => state.hand
+        internal static KingCardDto[] Ordered(KingInitialStateDto state) => state.hand
             .OrderBy(c => c.suit == 2 ? 3 : c.suit == 3 ? 2 : c.suit).ThenByDescending(c => c.rank).ToArray();
 
         [Fact]
@@ -118,6 +118,7 @@ namespace Tests
                 clickedAt = Time.unscaledTime;
                 return false;
             }, 120), "no deal of the player's contract was scored");
+            Assert.True(refused, "no card against suit was tried");
             var scored = game.LatestState.dealHistory.First(d => d.isComplete && d.selectorSeat == 0);
             Assert.Equal(new[] { -650, -390, -400, -480, -360, -320, 650 }[scored.contract], scored.scores.Sum());
             Assert.Equal(match.TotalScores(), game.LatestState.scores);
@@ -143,7 +144,11 @@ namespace Tests
             Assert.Equal(match.TotalScores(), end.scores);
             Assert.Equal("KING MAÇI BİTTİ", game.transform.Find("ContractText").GetComponent<TMP_Text>().text);
 
+            // Sharing writes the result card (this device has no share sheet).
+            string cards = System.IO.Path.Combine(Application.temporaryCachePath, "paylasim");
+            if (System.IO.Directory.Exists(cards)) System.IO.Directory.Delete(cards, true);
             TestKit.Press(ButtonAt(game.transform, "RematchPanel/Share"));
+            Assert.True(System.IO.Directory.Exists(cards) && System.IO.Directory.GetFiles(cards, "*.png").Length == 1);
             TestKit.Press(ButtonAt(game.transform, "RematchPanel/No"));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
             TestKit.Frames(3);
@@ -153,17 +158,36 @@ namespace Tests
         }
 
         [Fact]
-        public void UnfinishedMatch_ContinuesFromTheMenu_AndRematchStartsANewOne()
+        public void UnfinishedMatch_ContinuesFromTheMenu_OnlyTheContractLeftIsOffered_AndRematchStartsANewOne()
         {
-            // Nineteen deals already played; the last deal waits for its contract.
-            var match = KingRulesTests.NewMatch(21, out var now);
-            KingRulesTests.PlayDeals(match, ref now, new System.Random(21), KingLocalMatch.DealCount - 1);
+            // Nineteen deals already played; the last deal waits for the player's contract.
+            int seed = 21;
+            KingLocalMatch match;
+            DateTime now;
+            while ((match = KingRulesTests.NewMatch(seed, out now)).SelectorSeat(KingLocalMatch.DealCount) != 0) seed++;
+            KingRulesTests.PlayDeals(match, ref now, new System.Random(seed), KingLocalMatch.DealCount - 1);
             Assert.Equal(KingLocalMatch.DealCount, match.CurrentDealNumber(DateTime.UtcNow));
             KingBotContext.Match = match;
 
             var game = OpenGameFromMenu("BİLGİSAYARLA DEVAM ET");
             Assert.Same(match, KingBotContext.Match);
             Assert.Equal(KingLocalMatch.DealCount, game.LatestState.dealNumber);
+
+            // Contracts used up are refused on the panel: only what the schedule leaves can be pressed.
+            var contractPanel = game.transform.Find("ContractPanel");
+            Assert.True(Engine.RunUntil(() => contractPanel.gameObject.activeSelf, 5));
+            Engine.Run(0.9);
+            string[] names = { "NoTricks", "NoHearts", "NoQueens", "NoMen", "LastTwo", "Rifki", "Trump" };
+            var available = match.AvailableContracts(0);
+            Assert.Equal(available, names.Select(n => ButtonAt(contractPanel, n).interactable).ToArray());
+            Assert.Contains(false, available);
+            int pick = Array.IndexOf(available, true);
+            TestKit.Press(ButtonAt(contractPanel, names[pick]));
+            if (pick == 6) TestKit.Press(ButtonAt(game.transform, "TrumpSuitPanel/Hearts"));
+            TestKit.Press(ButtonAt(game.transform, "ContractConfirmationPanel/Confirm"));
+            var chosen = match.Selections.Last();
+            Assert.Equal((KingLocalMatch.DealCount, 0, pick, pick == 6 ? 2 : -1), (chosen.dealNumber, chosen.selectorSeat, chosen.contract, chosen.trumpSuit));
+
             KingBotDriver.AutoPlayHuman = true;
             Time.timeScale = 100f;
             Assert.True(Engine.RunUntil(() => RematchShown(game), 60), "the last deal did not end");

@@ -216,6 +216,102 @@ namespace Tests
         }
 
         [Fact]
+        public void OnlineMatch_ReactionsRefusedPlayAndRematchVote_FromTheGameButtons()
+        {
+            server.KingTrickShowSeconds = 0.05; server.KingDealSummarySeconds = 0.3; server.KingRedealNoticeSeconds = 0.05;
+            var (ids, tokens, groupId) = Players(4);
+            string matchId = StartedMatch(ids, groupId);
+            // Nineteen deals already played on the server's own engine (a past clock, no windows); the last deal is live.
+            lock (server.Gate)
+            {
+                var engine = server.KingMatches[matchId].Match;
+                engine.TrickShowSeconds = engine.DealSummarySeconds = engine.RedealNoticeSeconds = 0;
+                var past = DateTime.UtcNow.AddHours(-1);
+                KingRulesTests.PlayDeals(engine, ref past, new System.Random(5), KingLocalMatch.DealCount - 1);
+                engine.TrickShowSeconds = 0.05; engine.DealSummarySeconds = 0.3; engine.RedealNoticeSeconds = 0.05;
+            }
+            StoreKingMatch(ids[0], tokens[0], matchId);
+            TestKit.Load("KingGame");
+            var game = Object.FindFirstObjectByType<KingGameController>();
+            Assert.True(Engine.RunUntil(() => game.LatestState?.participants != null, 10));
+            Assert.Equal(KingLocalMatch.DealCount, game.LatestState.dealNumber);
+
+            // Reactions: this player's reaches the server; another seat's is shown by its panel.
+            TestKit.Press("ReactionButton");
+            TestKit.Press("Phrase3");
+            Assert.True(SpinUntil(() => Send(HttpMethod.Get, $"/api/matches/{matchId}/reactions?playerId={ids[1]}&after=0").json
+                .GetProperty("items").EnumerateArray().Any(r => r.GetProperty("playerId").GetString() == ids[0] && r.GetProperty("code").GetInt32() == 3), 5));
+            var reaction = new HttpRequestMessage(HttpMethod.Post, TestKit.ServerUrl.TrimEnd('/') + $"/api/matches/{matchId}/reactions")
+            {
+                Content = new StringContent(JsonSerializer.Serialize(new { playerId = ids[2], code = 5 }), Encoding.UTF8, "application/json")
+            };
+            reaction.Headers.Add("X-Session-Token", tokens[2]);
+            Assert.True(Http.Send(reaction).IsSuccessStatusCode);
+            // Without a seat anchor the bubble would carry the sender's name.
+            Assert.True(Engine.RunUntil(() => MatchReactions.Instance.GetComponentsInChildren<TMP_Text>(true).Any(t => t.text == MatchReactions.Phrases[5]), 10));
+
+            // The last deal's only open contract, chosen over HTTP by its selector.
+            var state = StateFor(matchId, ids[0]);
+            while (!state.hasContractSelection)
+            {
+                int selector = state.selectorSeat;
+                var own = StateFor(matchId, ids[selector]);
+                int contract = Array.IndexOf(own.availableContracts, true);
+                Post($"/api/king-matches/{matchId}/contract", new { playerId = ids[selector], contract, trumpSuit = contract == 6 ? 1 : -1 });
+                state = StateFor(matchId, ids[0]);   // a rifki redealt on a lone heart honour is chosen again
+            }
+
+            // Others play until this player may lead or follow with the trick still open after its card.
+            var hand = game.transform.Find("LocalHand");
+            Assert.True(SpinUntil(() =>
+            {
+                var now = StateFor(matchId, ids[0]);
+                if (now.currentPlayerSeat == 0 && now.legalCards.Length > 0 && now.currentTrick.Length < 3) return true;
+                if (now.currentPlayerSeat == 0 && now.legalCards.Length > 0) { var c = now.legalCards[0]; Post($"/api/king-matches/{matchId}/play-card", new { playerId = ids[0], suit = c.suit, rank = c.rank }); }
+                else PlayOne(matchId, ids, KingLocalMatch.DealCount);
+                return false;
+            }, 20));
+            // The client shows the turn, and no flight is running when it draws the hand.
+            Assert.True(Engine.RunUntil(() => game.LatestState.currentPlayerSeat == 0 && game.LatestState.legalCards.Length > 0 &&
+                game.LatestState.hand.Length == hand.Cast<Transform>().Count(c => c.gameObject.activeSelf), 10));
+            Engine.Run(1.5);
+            var shown = game.LatestState;
+            var legal = shown.legalCards[0];
+            // The same player's card sent from another device first: this table's tap is refused by the server.
+            Post($"/api/king-matches/{matchId}/play-card", new { playerId = ids[0], suit = legal.suit, rank = legal.rank });
+            int index = Array.FindIndex(KingLocalMatchTests.Ordered(shown), c => c.suit == legal.suit && c.rank == legal.rank);
+            TestKit.Press(hand.GetChild(index).GetComponent<Button>());
+            var toast = game.transform.Find("GameToast/Message");
+            Assert.True(Engine.RunUntil(() => toast != null || (toast = game.transform.Find("GameToast/Message")) != null, 5));
+            Assert.True(Engine.RunUntil(() => toast.gameObject.activeInHierarchy && toast.GetComponent<TMP_Text>().text == "Oyun sırası bu oyuncuda değil.", 5));
+
+            // The deal is played out: the match is over and the rematch panel asks this player.
+            Assert.True(SpinUntil(() => { PlayOne(matchId, ids, KingLocalMatch.DealCount); return StateFor(matchId, ids[0]).isComplete; }, 20));
+            var rematch = game.transform.Find("RematchPanel");
+            Assert.True(Engine.RunUntil(() => rematch != null || (rematch = game.transform.Find("RematchPanel")) != null, 5));
+            Assert.True(Engine.RunUntil(() => rematch.gameObject.activeSelf, 5));
+            var message = rematch.Find("Message").GetComponent<TMP_Text>();
+            Assert.Equal("YENİ OYUN?\nEVET: 0 / 4", message.text);
+
+            // No, then the others say yes, then this player's yes starts the rematch for everyone.
+            TestKit.Press(ButtonAt(rematch, "No"));
+            Assert.True(Engine.RunUntil(() => message.text == "YENİ OYUN?\nEVET: 0 / 4\nSeçiminiz: HAYIR", 5));
+            Assert.Equal(new[] { ids[0] }, StateFor(matchId, ids[1]).rematchNoPlayerIds);
+            foreach (var id in ids.Skip(1))
+                Assert.True(Post($"/api/king-matches/{matchId}/rematch-vote", new { playerId = id, accept = true }).GetProperty("rematchMatchId").GetString().Length == 0);
+            Assert.True(Engine.RunUntil(() => ButtonAt(rematch, "Yes").interactable, 5));
+            TestKit.Press(ButtonAt(rematch, "Yes"));
+            KingGameController next = null;
+            Assert.True(Engine.RunUntil(() => (next = Object.FindFirstObjectByType<KingGameController>()) != null && next != game &&
+                next.LatestState?.participants != null, 10));
+            string rematchId = StateFor(matchId, ids[1]).rematchMatchId;
+            Assert.Equal(rematchId, PlayerPrefs.GetString("CurrentMatchId"));
+            Assert.Equal(rematchId, next.LatestState.matchId);
+            Assert.Equal(1, next.LatestState.dealNumber);
+            Assert.Equal(ids, next.LatestState.participants.Select(p => p.playerId).ToArray());
+        }
+
+        [Fact]
         public void TableLobby_CreatorCancels_OthersJoinFromTheActionButton()
         {
             var (ids, tokens, groupId) = Players(2);

@@ -96,15 +96,15 @@ namespace Tests
             var lead = Hand(match, selector, now)[0];
             Assert.Equal("Oyun sırası bu oyuncuda değil.", match.PlayCard((selector + 1) % 4, lead.suit, lead.rank, now, out _));
             Assert.Null(match.PlayCard(selector, lead.suit, lead.rank, now, out _));
-            // Find a later seat holding the led suit and something else; its off-suit card is refused.
+            // The next seat holds the led suit and something else (seed 7): its off-suit card is refused.
             int next = (selector + 1) % 4;
             var hand = Hand(match, next, now);
             var off = hand.FirstOrDefault(c => c.suit != lead.suit);
             var follow = hand.Where(c => c.suit == lead.suit).ToList();
-            if (follow.Count > 0 && follow.Count < hand.Count)
-                Assert.Equal("Bu kart King kurallarına göre oynanamaz.", match.PlayCard(next, off.suit, off.rank, now, out _));
+            Assert.True(follow.Count > 0 && follow.Count < hand.Count);
+            Assert.Equal("Bu kart King kurallarına göre oynanamaz.", match.PlayCard(next, off.suit, off.rank, now, out _));
             Assert.Equal("Bu kart oyuncunun elinde değil.", match.PlayCard(next, lead.suit, lead.rank, now, out _));
-            Assert.Equal(follow.Count > 0 ? Text(follow) : Text(hand), Text(match.ViewFor(next, now).legal));
+            Assert.Equal(Text(follow), Text(match.ViewFor(next, now).legal));
         }
 
         [Theory]

@@ -151,7 +151,182 @@ namespace Tests
             Press(hud, "Safe Area/Menu Button");
             Press(hud, "Dialog/Box/Third");
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyLobby", 10));
-            lock (server.Gate) Assert.True(server.OkeyTables[matchId].Session.Cancelled);
+            lock (server.Gate)
+            {
+                Assert.True(server.OkeyTables[matchId].Session.Cancelled);
+                // The group's match is recorded as ended, its players (the computer's seats too) those of the table.
+                Assert.True(server.Matches[matchId].IsFinished);
+                Assert.Equal(server.OkeyTables[matchId].PlayerIds, server.Matches[matchId].Players.Select(p => p.PlayerId));
+            }
+        }
+
+        [Fact]
+        public void GroupTables_101OpenedAndCancelled_TheLastSeatTakenFromTheTableLobby_AndTheMatchResumedFromTheLobby()
+        {
+            var (me, token) = Guest();
+            var people = Enumerable.Range(0, 3).Select(_ => Guest().id).ToArray();
+            string groupId = Post("/api/groups/create", new { ownerPlayerId = me, groupName = "Okey " + Guid.NewGuid().ToString("N").Substring(0, 8) })
+                .GetProperty("groupId").GetString();
+            lock (server.Gate)
+                foreach (var id in people)
+                    server.Groups[groupId].Members.Add(new GroupMemberRecord { PlayerId = id, Role = "Member", JoinedAt = DateTime.UtcNow });
+            PlayerPrefs.SetString("PlayerId", me);
+            PlayerPrefs.SetString("AccountSessionToken", token);
+            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
+            PlayerPrefs.SetString("SelectedGroupId", groupId);
+            PlayerPrefs.SetString("SelectedGroupName", "OKEY GRUBU");
+            PlayerPrefs.SetInt("OkeyLobbyVariant", (int)OkeyVariant.Standard);
+
+            // The lobby's 101 button sets the variant of the next table; this player opens one for 30 minutes and cancels it.
+            TestKit.Load("OkeyLobby");
+            Transform Lobby() => Object.FindFirstObjectByType<OkeyLobbyController>().transform;
+            Lobby().Find("VariantYuzBirButton").GetComponent<Button>().onClick.Invoke();
+            Lobby().Find("Duration30Button").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => Lobby().Find("TablesContent").childCount == 1, 10));
+            lock (server.Gate) Assert.Equal("Okey101", server.Challenges.Values.Single(c => c.GroupId == groupId).GameType);
+            Lobby().Find("TablesContent").GetChild(0).GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyTableLobby", 5));
+            Transform Seats() => Object.FindFirstObjectByType<OkeyTableLobbyController>().transform;
+            Assert.True(Engine.RunUntil(() => Seats().Find("ActionButton").GetComponentInChildren<TMP_Text>(true).text == "MASAYI İPTAL ET", 5));
+            Seats().Find("ActionButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyLobby", 5));
+            lock (server.Gate) Assert.DoesNotContain(server.Challenges.Values, c => c.GroupId == groupId);
+
+            // Another member opens a standard table and a second sits down; this player takes a seat from the table's lobby.
+            string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = people[0], validMinutes = 15, gameType = "Okey" })
+                .GetProperty("challengeId").GetString();
+            Post("/api/groups/challenges/join", new { challengeId, playerId = people[1] });
+            Assert.True(Engine.RunUntil(() => Lobby().Find("TablesContent").childCount == 1, 10));
+            Lobby().Find("TablesContent").GetChild(0).GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyTableLobby"
+                && Seats().Find("StatusText").GetComponent<TMP_Text>().text.Contains("2/4"), 10));
+            Assert.Equal("MASAYA KATIL", Seats().Find("ActionButton").GetComponentInChildren<TMP_Text>(true).text);
+            Seats().Find("ActionButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => Seats().Find("StatusText").GetComponent<TMP_Text>().text.Contains("3/4"), 5),
+                Seats().Find("StatusText").GetComponent<TMP_Text>().text);
+
+            // The fourth fills the table: the match opens here (the lobby's poll) and the others find it too.
+            var full = Post("/api/groups/challenges/join", new { challengeId, playerId = people[2] });
+            Assert.True(full.GetProperty("isMatchReady").GetBoolean());
+            string matchId = full.GetProperty("matchId").GetString();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyGame" && OkeyPlayContext.MatchId == matchId, 10));
+            Assert.Equal(matchId, JsonDocument.Parse(Send(HttpMethod.Get, $"/api/matches/challenge-active?challengeId={challengeId}&playerId={people[0]}").text)
+                .RootElement.GetProperty("match").GetProperty("matchId").GetString());
+
+            // Back in the lobby without leaving the table, the running match is offered and reopens.
+            TestKit.Load("OkeyLobby");
+            Assert.True(Engine.RunUntil(() => Lobby().Find("TablesContent").childCount == 1
+                && Lobby().Find("TablesContent").GetChild(0).GetComponentInChildren<TMP_Text>(true).text.StartsWith("SÜREN MAÇINA DÖN"), 10));
+            OkeyPlayContext.Clear();
+            Lobby().Find("TablesContent").GetChild(0).GetComponent<Button>().onClick.Invoke();
+            OkeyOnlineController table = null;
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyGame" && OkeyPlayContext.MatchId == matchId
+                && (table = Object.FindFirstObjectByType<OkeyOnlineController>()) != null && Field<OkeyOnlineView>(table, "view") != null, 10));
+            Assert.Equal(4, Field<OkeyOnlineView>(table, "view").participants.Length);
+        }
+
+        /// <summary>
+        /// A 101 table for this player and another, the computer in the other two seats, opened as the table lobby opens
+        /// it. The other player's end vote is rejected, this player's own proposed and withdrawn; the other leaves and
+        /// the computer takes the seat. Then ÇİFT AÇ, taking the okey, laying off, the discard taken and given back, and
+        /// at the end of the pile the next hand, each sent as an action and shown from the server's view.
+        /// </summary>
+        [Fact]
+        public void YuzBirTable_VotesBotTakeoverMeldsOkeyLayOffReturnAndNextHand()
+        {
+            var (me, _) = Guest();
+            var (other, _) = Guest();
+            OkeyServerTable t;
+            int ten, wild;
+            lock (server.Gate)
+            {
+                t = server.StartOkeyTable(OkeyVariant.YuzBir, new[] { me, other, null, null }, new[] { "Ben", "Öteki", "Bilgisayar 3", "Bilgisayar 4" });
+                (_, ten, wild) = RigOkeyToTake(t.Session.YuzBir);
+            }
+            var game = t.Session.YuzBir;
+            PlayerPrefs.SetString("PlayerId", me);
+            OkeyTableLobbyController.OpenGame(t.Id, "Okey101");
+            OkeyOnlineController table = null;
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyGame"
+                && (table = Object.FindFirstObjectByType<OkeyOnlineController>()) != null && Field<OkeyOnlineView>(table, "view") != null, 15));
+            var hud = Field<OkeyHud>(table, "hud");
+            var tiles = Field<OkeyTileView[]>(table, "tiles");
+            OkeyOnlineView View() => Field<OkeyOnlineView>(table, "view");
+            bool Idle() => !Field<bool>(table, "dealing") && !Field<bool>(table, "busy");
+            Assert.Equal(1, View().variant);
+
+            // The other player proposes ending the game; this player is asked and rejects it.
+            Assert.Equal("", Act(t.Id, other, "endvote").error);
+            Assert.True(Engine.RunUntil(() => hud.DialogOpen && DialogTitle(hud) == "Oyunu bitirme önerisi", 10));
+            Press(hud, "Dialog/Box/Secondary");
+            Assert.True(Engine.RunUntil(() => Idle() && View().endVotes.Length == 0, 5));
+            Assert.Equal(0, t.Session.EndVotes);
+
+            // The menu proposes ending, and the same button withdraws it.
+            Press(hud, "Safe Area/Menu Button");
+            Press(hud, "Dialog/Box/Primary");
+            Assert.True(Engine.RunUntil(() => Idle() && View().endVotes.SequenceEqual(new[] { 0 }), 5));
+            Press(hud, "Safe Area/Menu Button");
+            Press(hud, "Dialog/Box/Primary");
+            Assert.True(Engine.RunUntil(() => Idle() && View().endVotes.Length == 0, 5));
+
+            // The other player (first to play) leaves; the computer plays on for them.
+            Assert.Equal(200, Send(HttpMethod.Post, $"/api/okey-matches/{t.Id}/leave", new { playerId = other, action = "leave", tile = 0, groups = "", meldIndex = 0 }).status);
+            Assert.True(Engine.RunUntil(() => hud.DialogOpen && DialogTitle(hud) == "Oyuncu ayrıldı", 10));
+            Press(hud, "Dialog/Box/Primary");
+            Assert.True(Engine.RunUntil(() => t.Session.IsBot(1), 5));
+
+            bool MyTurn(int phase) => View().current == 0 && View().phase == phase && !View().handOver && Idle() && !hud.DialogOpen;
+            Assert.True(Engine.RunUntil(() => MyTurn(0), 20));
+            var yb = Field<Okey101Game>(table, "yb");
+            Tap(tiles[yb.DrawPile[yb.DrawPile.Count - 1]]);
+            Assert.True(Engine.RunUntil(() => MyTurn(1), 5));
+
+            // ÇİFT AÇ: the server lays my five pairs.
+            Press(hud, "Safe Area/Action ÇİFT AÇ");
+            Assert.True(Engine.RunUntil(() => Idle() && View().opened[0] == (int)Okey101Open.Pairs, 5));
+            Assert.Equal(5, View().melds.Count(m => m.owner == 0));
+
+            // My 10 on the okey of seat 2's meld takes it back into my hand; the okey goes back on that run as its end.
+            Engine.Run(0.5);
+            Drag(tiles[ten], ScreenOf(tiles[wild].transform.position));
+            Assert.True(Engine.RunUntil(() => Idle() && View().hand.Contains(wild), 5));
+            Assert.DoesNotContain(ten, View().hand);
+            Engine.Run(0.5);
+            Drag(tiles[wild], ScreenOf(tiles[ten].transform.position));
+            Assert.True(Engine.RunUntil(() => Idle() && !View().hand.Contains(wild), 5));
+            Assert.Contains(View().melds, m => m.owner == 2 && m.tiles.Contains(wild) && m.tiles.Contains(ten));
+            yb = Field<Okey101Game>(table, "yb");
+            int thrown = yb.Hands[0].First(x => yb.DiscardPenaltyKind(0, x) == 0);
+            Tap(tiles[thrown]);
+            Tap(tiles[thrown]);
+            Assert.True(Engine.RunUntil(() => Idle() && View().current != 0, 5));
+
+            // Next turn: the last discard taken, then given back with GERİ BIRAK for 101.
+            Assert.True(Engine.RunUntil(() => MyTurn(0), 20));
+            yb = Field<Okey101Game>(table, "yb");
+            int taken = yb.AvailableDiscard();
+            Tap(tiles[taken]);
+            Assert.True(Engine.RunUntil(() => Idle() && View().takenDiscard == taken, 5));
+            hud.transform.Find("Safe Area/Action GERİ BIRAK").GetComponent<Button>().onClick.Invoke();
+            Press(hud, "Dialog/Box/Primary");
+            Assert.True(Engine.RunUntil(() => Idle() && !View().hand.Contains(taken), 5));
+            Assert.Equal(101, View().penalties[0]);
+
+            // The pile runs down to its last tile; after my discard and the next seat's the hand is over, and YENİ EL deals the next.
+            lock (server.Gate)
+            {
+                game.Discards[2].InsertRange(0, game.DrawPile.Take(game.DrawPile.Count - 1));
+                game.DrawPile.RemoveRange(0, game.DrawPile.Count - 1);
+            }
+            yb = Field<Okey101Game>(table, "yb");
+            thrown = yb.Hands[0].First(x => yb.DiscardPenaltyKind(0, x) == 0);
+            Tap(tiles[thrown]);
+            Tap(tiles[thrown]);
+            Assert.True(Engine.RunUntil(() => hud.DialogOpen && DialogTitle(hud) == "Taşlar bitti", 15));
+            Press(hud, "Dialog/Box/Primary");
+            Assert.True(Engine.RunUntil(() => View().handNumber == 2 && !View().handOver, 10));
+            Assert.Equal(2, game.HandNumber);
         }
 
         [Fact]
@@ -194,6 +369,12 @@ namespace Tests
                 Assert.Equal("matched", found.GetProperty("status").GetString());
                 Assert.Equal(matchId, found.GetProperty("matchId").GetString());
             }
+
+            // Leaving a random match returns to the game selection it came from.
+            var hud = Field<OkeyHud>(table, "hud");
+            Press(hud, "Safe Area/Menu Button");
+            Press(hud, "Dialog/Box/Third");
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "GameSelection", 10));
 
             // A search with a session the server does not know is refused.
             Assert.Equal(401, Send(HttpMethod.Post, "/api/okey-random/search", new { playerId = me, variant = 0 }, "unknown").Item1);

@@ -14,6 +14,9 @@ namespace Tests
             // The BeforeSceneLoad hooks created their hosts, kept across scene loads.
             Assert.NotNull(GameObject.Find("UnityWebRequestHttpHandler"));
             Assert.NotNull(Object.FindFirstObjectByType<ServerConnection>());
+            Assert.NotNull(Object.FindFirstObjectByType<PushNotificationManager>());
+            // The AfterSceneLoad hook (private) ran too.
+            Assert.NotNull(Object.FindFirstObjectByType<BradaRo.UI.SceneThemeCoordinator>());
             int frame = Time.frameCount;
             TestKit.Frames(3);
             Assert.Equal(frame + 3, Time.frameCount);

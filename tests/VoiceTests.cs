@@ -46,6 +46,7 @@ namespace Tests
             foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
             PlayerPrefs.SetInt("IsSpectator", 0);
             PlayerPrefs.DeleteKey("IsRandomMatch");
+            TavlaBotContext.Clear();
         }
 
         [Fact]
@@ -61,6 +62,8 @@ namespace Tests
             Assert.Equal(new[] { "login", "join" }, VivoxStandIn.TokenActions.Skip(tokens).ToArray());
             Assert.Equal(AuthenticationService.Instance.PlayerId, Lease(me.id, matchId).VoicePlayerId);
             Assert.False(VivoxService.Instance.IsInputDeviceMuted);
+            // The permission was asked for before the join (granted here), so the button is live, not "İZİN".
+            Assert.Equal("AÇIK", Named<Button>("MicrophoneButton").GetComponentInChildren<TMP_Text>().text);
 
             // The microphone button mutes and unmutes the input.
             TestKit.Press("MicrophoneButton");
@@ -70,10 +73,13 @@ namespace Tests
 
             // The other player takes voice too (its own lease puts it on the server's roster) and enters the channel;
             // the list drops down from the panel's header.
+            // Someone in the channel without a lease from the server is not on the roster and not listed.
+            VivoxStandIn.AddRemoteParticipant(channel, "stranger-voice", "Yabancı");
             Post("/api/voice/token", other.token, new { playerId = other.id, matchId, voicePlayerId = "ece-voice", action = "join" });
             var ece = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
             var grid = Named<RectTransform>("ParticipantGrid");
-            Assert.True(Engine.RunUntil(() => grid.childCount == 1, 10), "the participant is not listed");
+            Assert.True(Engine.RunUntil(() => grid.childCount > 0 && grid.GetChild(0).Find("Name").GetComponent<TMP_Text>().text == "Ece", 10), "the participant is not listed");
+            Assert.Equal(1, grid.childCount);
             TestKit.Press("ParticipantsButton");
             Assert.True(grid.gameObject.activeSelf);
             var row = grid.GetChild(0);
@@ -153,6 +159,23 @@ namespace Tests
             {
                 hub.DisposeAsync().AsTask().Wait();
             }
+            TestKit.Load("MainMenu");
+        }
+
+        [Fact]
+        public void LocalMatch_GetsNoVoice_EvenAfterAnOnlineMatch()
+        {
+            var me = Register("Hale");
+            PlayerPrefs.SetString("PlayerId", me.id);
+            PlayerPrefs.SetString("AccountSessionToken", me.token);
+            PlayerPrefs.SetString("CurrentMatchId", Guid.NewGuid().ToString());      // left by an earlier online match
+            int tokens = VivoxStandIn.TokenActions.Count;
+            TestKit.Load("MainMenu");
+            TestKit.Press("ComputerOpponentButton");
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "BackgammonGame" && TavlaBotMatch.Instance != null, 10));
+            Engine.Run(2.0);
+            Assert.Equal(tokens, VivoxStandIn.TokenActions.Count);
+            Assert.Empty(VivoxService.Instance.ActiveChannels);
             TestKit.Load("MainMenu");
         }
 

@@ -65,9 +65,6 @@ namespace GameServer
 
         static readonly JsonSerializerOptions FieldsAsWritten = new JsonSerializerOptions { IncludeFields = true };
 
-        /// <summary>The request's JSON body (public fields by their names); an unreadable body gives an empty one.</summary>
-        internal static T Body<T>(HttpRequest request) where T : new() => GroupsHttp.BodyAsync<T>(request).GetAwaiter().GetResult();
-
         internal static IResult Text(int status, string message) => Results.Text(message, "text/plain; charset=utf-8", null, status);
 
         /// <summary>JSON with the client's field names as written (public fields included).</summary>

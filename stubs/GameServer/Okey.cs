@@ -163,8 +163,11 @@ namespace GameServer
             {
                 var seats = challenge.Seats.OrderBy(s => s.SeatIndex).ToList();
                 if (seats.Count != 4) return null;
-                return state.StartOkeyTable(OkeyVariantOf(challenge.GameType),
-                    seats.Select(s => s.IsBot ? null : s.PlayerId).ToArray(), seats.Select(s => s.DisplayName).ToArray()).Id;
+                var table = state.StartOkeyTable(OkeyVariantOf(challenge.GameType),
+                    seats.Select(s => s.IsBot ? null : s.PlayerId).ToArray(), seats.Select(s => s.DisplayName).ToArray());
+                // The computer's seats keep the table's bot ids, so the stored match's scores and winner find them.
+                foreach (var bot in seats.Where(s => s.IsBot)) table.PlayerIds[bot.SeatIndex] = bot.PlayerId;
+                return table.Id;
             };
 
             // The computer's seats move on a clock, one move per table per step.

@@ -267,12 +267,21 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(json)) return null;
             if (json.TrimStart().StartsWith("[")) throw new ArgumentException("JSON must represent an object type.");
+            CheckSyntax(json);
             return JsonConvert.DeserializeObject(json, type, settings);
         }
         public static void FromJsonOverwrite(string json, object target)
         {
             if (string.IsNullOrEmpty(json)) return;
+            CheckSyntax(json);
             JsonConvert.PopulateObject(json, target, settings);
+        }
+
+        /// <summary>Malformed JSON (an HTML error page, a cut-off body) throws, as Unity's parser does; values that do not fit a field are skipped.</summary>
+        static void CheckSyntax(string json)
+        {
+            try { using (var reader = new JsonTextReader(new StringReader(json))) while (reader.Read()) { } }
+            catch (JsonReaderException ex) { throw new ArgumentException("JSON parse error: " + ex.Message); }
         }
     }
 

@@ -81,12 +81,19 @@ namespace UnityEngine.SceneManagement
         {
             var old = active;
             Engine.DestroyScene(old);
-            if (old.IsValid() && old.name.Length > 0) sceneUnloaded?.Invoke(old);
+            if (old.IsValid() && old.name.Length > 0) Raise(() => sceneUnloaded?.Invoke(old));
             active = new Scene { handle = nextHandle++, sceneName = name };
             Time.LevelLoaded();
             using (Engine.DeferAwake()) Engine.SceneBuilder?.Invoke(name);
-            activeSceneChanged?.Invoke(old, active);
-            sceneLoaded?.Invoke(active, LoadSceneMode.Single);
+            Raise(() => activeSceneChanged?.Invoke(old, active));
+            Raise(() => sceneLoaded?.Invoke(active, LoadSceneMode.Single));
+        }
+
+        /// <summary>As in Unity, an exception thrown by a scene event handler is logged, not fatal to the loop.</summary>
+        static void Raise(Action raise)
+        {
+            try { raise(); }
+            catch (Exception ex) { Debug.LogException(ex); }
         }
     }
 }

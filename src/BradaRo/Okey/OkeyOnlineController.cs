@@ -702,8 +702,8 @@ namespace BradaRo.Okey
             leaving = true;
             StartCoroutine(transport.Leave(() =>
             {
-                OkeyPlayContext.Clear();
                 GoMenu();
+                OkeyPlayContext.Clear();
             }));
         }
 

@@ -271,27 +271,29 @@ namespace BradaRo.Okey
             FillRack(pairs, loose);
         }
 
-        /// <summary>Groups never straddle the two rows; when they do not fit with gaps, every
-        /// tile goes in order without gaps.</summary>
+        /// <summary>Groups never straddle the two rows: each goes, a gap after it, in the first row
+        /// with room for it, and the loose tiles fill what is left, row by row. When they do not
+        /// fit so, every tile goes in order without gaps.</summary>
         void FillRack(List<List<int>> groups, List<int> loose)
         {
             for (int i = 0; i < slots.Length; i++) slots[i] = -1;
             selected.Clear();
-            int width = Okey3DLayout.RackSlots, row = 0, col = 0;
+            int width = Okey3DLayout.RackSlots, row = 0;
+            var col = new int[Okey3DLayout.RackRows];
             bool fits = true;
             foreach (var group in groups)
             {
-                if (col + group.Count > width) { row++; col = 0; }
-                if (row >= Okey3DLayout.RackRows || group.Count > width) { fits = false; break; }
-                foreach (int tile in group) slots[row * width + col++] = tile;
-                col++;
+                int first = Array.FindIndex(col, c => c + group.Count <= width);
+                if (first < 0) { fits = false; break; }
+                foreach (int tile in group) slots[first * width + col[first]++] = tile;
+                col[first]++;
             }
             foreach (int tile in loose)
             {
                 if (!fits) break;
-                if (col >= width) { row++; col = 0; }
+                while (row < Okey3DLayout.RackRows && col[row] >= width) row++;
                 if (row >= Okey3DLayout.RackRows) { fits = false; break; }
-                slots[row * width + col++] = tile;
+                slots[row * width + col[row]++] = tile;
             }
             if (!fits)
             {
