@@ -100,12 +100,7 @@ namespace Player
         {
             var content = KingContent("KingLobby", out _);
             var lobby = content.gameObject.AddComponent<KingLobbyController>();
-            SceneKit.Bind(lobby, "groupTitleText", SceneKit.Text("GroupTitleText", content));
-            SceneKit.Bind(lobby, "statusText", SceneKit.Text("StatusText", content));
-            SceneKit.Bind(lobby, "tablesContent", SceneKit.Panel("TablesContent", content).transform);
-            foreach (var minutes in new[] { 15, 30, 45, 60 })
-                SceneKit.Wire(SceneKit.Button("CreateTable" + minutes + "Button", content, minutes + " DK"), lobby, "CreateTable" + minutes);
-            SceneKit.Wire(SceneKit.Button("BackButton", content, "GERİ"), lobby, nameof(KingLobbyController.BackToGroups));
+            SceneKit.TablesLobby(lobby, content, "CreateTable");
             content.gameObject.SetActive(true);
         }
 
@@ -113,14 +108,7 @@ namespace Player
         {
             var content = KingContent("KingTableLobby", out _);
             var tableLobby = content.gameObject.AddComponent<KingTableLobbyController>();
-            var seats = new TMPro.TMP_Text[4];
-            for (int i = 0; i < 4; i++) seats[i] = SceneKit.Text("Seat" + (i + 1) + "Text", content);
-            SceneKit.Bind(tableLobby, "seatTexts", seats);
-            SceneKit.Bind(tableLobby, "statusText", SceneKit.Text("StatusText", content));
-            var action = SceneKit.Button("ActionButton", content, "MASAYA KATIL");
-            SceneKit.Wire(action, tableLobby, nameof(KingTableLobbyController.PerformTableAction));
-            SceneKit.Bind(tableLobby, "actionButton", action);
-            SceneKit.Wire(SceneKit.Button("BackButton", content, "GERİ"), tableLobby, nameof(KingTableLobbyController.BackToTables));
+            SceneKit.TableSeats(tableLobby, content);
             content.gameObject.SetActive(true);
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BradaRo.Okey;
-using TMPro;
 
 namespace Player
 {
@@ -24,12 +23,7 @@ namespace Player
             var content = SceneKit.Panel("Content", canvas.transform);
             content.gameObject.SetActive(false);
             var lobby = content.gameObject.AddComponent<OkeyLobbyController>();
-            SceneKit.Bind(lobby, "groupTitleText", SceneKit.Text("GroupTitleText", content));
-            SceneKit.Bind(lobby, "statusText", SceneKit.Text("StatusText", content));
-            SceneKit.Bind(lobby, "tablesContent", SceneKit.Panel("TablesContent", content).transform);
-            foreach (var minutes in new[] { 15, 30, 45, 60 })
-                SceneKit.Wire(SceneKit.Button("Duration" + minutes + "Button", content, minutes + " DK"), lobby, "CreateTable" + minutes);
-            SceneKit.Wire(SceneKit.Button("BackButton", content, "GERİ"), lobby, nameof(OkeyLobbyController.BackToGroups));
+            SceneKit.TablesLobby(lobby, content, "Duration");
             content.gameObject.SetActive(true);
         }
 
@@ -39,14 +33,7 @@ namespace Player
             var content = SceneKit.Panel("Content", canvas.transform);
             content.gameObject.SetActive(false);
             var tableLobby = content.gameObject.AddComponent<OkeyTableLobbyController>();
-            var seats = new TMP_Text[4];
-            for (int i = 0; i < 4; i++) seats[i] = SceneKit.Text("Seat" + (i + 1) + "Text", content);
-            SceneKit.Bind(tableLobby, "seatTexts", seats);
-            SceneKit.Bind(tableLobby, "statusText", SceneKit.Text("StatusText", content));
-            var action = SceneKit.Button("ActionButton", content, "MASAYA KATIL");
-            SceneKit.Wire(action, tableLobby, nameof(OkeyTableLobbyController.PerformTableAction));
-            SceneKit.Bind(tableLobby, "actionButton", action);
-            SceneKit.Wire(SceneKit.Button("BackButton", content, "GERİ"), tableLobby, nameof(OkeyTableLobbyController.BackToTables));
+            SceneKit.TableSeats(tableLobby, content);
             content.gameObject.SetActive(true);
         }
 

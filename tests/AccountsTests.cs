@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using GameServer;
 using Microsoft.AspNetCore.SignalR.Client;
 using TMPro;
@@ -12,6 +9,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestHttp;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -22,18 +20,15 @@ namespace Tests
     /// </summary>
     public class AccountsTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
         readonly ServerState server;
         readonly Func<Guid, bool> hasActiveMatch;
-
-        sealed class Member { public string id, token, email, name; }
 
         public AccountsTests()
         {
             TestKit.Boot();
             server = TestKit.Service<ServerState>();
             hasActiveMatch = server.HasActiveMatch;
-            Engine.RunUntil(() => Scene() != "SignUp");                            // the first launch's guest flow has settled
+            TestKit.AwaitStartSettled(10);                            // the first launch's guest flow has settled
             Fresh();
         }
 
@@ -423,13 +418,7 @@ namespace Tests
             Engine.Frame();
         }
 
-        Member Register(string name)
-        {
-            string email = NewEmail();
-            Post("/api/auth/register", new { email, displayName = name, deviceId = "accounts-test", deviceName = "test" });
-            var auth = Post("/api/auth/verify-registration", new { email, code = server.LastMailTo(email), deviceId = "accounts-test", deviceName = "test" });
-            return new Member { id = auth.GetProperty("playerId").GetString(), token = auth.GetProperty("sessionToken").GetString(), email = email, name = name };
-        }
+        static Member Register(string name) => TestHttp.Register(name, "accounts-test");
 
         static void SignIn(Member member, DateTime expiresAt)
         {
@@ -441,8 +430,6 @@ namespace Tests
             PlayerPrefs.SetInt("IsGuestAccount", 0);
             PlayerPrefs.Save();
         }
-
-        static string NewEmail() => "a" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
 
         static string Scene() => SceneManager.GetActiveScene().name;
 
@@ -462,14 +449,5 @@ namespace Tests
         static string Label(string button) => Find<Button>(button)?.GetComponentInChildren<TMP_Text>(true)?.text;
 
         static string Message() => Find<TMP_Text>("SignUpMessageText")?.text ?? "";
-
-        static JsonElement Post(string path, object body)
-        {
-            var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            var response = Http.PostAsync(TestKit.ServerUrl.TrimEnd('/') + path, content).Result;
-            string text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, path + ": " + text);
-            return JsonDocument.Parse(text).RootElement.Clone();
-        }
     }
 }

@@ -14,14 +14,14 @@ namespace Tests
     public class BackgammonMenuTests : IDisposable
     {
         static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "AccountSessionExpiresAt", "PlayerDisplayName" };
-        readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+        readonly Dictionary<string, string> saved;
         readonly string me = Guid.NewGuid().ToString("D");
         readonly int savedGuest;
 
         public BackgammonMenuTests()
         {
             TestKit.Boot();
-            foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
+            saved = TestKit.SavePrefs(Prefs);
             savedGuest = PlayerPrefs.GetInt("IsGuestAccount", 0);
             PlayerPrefs.SetString("PlayerId", me);
             PlayerPrefs.SetInt("IsGuestAccount", 0);
@@ -30,7 +30,7 @@ namespace Tests
         public void Dispose()
         {
             PlayerPrefs.SetInt("IsGuestAccount", savedGuest);
-            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
+            TestKit.RestorePrefs(saved);
             AppPreferences.SetEffectsVolume(0.8f);
         }
 
@@ -104,8 +104,7 @@ namespace Tests
             if (guest)
             {
                 // A live guest session, so SignUp offers registration instead of making a new guest.
-                var body = new System.Net.Http.StringContent("{\"guestId\":\"" + Guid.NewGuid() + "\",\"deviceId\":\"bg-menu\",\"deviceName\":\"test\"}", System.Text.Encoding.UTF8, "application/json");
-                string json = new System.Net.Http.HttpClient().PostAsync(TestKit.ServerUrl.TrimEnd('/') + "/api/auth/guest", body).Result.Content.ReadAsStringAsync().Result;
+                string json = TestHttp.Send(System.Net.Http.HttpMethod.Post, "/api/auth/guest", new { guestId = Guid.NewGuid().ToString(), deviceId = "bg-menu", deviceName = "test" }).text;
                 GuestAccount.StoreGuestSession(JsonUtility.FromJson<PlayerAuthResponse>(json));
             }
             TestKit.Load("MainMenu");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using GameServer;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -11,6 +10,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestHttp;
 using static Tests.BackgammonKit;
 
 namespace Tests
@@ -21,17 +21,16 @@ namespace Tests
     /// </summary>
     public class BackgammonOnlineTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
         static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "CurrentMatchId", "WhitePlayerId", "BlackPlayerId" };
         readonly ServerState server;
-        readonly System.Collections.Generic.Dictionary<string, string> saved = new System.Collections.Generic.Dictionary<string, string>();
+        readonly System.Collections.Generic.Dictionary<string, string> saved;
         readonly System.Collections.Generic.List<HubPlayer> others = new System.Collections.Generic.List<HubPlayer>();
 
         public BackgammonOnlineTests()
         {
             TestKit.Boot();
             server = TestKit.Service<ServerState>();
-            foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
+            saved = TestKit.SavePrefs(Prefs);
             PlayerPrefs.SetInt("IsSpectator", 0);
             PlayerPrefs.DeleteKey("CurrentMatchId");
             TavlaBotContext.Clear();
@@ -41,15 +40,8 @@ namespace Tests
         public void Dispose()
         {
             foreach (var other in others) other.Dispose();
-            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
+            TestKit.RestorePrefs(saved);
             PlayerPrefs.SetInt("IsSpectator", 0);
-        }
-
-        static (string id, string token) Guest(string device)
-        {
-            var body = new StringContent(JsonSerializer.Serialize(new { guestId = Guid.NewGuid().ToString(), deviceId = device, deviceName = "test" }), Encoding.UTF8, "application/json");
-            var answer = JsonDocument.Parse(Http.PostAsync(TestKit.ServerUrl.TrimEnd('/') + "/api/auth/guest", body).Result.Content.ReadAsStringAsync().Result).RootElement;
-            return (answer.GetProperty("playerId").GetString(), answer.GetProperty("sessionToken").GetString());
         }
 
         /// <summary>This client signs in as a new guest, with its hub connection up.</summary>
@@ -130,7 +122,7 @@ namespace Tests
             Press("ReactionButton");
             Press("Phrase3");
             Assert.True(RunUntil(() => Reactions(matchId, other).Any(r => r.GetProperty("playerId").GetString() == me.id && r.GetProperty("code").GetInt32() == 3), 10), "the reaction was not sent");
-            Assert.True(PostReaction(matchId, other, 5).IsSuccessStatusCode);
+            Assert.Equal(200, PostReaction(matchId, other, 5));
             Assert.True(RunUntil(() => MatchReactions.Instance.GetComponentsInChildren<TMPro.TMP_Text>(true).Any(t => t.text.EndsWith(MatchReactions.Phrases[5])), 10), "the other's reaction was not shown");
 
             if ((Guid)activated[3] == other.Guid)
@@ -297,19 +289,13 @@ namespace Tests
 
         static System.Collections.Generic.List<JsonElement> Reactions(Guid matchId, HubPlayer reader)
         {
-            string url = TestKit.ServerUrl.TrimEnd('/') + "/api/matches/" + matchId + "/reactions?playerId=" + reader.Id + "&after=0";
-            return JsonDocument.Parse(Http.GetStringAsync(url).Result).RootElement.GetProperty("items").EnumerateArray().ToList();
+            var answer = Get("/api/matches/" + matchId + "/reactions?playerId=" + reader.Id + "&after=0");
+            Assert.Equal(200, answer.status);
+            return answer.json.GetProperty("items").EnumerateArray().ToList();
         }
 
-        static HttpResponseMessage PostReaction(Guid matchId, HubPlayer sender, int code)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, TestKit.ServerUrl.TrimEnd('/') + "/api/matches/" + matchId + "/reactions")
-            {
-                Content = new StringContent(JsonSerializer.Serialize(new { playerId = sender.Id, code }), Encoding.UTF8, "application/json"),
-            };
-            request.Headers.Add("X-Session-Token", sender.Token);
-            return Http.Send(request);
-        }
+        static int PostReaction(Guid matchId, HubPlayer sender, int code) =>
+            Send(HttpMethod.Post, "/api/matches/" + matchId + "/reactions", new { playerId = sender.Id, code }, sender.Token).status;
 
         /// <summary>Another player over a plain hub connection, recording the events it receives.</summary>
         sealed class HubPlayer : IDisposable

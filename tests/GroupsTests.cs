@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using GameServer;
 using TMPro;
 using UnityEngine;
@@ -11,6 +9,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestHttp;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -22,26 +21,25 @@ namespace Tests
     /// </summary>
     public class GroupsTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
         static readonly string[] TextPrefs = { "PlayerId", "AccountSessionToken", "PlayerDisplayName", "SelectedGroupId", "SelectedGroupName", "GroupNavigationMode", "CurrentMatchId" };
         static readonly string[] IntPrefs = { "IsGuestAccount", "IsSpectator" };
         readonly ServerState server;
-        readonly Dictionary<string, string> savedText = new Dictionary<string, string>();
+        readonly Dictionary<string, string> savedText;
         readonly Dictionary<string, int> savedInt = new Dictionary<string, int>();
 
         public GroupsTests()
         {
             TestKit.Boot();
             server = TestKit.State;
-            Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp");     // the first launch's guest flow has settled
+            TestKit.AwaitStartSettled(10);                                              // the first launch's guest flow has settled
             TestKit.Frames(2);                                                          // and the last test's scene has started
-            foreach (var key in TextPrefs) savedText[key] = PlayerPrefs.GetString(key, "");
+            savedText = TestKit.SavePrefs(TextPrefs);
             foreach (var key in IntPrefs) savedInt[key] = PlayerPrefs.GetInt(key, 0);
         }
 
         public void Dispose()
         {
-            foreach (var pair in savedText) PlayerPrefs.SetString(pair.Key, pair.Value);
+            TestKit.RestorePrefs(savedText);
             foreach (var pair in savedInt) PlayerPrefs.SetInt(pair.Key, pair.Value);
             PlayerPrefs.Save();
         }
@@ -469,16 +467,8 @@ namespace Tests
 
         // ------------------------------------------------------------------ helpers
 
-        sealed class Member { public string id, token, name; }
-
         /// <summary>A registered account through the accounts endpoints, the code read from the server's mailbox.</summary>
-        Member Register(string name)
-        {
-            string email = "g" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
-            Post("/api/auth/register", new { email, displayName = name, deviceId = "groups-test", deviceName = "test" });
-            var auth = Post("/api/auth/verify-registration", new { email, code = server.LastMailTo(email), deviceId = "groups-test", deviceName = "test" });
-            return new Member { id = auth.GetProperty("playerId").GetString(), token = auth.GetProperty("sessionToken").GetString(), name = name };
-        }
+        static Member Register(string name) => TestHttp.Register(name, "groups-test");
 
         /// <summary>This client signed in as the member (what a finished sign-in leaves in PlayerPrefs).</summary>
         static void SignIn(Member member)
@@ -582,25 +572,5 @@ namespace Tests
 
         static IEnumerable<string> ActionCaptions(Transform rows) =>
             Rows(rows).Select(r => r.transform.Find("ActionButton").GetComponentInChildren<TMP_Text>(true).text);
-
-        static (int status, JsonElement json, string text) Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, TestKit.ServerUrl.TrimEnd('/') + path);
-            if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            var response = Http.Send(request);
-            string text = response.Content.ReadAsStringAsync().Result;
-            JsonElement json = default;
-            if (text.StartsWith("{")) json = JsonDocument.Parse(text).RootElement.Clone();
-            return ((int)response.StatusCode, json, text);
-        }
-
-        static (int status, JsonElement json, string text) Get(string path) => Send(HttpMethod.Get, path);
-
-        static JsonElement Post(string path, object body)
-        {
-            var answer = Send(HttpMethod.Post, path, body);
-            Assert.True(answer.status == 200, path + ": " + answer.text);
-            return answer.json;
-        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using BradaRo.King;
 using GameServer;
@@ -12,6 +11,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestHttp;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -19,10 +19,9 @@ namespace Tests
     /// <summary>Online King: a group table from the lobby scenes to a scored deal on the server's KingLocalMatch.</summary>
     public class KingOnlineTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
         static readonly int[] DealTotals = { -650, -390, -400, -480, -360, -320, 650 };
         readonly ServerState server;
-        readonly Dictionary<string, string> savedPrefs = new Dictionary<string, string>();
+        readonly Dictionary<string, string> savedPrefs;
         static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "PlayerDisplayName", "SelectedGroupId", "SelectedGroupName", "CurrentMatchId", "CurrentGameType" };
 
         public KingOnlineTests()
@@ -32,32 +31,14 @@ namespace Tests
             if (SceneManager.GetActiveScene().name == "SignUp" && !GuestAccount.IsGuest)
                 TestKit.Until(() => SceneManager.GetActiveScene().name != "SignUp", 5);
             server = TestKit.Service<ServerState>();
-            foreach (var key in Prefs) savedPrefs[key] = PlayerPrefs.GetString(key, "");
+            savedPrefs = TestKit.SavePrefs(Prefs);
             KingBotContext.Leave();
         }
 
         public void Dispose()
         {
-            foreach (var pair in savedPrefs) PlayerPrefs.SetString(pair.Key, pair.Value);
+            TestKit.RestorePrefs(savedPrefs);
             server.KingTrickShowSeconds = 2; server.KingDealSummarySeconds = 5; server.KingRedealNoticeSeconds = 4;
-        }
-
-        static (int status, JsonElement json, string text) Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, TestKit.ServerUrl.TrimEnd('/') + path);
-            if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            var response = Http.Send(request);
-            string text = response.Content.ReadAsStringAsync().Result;
-            JsonElement json = default;
-            if (text.StartsWith("{")) json = JsonDocument.Parse(text).RootElement.Clone();
-            return ((int)response.StatusCode, json, text);
-        }
-
-        static JsonElement Post(string path, object body)
-        {
-            var answer = Send(HttpMethod.Post, path, body);
-            Assert.True(answer.status == 200, path + ": " + answer.text);
-            return answer.json;
         }
 
         static KingInitialStateDto StateFor(string matchId, string playerId)
@@ -69,17 +50,8 @@ namespace Tests
             var ids = new string[count];
             var tokens = new string[count];
             for (int i = 0; i < count; i++)
-            {
-                var guest = Post("/api/auth/guest", new { guestId = Guid.NewGuid().ToString(), deviceId = "king-test-" + i, deviceName = "test" });
-                ids[i] = guest.GetProperty("playerId").GetString();
-                tokens[i] = guest.GetProperty("sessionToken").GetString();
-            }
-            var group = Post("/api/groups/create", new { ownerPlayerId = ids[0], groupName = "King " + Guid.NewGuid().ToString("N").Substring(0, 8) });
-            string groupId = group.GetProperty("groupId").GetString();
-            lock (server.Gate)
-                foreach (var id in ids.Skip(1))
-                    server.Groups[groupId].Members.Add(new GroupMemberRecord { PlayerId = id, Role = "Member", JoinedAt = DateTime.UtcNow });
-            return (ids, tokens, groupId);
+                (ids[i], tokens[i]) = Guest("king-test-" + i);
+            return (ids, tokens, GroupWith(ids[0], "King ", ids.Skip(1)));
         }
 
         static Button ButtonAt(Transform root, string path) => root.Find(path).GetComponent<Button>();
@@ -241,12 +213,7 @@ namespace Tests
             TestKit.Press("Phrase3");
             Assert.True(SpinUntil(() => Send(HttpMethod.Get, $"/api/matches/{matchId}/reactions?playerId={ids[1]}&after=0").json
                 .GetProperty("items").EnumerateArray().Any(r => r.GetProperty("playerId").GetString() == ids[0] && r.GetProperty("code").GetInt32() == 3), 5));
-            var reaction = new HttpRequestMessage(HttpMethod.Post, TestKit.ServerUrl.TrimEnd('/') + $"/api/matches/{matchId}/reactions")
-            {
-                Content = new StringContent(JsonSerializer.Serialize(new { playerId = ids[2], code = 5 }), Encoding.UTF8, "application/json")
-            };
-            reaction.Headers.Add("X-Session-Token", tokens[2]);
-            Assert.True(Http.Send(reaction).IsSuccessStatusCode);
+            Assert.Equal(200, Send(HttpMethod.Post, $"/api/matches/{matchId}/reactions", new { playerId = ids[2], code = 5 }, tokens[2]).status);
             // Without a seat anchor the bubble would carry the sender's name.
             Assert.True(Engine.RunUntil(() => MatchReactions.Instance.GetComponentsInChildren<TMP_Text>(true).Any(t => t.text == MatchReactions.Phrases[5]), 10));
 

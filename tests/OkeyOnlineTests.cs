@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using BradaRo.Okey;
 using GameServer;
@@ -12,6 +11,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestHttp;
 using static Tests.OkeyTableTests;
 using Object = UnityEngine.Object;
 
@@ -20,54 +20,46 @@ namespace Tests
     /// <summary>Online Okey on the server's OkeyOnlineSession: a group table filled with the computer, and the random search.</summary>
     public class OkeyOnlineTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
         static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "AccountSessionExpiresAt", "SelectedGroupId", "SelectedGroupName", "SelectedOkeyChallengeId" };
         readonly ServerState server;
-        readonly Dictionary<string, string> savedPrefs = new Dictionary<string, string>();
+        readonly Dictionary<string, string> savedPrefs;
 
         public OkeyOnlineTests()
         {
             TestKit.Boot();
             // The first launch signs in as a guest of its own first; the tests set their player after it.
-            Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp", 15);
+            TestKit.AwaitStartSettled();
             server = TestKit.State;
-            foreach (var key in Prefs) savedPrefs[key] = PlayerPrefs.GetString(key, "");
+            savedPrefs = TestKit.SavePrefs(Prefs);
             server.OkeyBotStepSeconds = 0.05;
         }
 
         public void Dispose()
         {
-            foreach (var pair in savedPrefs) PlayerPrefs.SetString(pair.Key, pair.Value);
+            TestKit.RestorePrefs(savedPrefs);
             server.OkeyBotStepSeconds = 0.25;
             server.OkeyRandomWaitSeconds = 30;
             OkeyPlayContext.Clear();
         }
 
-        static (int status, string text) Send(HttpMethod method, string path, object body = null, string token = null)
-        {
-            var request = new HttpRequestMessage(method, TestKit.ServerUrl.TrimEnd('/') + path);
-            if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            if (token != null) request.Headers.Add("X-Session-Token", token);
-            var response = Http.Send(request);
-            return ((int)response.StatusCode, response.Content.ReadAsStringAsync().Result);
-        }
-
-        static JsonElement Post(string path, object body, string token = null)
-        {
-            var (status, text) = Send(HttpMethod.Post, path, body, token);
-            Assert.True(status == 200, path + ": " + text);
-            return JsonDocument.Parse(text).RootElement.Clone();
-        }
-
-        static (string id, string token) Guest()
-        {
-            var guest = Post("/api/auth/guest", new { guestId = Guid.NewGuid().ToString(), deviceId = "okey-test", deviceName = "test" });
-            return (guest.GetProperty("playerId").GetString(), guest.GetProperty("sessionToken").GetString());
-        }
+        static (string id, string token) Guest() => TestHttp.Guest("okey-test");
 
         static OkeyOnlineView Act(string matchId, string playerId, string action, int tile = -1) =>
             JsonUtility.FromJson<OkeyOnlineView>(Send(HttpMethod.Post, $"/api/okey-matches/{matchId}/action",
                 new { playerId, action, tile, groups = "", meldIndex = -1 }).text);
+
+        /// <summary>A new group of this client's player with the others as members, selected in the Okey lobby's prefs.</summary>
+        static string SignInToNewGroup(string me, string token, IEnumerable<string> members)
+        {
+            string groupId = GroupWith(me, "Okey ", members);
+            PlayerPrefs.SetString("PlayerId", me);
+            PlayerPrefs.SetString("AccountSessionToken", token);
+            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
+            PlayerPrefs.SetString("SelectedGroupId", groupId);
+            PlayerPrefs.SetString("SelectedGroupName", "OKEY GRUBU");
+            PlayerPrefs.SetInt("OkeyLobbyVariant", (int)OkeyVariant.Standard);
+            return groupId;
+        }
 
         static string DialogTitle(OkeyHud hud) => hud.transform.Find("Dialog/Box/Title").GetComponent<TMP_Text>().text;
 
@@ -77,17 +69,7 @@ namespace Tests
             var (me, token) = Guest();
             var (other, _) = Guest();
             var (late, _) = Guest();
-            string groupId = Post("/api/groups/create", new { ownerPlayerId = me, groupName = "Okey " + Guid.NewGuid().ToString("N").Substring(0, 8) })
-                .GetProperty("groupId").GetString();
-            lock (server.Gate)
-                foreach (var id in new[] { other, late })
-                    server.Groups[groupId].Members.Add(new GroupMemberRecord { PlayerId = id, Role = "Member", JoinedAt = DateTime.UtcNow });
-            PlayerPrefs.SetString("PlayerId", me);
-            PlayerPrefs.SetString("AccountSessionToken", token);
-            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
-            PlayerPrefs.SetString("SelectedGroupId", groupId);
-            PlayerPrefs.SetString("SelectedGroupName", "OKEY GRUBU");
-            PlayerPrefs.SetInt("OkeyLobbyVariant", (int)OkeyVariant.Standard);
+            string groupId = SignInToNewGroup(me, token, new[] { other, late });
 
             // OkeyLobby: a 15-minute table, opened from its row.
             TestKit.Load("OkeyLobby");
@@ -165,17 +147,7 @@ namespace Tests
         {
             var (me, token) = Guest();
             var people = Enumerable.Range(0, 3).Select(_ => Guest().id).ToArray();
-            string groupId = Post("/api/groups/create", new { ownerPlayerId = me, groupName = "Okey " + Guid.NewGuid().ToString("N").Substring(0, 8) })
-                .GetProperty("groupId").GetString();
-            lock (server.Gate)
-                foreach (var id in people)
-                    server.Groups[groupId].Members.Add(new GroupMemberRecord { PlayerId = id, Role = "Member", JoinedAt = DateTime.UtcNow });
-            PlayerPrefs.SetString("PlayerId", me);
-            PlayerPrefs.SetString("AccountSessionToken", token);
-            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
-            PlayerPrefs.SetString("SelectedGroupId", groupId);
-            PlayerPrefs.SetString("SelectedGroupName", "OKEY GRUBU");
-            PlayerPrefs.SetInt("OkeyLobbyVariant", (int)OkeyVariant.Standard);
+            string groupId = SignInToNewGroup(me, token, people);
 
             // The lobby's 101 button sets the variant of the next table; this player opens one for 30 minutes and cancels it.
             TestKit.Load("OkeyLobby");
@@ -334,13 +306,7 @@ namespace Tests
         {
             server.OkeyRandomWaitSeconds = 300;
             var (me, token) = Guest();
-            PlayerPrefs.SetString("PlayerId", me);
-            PlayerPrefs.SetString("AccountSessionToken", token);
-            PlayerPrefs.SetString("AccountSessionExpiresAt", DateTime.UtcNow.AddDays(1).ToString("o"));
-            TestKit.Load("GameSelection");
-            var selection = Object.FindFirstObjectByType<GameSelectionController>().transform;
-            selection.Find("OkeyButton").GetComponent<Button>().onClick.Invoke();
-            GameObject.Find("BotsButton").GetComponent<Button>().onClick.Invoke();
+            OpenOkeyOpponentChoice(me, token);
             var standard = GameObject.Find("StandardButton").GetComponent<Button>();
             standard.onClick.Invoke();
             bool Searching() { lock (server.Gate) return server.OkeySearches.ContainsKey(me); }

@@ -82,20 +82,6 @@ namespace Tests
             }
         }
 
-        /// <summary>Swaps the wanted tiles into the hand from the other hands and the pile.</summary>
-        static void Rig(List<int> hand, IEnumerable<List<int>> others, IList<int> wanted)
-        {
-            var lists = others.ToList();
-            foreach (int tile in wanted)
-            {
-                if (hand.Contains(tile)) continue;
-                int spare = hand.First(t => !wanted.Contains(t));
-                var holder = lists.First(l => l.Contains(tile));
-                holder[holder.IndexOf(tile)] = spare;
-                hand[hand.IndexOf(spare)] = tile;
-            }
-        }
-
         static Okey101Game Rigged101(string hand, out int okeyKind)
         {
             string text = hand.Replace('|', ' ');
@@ -104,7 +90,7 @@ namespace Tests
             game.StartHand();
             okeyKind = game.OkeyKind;
             var others = game.Hands.Where((h, p) => p != game.Current).Append(game.DrawPile);
-            Rig(game.Hands[game.Current], others, Tiles(text, okeyKind));
+            OkeyTableTests.Rig(game.Hands[game.Current], others, Tiles(text, okeyKind));
             return game;
         }
 
@@ -116,7 +102,7 @@ namespace Tests
             game.StartHand();
             okeyKind = game.OkeyKind;
             var others = game.Hands.Where((h, p) => p != game.Current).Append(game.DrawPile);
-            Rig(game.Hands[game.Current], others, Tiles(text, okeyKind));
+            OkeyTableTests.Rig(game.Hands[game.Current], others, Tiles(text, okeyKind));
             return game;
         }
 

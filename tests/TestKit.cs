@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
@@ -94,6 +95,17 @@ namespace Tests
             PlayerPrefs.SetInt("SignalRUzunYoklama", 1);
             PlayerPrefs.Save();
         }
+
+        /// <summary>PlayerPrefs text values as they are now, for RestorePrefs after the test.</summary>
+        public static Dictionary<string, string> SavePrefs(IEnumerable<string> keys) => keys.ToDictionary(key => key, key => PlayerPrefs.GetString(key, ""));
+
+        public static void RestorePrefs(Dictionary<string, string> saved)
+        {
+            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
+        }
+
+        /// <summary>Lets the first launch's own guest sign-in finish (it ends by leaving SignUp) before a test sets its player.</summary>
+        public static void AwaitStartSettled(double seconds = 15) => Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp", seconds);
 
         static void Assert(bool ok, string message) { if (!ok) throw new Xunit.Sdk.XunitException(message); }
     }

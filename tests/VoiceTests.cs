@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using GameServer;
 using Microsoft.AspNetCore.SignalR.Client;
 using TMPro;
@@ -14,6 +11,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestHttp;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -25,25 +23,24 @@ namespace Tests
     /// </summary>
     public class VoiceTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
         static readonly string[] Prefs = { "PlayerId", "AccountSessionToken", "PlayerDisplayName", "CurrentMatchId" };
         readonly ServerState server;
-        readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+        readonly Dictionary<string, string> saved;
 
         public VoiceTests()
         {
             TestKit.Boot();
             server = TestKit.State;
             // The start's own guest sign-in is let finish first: it ends by opening GameSelection.
-            Engine.RunUntil(() => SceneManager.GetActiveScene().name != "SignUp", 15);
-            foreach (var key in Prefs) saved[key] = PlayerPrefs.GetString(key, "");
+            TestKit.AwaitStartSettled();
+            saved = TestKit.SavePrefs(Prefs);
             // Each test starts logged out of voice, as after a fresh launch.
             VivoxService.Instance.LogoutAsync().Wait();
         }
 
         public void Dispose()
         {
-            foreach (var pair in saved) PlayerPrefs.SetString(pair.Key, pair.Value);
+            TestKit.RestorePrefs(saved);
             PlayerPrefs.SetInt("IsSpectator", 0);
             PlayerPrefs.DeleteKey("IsRandomMatch");
             TavlaBotContext.Clear();
@@ -75,7 +72,7 @@ namespace Tests
             // the list drops down from the panel's header.
             // Someone in the channel without a lease from the server is not on the roster and not listed.
             VivoxStandIn.AddRemoteParticipant(channel, "stranger-voice", "Yabancı");
-            Post("/api/voice/token", other.token, new { playerId = other.id, matchId, voicePlayerId = "ece-voice", action = "join" });
+            Post("/api/voice/token", new { playerId = other.id, matchId, voicePlayerId = "ece-voice", action = "join" }, other.token);
             var ece = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
             var grid = Named<RectTransform>("ParticipantGrid");
             Assert.True(Engine.RunUntil(() => grid.childCount > 0 && grid.GetChild(0).Find("Name").GetComponent<TMP_Text>().text == "Ece", 10), "the participant is not listed");
@@ -181,8 +178,6 @@ namespace Tests
 
         // ------------------------------------------------------------------ helpers
 
-        sealed class Member { public string id, token, name; }
-
         /// <summary>
         /// Two registered members of a new group; the other one opens a Tavla challenge and this client accepts it in
         /// the group lobby, which opens the game scene of the match.
@@ -191,13 +186,13 @@ namespace Tests
         {
             var me = Register(myName);
             var other = Register(otherName);
-            string groupId = Post("/api/groups/create", null, new { ownerPlayerId = me.id, groupName = "Ses " + Guid.NewGuid().ToString("N").Substring(0, 6) })
+            string groupId = Post("/api/groups/create", new { ownerPlayerId = me.id, groupName = "Ses " + Guid.NewGuid().ToString("N").Substring(0, 6) })
                 .GetProperty("groupId").GetString();
-            Post("/api/groups/join", null, new { groupId, playerId = other.id });
+            Post("/api/groups/join", new { groupId, playerId = other.id });
             string requestId;
             lock (server.Gate) requestId = server.Groups[groupId].Requests.Single(r => r.PlayerId == other.id).RequestId;
-            Post("/api/groups/approve-request", null, new { requestId, ownerPlayerId = me.id });
-            string challengeId = Post("/api/groups/challenges/create", null, new { groupId, playerId = other.id, validMinutes = 15, gameType = "Backgammon" })
+            Post("/api/groups/approve-request", new { requestId, ownerPlayerId = me.id });
+            string challengeId = Post("/api/groups/challenges/create", new { groupId, playerId = other.id, validMinutes = 15, gameType = "Backgammon" })
                 .GetProperty("challengeId").GetString();
 
             PlayerPrefs.SetString("PlayerId", me.id);
@@ -234,32 +229,7 @@ namespace Tests
                 return server.VoiceLeases.Values.Any(l => l.PlayerId == Guid.Parse(playerId) && l.MatchId == Guid.Parse(matchId));
         }
 
-        Member Register(string name)
-        {
-            string email = "v" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
-            Post("/api/auth/register", null, new { email, displayName = name, deviceId = "voice-test", deviceName = "test" });
-            var auth = Post("/api/auth/verify-registration", null, new { email, code = server.LastMailTo(email), deviceId = "voice-test", deviceName = "test" });
-            return new Member { id = auth.GetProperty("playerId").GetString(), token = auth.GetProperty("sessionToken").GetString(), name = name };
-        }
-
-        static (string id, string token) Guest(string device)
-        {
-            var auth = Post("/api/auth/guest", null, new { guestId = Guid.NewGuid().ToString(), deviceId = device, deviceName = "test" });
-            return (auth.GetProperty("playerId").GetString(), auth.GetProperty("sessionToken").GetString());
-        }
-
-        static JsonElement Post(string path, string sessionToken, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, TestKit.ServerUrl.TrimEnd('/') + path)
-            {
-                Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),
-            };
-            if (sessionToken != null) request.Headers.Add("X-Session-Token", sessionToken);
-            var response = Http.Send(request);
-            string text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, path + ": " + text);
-            return text.StartsWith("{") ? JsonDocument.Parse(text).RootElement.Clone() : default;
-        }
+        static Member Register(string name) => TestHttp.Register(name, "voice-test");
 
         static T Named<T>(string name) where T : Component =>
             Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(c => c.name == name);
