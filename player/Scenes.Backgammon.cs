@@ -76,6 +76,12 @@ namespace Player
             var blackBar = SceneKit.Obj("BlackBar", boardRoot, typeof(RectTransform)).transform;
             var whiteOff = SceneKit.Panel("WhiteBearOffArea", boardRoot);
             var blackOff = SceneKit.Panel("BlackBearOffArea", boardRoot);
+            // On the centre column, each bar in its colour's half and each bear-off area at its home's edge
+            // (unrotated, White's home is the top right); Board3DView aligns their x with the 3D bar.
+            ((RectTransform)whiteBar).anchoredPosition = new Vector2(0f, 150f);
+            ((RectTransform)blackBar).anchoredPosition = new Vector2(0f, -150f);
+            whiteOff.anchoredPosition = new Vector2(0f, 450f);
+            blackOff.anchoredPosition = new Vector2(0f, -450f);
             board.whiteBearOffArea = whiteOff;
             board.blackBearOffArea = blackOff;
             board.whiteBearOffCountText = SceneKit.Text("WhiteBearOffCountText", whiteOff);

@@ -528,7 +528,7 @@ public class GameController : MonoBehaviour
 
         ConfigureResignOfferLayout();
         if (resignOfferText != null)
-            resignOfferText.text = "Rakip 1 puan vererek eli bitirmek istiyor.\nKabul ediyor musunuz?";
+            resignOfferText.text = "Rakip " + score + " puan vererek eli bitirmek istiyor.\nKabul ediyor musunuz?";
 
         if (resignOfferPanel != null)
         {

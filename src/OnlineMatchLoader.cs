@@ -57,6 +57,9 @@ public class OnlineMatchLoader : MonoBehaviour
         if (!IsRunning(match))
         {
             game.ApplyOnlineWaitingInfo(match);
+            // A watcher joins the match's group now, so that it hears the match begin.
+            if (game.IsSpectator() && ServerConnection.Instance != null)
+                _ = ServerConnection.Instance.JoinCurrentMatchAsSpectatorAsync();
         }
         else if (!loaded)
         {

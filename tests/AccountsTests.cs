@@ -69,6 +69,7 @@ namespace Tests
         {
             var me = Register("Deniz");
             SignIn(me, expired ? DateTime.UtcNow.AddMinutes(-1) : DateTime.UtcNow.AddDays(1));
+            PlayerPrefs.ReloadFromDisk();                                       // a second launch reads the stored file
             TestKit.Load("SignUp");
             Assert.True(Engine.RunUntil(() => Scene() == "GameSelection"));
             if (expired)

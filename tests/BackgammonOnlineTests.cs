@@ -156,6 +156,17 @@ namespace Tests
             other.Hub.InvokeAsync("NewHandDiceForMatch", matchId, other.Guid).Wait();
             Assert.True(RunUntil(() => Game.CurrentDie1 > 0 && Game.CurrentTurn == CheckerColor.White, 10));
 
+            // With every black checker home, this client bears off by dragging a checker to its bear-off area.
+            string home = JsonUtility.ToJson(Position("W:P19:15,B:P01:15", CheckerColor.White, 1, 2));
+            other.Hub.InvokeAsync("SendBoardSnapshotForMatch", matchId, other.Guid, home).Wait();
+            other.Hub.InvokeAsync("EndTurnForMatch", matchId, other.Guid).Wait();
+            Assert.True(RunUntil(() => Game.IsLocalPlayersTurn() && Game.CurrentDie1 > 0 && CheckersOn(Point(1)).Count == 15, 10), "no bear-off turn");
+            Drag(Top("P01", CheckerColor.Black), "OFF");
+            Assert.Single(CheckersOn(Board.blackBearOffArea));
+            while (Game.HasAvailableMoveDie() && MakeAnyMove(CheckerColor.Black)) { }
+            Press("AcceptButton");
+            Assert.True(RunUntil(() => Game.CurrentTurn == CheckerColor.White && Game.CurrentDie1 > 0, 10));
+
             // Giving up offers the points: refused first, then the other player's own offer is accepted here.
             Press("GiveUpButton");
             Press("GiveOnePointButton");
@@ -165,6 +176,7 @@ namespace Tests
             Assert.True(RunUntil(() => Text("DiceResultText").Contains("kabul etmedi"), 10));
             other.Hub.InvokeAsync("OfferResignForMatch", matchId, other.Guid, 2).Wait();
             Assert.True(RunUntil(() => Named<RectTransform>("ResignOfferPanel").gameObject.activeSelf, 10));
+            Assert.StartsWith("Rakip 2 puan", Text("ResignOfferText"));
             Press("AcceptResignButton");
             Assert.Equal(new object[] { "Black", 2, 2, 2, false }, other.WaitFor("HandFinished", a => (string)a[0] == "Black"));
 
@@ -209,15 +221,17 @@ namespace Tests
             white.Hub.InvokeAsync<string>("JoinRandomMatchmaking", white.Guid).Wait();
             Assert.Equal("Matched", black.Hub.InvokeAsync<string>("JoinRandomMatchmaking", black.Guid).Result);
             Guid matchId = (Guid)white.WaitFor("RandomMatchFound")[0];
-            white.Hub.InvokeAsync("ReadyForMatch", matchId, white.Guid).Wait();
-            black.Hub.InvokeAsync("ReadyForMatch", matchId, black.Guid).Wait();
-            var activated = white.WaitFor("MatchActivated");
 
+            // Opened before the players are ready, the match is watched from the waiting screen until it begins.
             PlayerPrefs.SetString("CurrentMatchId", matchId.ToString());
             PlayerPrefs.SetInt("IsSpectator", 1);
             TestKit.Load("BackgammonGame");
-            Assert.True(RunUntil(() => Game.CurrentDie1 == (int)activated[1] && AllCheckers() == 30, 10), "the match was not loaded");
+            Assert.True(RunUntil(() => Text("DiceResultText") == "Oyuncuların hazır olması bekleniyor.", 10));
             Assert.True(RunUntil(() => { lock (server.Gate) return server.Backgammon[matchId.ToString("D")].Spectators.Count == 1; }, 10));
+            white.Hub.InvokeAsync("ReadyForMatch", matchId, white.Guid).Wait();
+            black.Hub.InvokeAsync("ReadyForMatch", matchId, black.Guid).Wait();
+            var activated = white.WaitFor("MatchActivated");
+            Assert.True(RunUntil(() => Game.CurrentDie1 == (int)activated[1] && AllCheckers() == 30, 10), "the match was not seen to begin");
             Assert.False(Named<Button>("AcceptButton").gameObject.activeSelf);
             Assert.False(Named<Button>("GiveUpButton").gameObject.activeSelf);
 
@@ -240,6 +254,7 @@ namespace Tests
             Assert.NotEqual(nextTurn, Game.CurrentTurn);
             UnityEngine.Object.FindFirstObjectByType<OnlineMatchLoader>().RefreshAfterReconnect();
             Assert.True(RunUntil(() => Game.CurrentTurn == nextTurn && Game.CurrentDie1 == (int)next[1] && Game.CurrentDie2 == (int)next[2], 10), "the missed turn was not taken up");
+            Assert.True(RunUntil(() => { lock (server.Gate) return server.Backgammon[matchId.ToString("D")].Spectators.Count == 1; }, 10), "not watching again");
 
             // Leaving as a spectator goes back without touching the match.
             Press("BackToLobbyButton");

@@ -181,7 +181,7 @@ namespace UnityEngine
                 if (store != null) return store;
                 path = Environment.GetEnvironmentVariable("PLAYERPREFS_FILE");
                 if (string.IsNullOrEmpty(path)) path = Path.Combine(Path.GetTempPath(), "unity-standin", "playerprefs.json");
-                store = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, JToken>>(File.ReadAllText(path)) ?? new Dictionary<string, JToken>() : new Dictionary<string, JToken>();
+                store = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, JToken>>(File.ReadAllText(path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }) ?? new Dictionary<string, JToken>() : new Dictionary<string, JToken>();
                 return store;
             }
         }
