@@ -144,7 +144,11 @@ namespace Tests
         public void SignIn_WithTheMailedCode_OpensTheAccount_AndRegistersTheDeviceForPush()
         {
             var me = Register("Kaan");
+            string groupId = Post("/api/groups/create", new { ownerPlayerId = me.id, groupName = "Kaan " + Guid.NewGuid().ToString("N").Substring(0, 6) })
+                .GetProperty("groupId").GetString();
+            Post("/api/groups/join", new { groupId, playerId = Register("Lale").id });  // a join request waits for this owner
             LaunchAsGuest();
+            PushNotificationManager.SetApplicationBadgeCount(0);
             TestKit.Load("SignUp");                                                 // a guest is offered the form
             Click("AccountSecondaryButton");                                       // ZATEN HESABIM VAR
             Assert.Equal("KOD GÖNDER", Label("SignUpButton"));
@@ -165,6 +169,7 @@ namespace Tests
             var key = (Guid.Parse(me.id), SystemInfo.deviceUniqueIdentifier);
             Assert.True(Engine.RunUntil(() => { lock (server.Gate) return server.PushDevices.ContainsKey(key); }), "the device is registered for push");
             lock (server.Gate) Assert.True(server.PushDevices[key].NotificationsEnabled);
+            Assert.True(Engine.RunUntil(() => PushNotificationManager.PlatformPushService.IconBadge == 1), "the register answer's badge: the waiting request");
         }
 
         [Theory]

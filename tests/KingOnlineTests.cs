@@ -361,6 +361,23 @@ namespace Tests
             Assert.Equal(matchId, game.LatestState.matchId);
             Assert.Equal(0, game.LatestState.playerSeat);
             Assert.False(game.LatestState.isCancelled);
+
+            // MENÜ leaves the table; the menu and DEVAM ET ask for the match again, so no screen keeps this player as gone.
+            TestKit.Press(ButtonAt(game.transform, "BackButton"));
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            menu = Object.FindFirstObjectByType<KingMainMenuController>().transform;
+            continueButton = ButtonAt(menu, "ContinueButton");
+            Assert.True(Engine.RunUntil(() => menu.Find("EndMatchButton")?.gameObject.activeSelf == true, 5));   // the stored match is checked
+            TestKit.Press(continueButton);
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingGame" &&
+                (game = Object.FindFirstObjectByType<KingGameController>()) != null && game.LatestState?.participants != null, 10));
+            Assert.Empty(game.LatestState.exitedPlayers);
+            Assert.False(game.transform.Find("DisconnectWarningPanel")?.gameObject.activeSelf ?? false);
+            Assert.Empty(StateFor(matchId, ids[1]).exitedPlayers);
+
+            // A later leave by another player is the first exit: the match goes on.
+            Post($"/api/king-matches/{matchId}/leave", new { playerId = ids[1], reason = "explicit" });
+            Assert.False(StateFor(matchId, ids[2]).isCancelled);
         }
 
         [Theory]

@@ -120,6 +120,10 @@ namespace Tests
             bool MyDraw() => View().current == 0 && View().phase == 0 && !View().handOver
                 && !Field<bool>(table, "dealing") && !Field<bool>(table, "busy") && !hud.DialogOpen;
             Assert.True(Engine.RunUntil(MyDraw, 20));
+
+            // The other player comes back (their table polls again): the seat is theirs, not the computer's.
+            Assert.Equal(200, Get($"/api/okey-matches/{matchId}/state?playerId={other}").status);
+            Assert.True(Engine.RunUntil(() => !View().bots.Contains(1) && !View().exited.Contains(1) && MyDraw(), 5));
             var std = Field<OkeyGame>(table, "std");
             Tap(tiles[std.DrawPile[std.DrawPile.Count - 1]]);
             Assert.True(Engine.RunUntil(() => View().hand.Length == 15 && View().phase == 1 && !Field<bool>(table, "busy"), 10));
@@ -127,12 +131,18 @@ namespace Tests
             Tap(tiles[thrown]);
             Tap(tiles[thrown]);
             Assert.True(Engine.RunUntil(() => View().discards[0].tiles.LastOrDefault() == thrown && View().current != 0, 10));
+
+            // The next turn is the returned player's own: they draw and discard.
+            var back = Act(matchId, other, "draw");
+            Assert.Equal("", back.error);
+            Assert.Equal("", Act(matchId, other, "discard", back.hand[0]).error);
             Assert.True(Engine.RunUntil(() => View().current == 0 || View().handOver, 20));
 
-            // Leaving from the menu: the last human gone ends the table.
+            // Leaving from the menu, and the other player again: the last human gone ends the table.
             Press(hud, "Safe Area/Menu Button");
             Press(hud, "Dialog/Box/Third");
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "OkeyLobby", 10));
+            Assert.Equal(200, Send(HttpMethod.Post, $"/api/okey-matches/{matchId}/leave", new { playerId = other, action = "leave", tile = 0, groups = "", meldIndex = 0 }).status);
             lock (server.Gate)
             {
                 Assert.True(server.OkeyTables[matchId].Session.Cancelled);

@@ -310,8 +310,10 @@ namespace GameServer
                     {
                         PlayerId = id, DeviceId = req.deviceId, Platform = req.platform, Token = req.token, NotificationsEnabled = req.notificationsEnabled
                     };
-                    // Nothing is pushed by this stand-in, so nothing is waiting on the icon.
-                    return Results.Json(new { success = true, badgeCount = 0, activeChallengeIds = Array.Empty<string>() });
+                    // The icon shows what the groups list counts for the player; the open challenges of their groups come along.
+                    var mine = s.GroupsOf(id.ToString("D"));
+                    return Results.Json(new { success = true, badgeCount = mine.totalNotificationCount,
+                        activeChallengeIds = mine.groups.SelectMany(g => s.OpenChallenges(g.id)).Select(c => c.Id).ToArray() });
                 }
             });
 

@@ -50,6 +50,28 @@ namespace GameServer
 
         /// <summary>Nights of one group closer than this to each other ask for confirmation.</summary>
         public static readonly TimeSpan GameNightConflictWindow = TimeSpan.FromHours(2);
+
+        /// <summary>The player's groups with their counts, as GET /api/groups/my answers them. Call under Gate.</summary>
+        public GroupListResponse GroupsOf(string me)
+        {
+            var groups = Groups.Values.Where(g => g.IsMember(me)).OrderBy(g => g.Name).Select(g =>
+            {
+                var challenges = OpenChallenges(g.Id);
+                int pending = g.OwnerId == me ? g.Requests.Count : 0;
+                return new GroupDto
+                {
+                    id = g.Id,
+                    name = g.Name,
+                    memberCount = g.Members.Count,
+                    activeChallengeCount = challenges.Count,
+                    activeMatchCount = Matches.Values.Count(m => m.GroupId == g.Id && !m.IsFinished),
+                    pendingApprovalCount = pending,
+                    // Open challenges of the others plus the requests awaiting this owner.
+                    notificationCount = pending + challenges.Count(c => c.CreatedBy != me),
+                };
+            }).ToArray();
+            return new GroupListResponse { groups = groups, totalNotificationCount = groups.Sum(g => g.notificationCount) };
+        }
     }
 
     public static partial class Endpoints
@@ -82,25 +104,7 @@ namespace GameServer
                 var me = Id(playerId);
                 if (me == null) return Text(400, "Oyuncu bilgisi geçersiz.");
                 lock (state.Gate)
-                {
-                    var groups = state.Groups.Values.Where(g => g.IsMember(me)).OrderBy(g => g.Name).Select(g =>
-                    {
-                        var challenges = state.OpenChallenges(g.Id);
-                        int pending = g.OwnerId == me ? g.Requests.Count : 0;
-                        return new GroupDto
-                        {
-                            id = g.Id,
-                            name = g.Name,
-                            memberCount = g.Members.Count,
-                            activeChallengeCount = challenges.Count,
-                            activeMatchCount = state.Matches.Values.Count(m => m.GroupId == g.Id && !m.IsFinished),
-                            pendingApprovalCount = pending,
-                            // Open challenges of the others plus the requests awaiting this owner.
-                            notificationCount = pending + challenges.Count(c => c.CreatedBy != me),
-                        };
-                    }).ToArray();
-                    return Json(new GroupListResponse { groups = groups, totalNotificationCount = groups.Sum(g => g.notificationCount) });
-                }
+                    return Json(state.GroupsOf(me));
             });
 
             app.MapPost("/api/groups/create", async (HttpRequest http) =>

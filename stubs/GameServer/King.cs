@@ -1,6 +1,7 @@
 // Stand-in for the game's server, King area: every online King match runs on the project's own
 // KingLocalMatch (its BuildState is the snapshot, SelectContract/PlayCard the moves); this file adds
-// the players' ids, the end and rematch votes, leaving, and the endpoints under /api/king-matches.
+// the players' ids, the end and rematch votes, leaving and coming back, and the endpoints under
+// /api/king-matches.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -150,8 +151,13 @@ namespace GameServer
                 }
             }
 
+            // A seated player who had left and asks for the match again is back: off the exited list.
             app.MapGet("/api/king-matches/{id}/initial-state", (string id, string playerId) =>
-                WithMatch(id, playerId, false, (m, seat) => KingJson(KingSnapshot(m, KingId(playerId) ?? "", DateTime.UtcNow))));
+                WithMatch(id, playerId, false, (m, seat) =>
+                {
+                    if (seat >= 0 && !m.IsOver(DateTime.UtcNow)) m.Exited.RemoveAll(e => e.playerId == m.PlayerIds[seat]);
+                    return KingJson(KingSnapshot(m, KingId(playerId) ?? "", DateTime.UtcNow));
+                }));
 
             app.MapPost("/api/king-matches/{id}/contract", async (string id, HttpRequest request) =>
             {

@@ -1,9 +1,9 @@
 // Stand-in for the game's server, Okey area: every online Okey table (standard or 101) runs on the
 // project's own OkeyOnlineSession (Create, Apply for the players' actions, BotStep for the seats the
-// computer plays, BuildViewJson for each viewer). This file adds the players' ids and names, leaving
-// and the "let a bot play?" question, the random search that seats four players, the start of a full
-// group table (ServerState.StartOkeyMatch, called by the challenges area), and the endpoints under
-// /api/okey-matches and /api/okey-random.
+// computer plays, BuildViewJson for each viewer). This file adds the players' ids and names, leaving,
+// the "let a bot play?" question and the return of a player who left, the random search that seats
+// four players, the start of a full group table (ServerState.StartOkeyMatch, called by the challenges
+// area), and the endpoints under /api/okey-matches and /api/okey-random.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -117,6 +117,15 @@ namespace GameServer
             state.FinishMatch(t.Id, scores, s.Cancelled ? null : new[] { t.PlayerIds[s.MatchWinner] });
         }
 
+        /// <summary>A seated player polled or acted: seen now, and a seat whose player had left is theirs again.</summary>
+        static void OkeySeen(OkeyServerTable t, int seat)
+        {
+            t.LastSeen[seat] = DateTime.UtcNow;
+            if (!t.Exited[seat]) return;
+            t.Exited[seat] = false;
+            if (!t.Session.PlayerReturned(seat)) t.Session.Touch();
+        }
+
         static void OkeyBotSteps(ServerState state)
         {
             lock (state.Gate)
@@ -184,7 +193,7 @@ namespace GameServer
             {
                 int seat = t.SeatOf(Id(playerId));
                 if (seat < 0) return Text(403, "Bu masada oyuncu değilsin.");
-                t.LastSeen[seat] = DateTime.UtcNow;
+                OkeySeen(t, seat);
                 return OkeyView(t, seat, false, "");
             }));
 
@@ -197,7 +206,7 @@ namespace GameServer
                 {
                     int seat = t.SeatOf(Id(body.playerId));
                     if (seat < 0) return Text(403, "Bu masada oyuncu değilsin.");
-                    t.LastSeen[seat] = DateTime.UtcNow;
+                    OkeySeen(t, seat);
                     string error = "";
                     if (body.action == "botyes" || body.action == "botno")
                     {
