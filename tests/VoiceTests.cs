@@ -19,7 +19,8 @@ namespace Tests
     /// <summary>
     /// Voice chat in online backgammon matches against the in-process server: this client enters its match from
     /// the group lobby (or from a random search) and GameVivoxVoiceController takes it from there; the other
-    /// player acts through plain HTTP and hub calls, and through the Vivox stand-in for its place in the channel.
+    /// player acts through plain HTTP and hub calls, and takes its place in the channel through the server stand-in's
+    /// voice channels, as its own client's Vivox stand-in would.
     /// </summary>
     public class VoiceTests : IDisposable
     {
@@ -68,12 +69,16 @@ namespace Tests
             TestKit.Press("MicrophoneButton");
             Assert.False(VivoxService.Instance.IsInputDeviceMuted);
 
-            // The other player takes voice too (its own lease puts it on the server's roster) and enters the channel;
-            // the list drops down from the panel's header.
+            // This client is in the channel that every client reaches, under the voice id of its login.
+            string members = "/vivox/channels/" + channel;
+            Assert.Contains(AuthenticationService.Instance.PlayerId, MemberIds(members));
+
+            // The other player takes voice too (its own lease puts it on the server's roster) and joins the channel as
+            // its client would; the list drops down from the panel's header.
             // Someone in the channel without a lease from the server is not on the roster and not listed.
-            VivoxStandIn.AddRemoteParticipant(channel, "stranger-voice", "Yabancı");
+            Post(members + "/join", new { playerId = "stranger-voice", displayName = "Yabancı" });
             Post("/api/voice/token", new { playerId = other.id, matchId, voicePlayerId = "ece-voice", action = "join" }, other.token);
-            var ece = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
+            Post(members + "/join", new { playerId = "ece-voice", displayName = "Ece" });
             var grid = Named<RectTransform>("ParticipantGrid");
             Assert.True(Engine.RunUntil(() => grid.childCount > 0 && grid.GetChild(0).Find("Name").GetComponent<TMP_Text>().text == "Ece", 10), "the participant is not listed");
             Assert.Equal(1, grid.childCount);
@@ -84,6 +89,7 @@ namespace Tests
             Assert.Equal("KİŞİLER (1)", Named<Button>("ParticipantsButton").GetComponentInChildren<TMP_Text>().text);
 
             // Speaking lights the row.
+            var ece = Participant(channel, "ece-voice");
             var light = row.Find("Speaking").GetComponent<Image>();
             var silent = light.color;
             VivoxStandIn.SetSpeech(ece, true, 0.8);
@@ -92,14 +98,17 @@ namespace Tests
             // Muting her is local, and holds when she leaves and comes back.
             TestKit.Press(row.Find("MuteButton").GetComponent<Button>());
             Assert.True(ece.IsMuted);
-            VivoxStandIn.RemoveRemoteParticipant(ece);
-            var back = VivoxStandIn.AddRemoteParticipant(channel, "ece-voice", "Ece");
-            Assert.True(back.IsMuted);
+            Post(members + "/leave", new { playerId = "ece-voice" });
+            Assert.True(Engine.RunUntil(() => Participant(channel, "ece-voice") == null, 5), "her leaving is not seen");
+            Post(members + "/join", new { playerId = "ece-voice", displayName = "Ece" });
+            Assert.True(Engine.RunUntil(() => Participant(channel, "ece-voice") != null, 5), "her return is not seen");
+            Assert.True(Participant(channel, "ece-voice").IsMuted);
 
-            // Leaving the game scene leaves the channel and gives the lease back.
+            // Leaving the game scene leaves the channel, for the others too, and gives the lease back.
             TestKit.Load("MainMenu");
             Assert.True(Engine.RunUntil(() => !HasLease(me.id, matchId), 10), "the lease was not released");
             Assert.False(VivoxService.Instance.ActiveChannels.ContainsKey(channel));
+            Assert.DoesNotContain(AuthenticationService.Instance.PlayerId, MemberIds(members));
         }
 
         [Fact]
@@ -228,6 +237,14 @@ namespace Tests
             lock (server.Gate)
                 return server.VoiceLeases.Values.Any(l => l.PlayerId == Guid.Parse(playerId) && l.MatchId == Guid.Parse(matchId));
         }
+
+        /// <summary>This client's participant of that voice id in the channel, or null.</summary>
+        static VivoxParticipant Participant(string channel, string voiceId) =>
+            VivoxService.Instance.ActiveChannels.TryGetValue(channel, out var members) ? members.FirstOrDefault(p => p.PlayerId == voiceId) : null;
+
+        /// <summary>The voice ids that the server stand-in has in the channel.</summary>
+        static IEnumerable<string> MemberIds(string members) =>
+            Get(members).json.GetProperty("members").EnumerateArray().Select(m => m.GetProperty("playerId").GetString()).ToList();
 
         static Member Register(string name) => TestHttp.Register(name, "voice-test");
 

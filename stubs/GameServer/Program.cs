@@ -57,6 +57,7 @@ namespace GameServer
             MapKing(app);
             MapOkey(app);
             MapVoice(app);
+            MapVoiceChannels(app);
         }
 
         static partial void MapAccounts(WebApplication app);
@@ -66,6 +67,7 @@ namespace GameServer
         static partial void MapKing(WebApplication app);
         static partial void MapOkey(WebApplication app);
         static partial void MapVoice(WebApplication app);
+        static partial void MapVoiceChannels(WebApplication app);
     }
 
     /// <summary>All of the server's state, in memory; each area adds its own part in its own file.</summary>

@@ -2,13 +2,20 @@
 // com.unity.services.core, .authentication and .vivox). Plain and in memory, no audio: initialisation,
 // anonymous sign-in with a player id, Vivox login and channel join that ask the registered
 // IVivoxTokenProvider for a token as the service does, participants reported through the added/removed
-// events, mute calls that change state. Only the members src calls, the service's own state readers and
-// LogoutAsync that tests use, and VivoxStandIn (below), by which a test plays the other people in a channel.
+// events, mute calls that change state. Channel membership is shared by every client of a run: it is kept by the
+// server stand-in (stubs/GameServer/VoiceChannels.cs, at GAME_SERVER_URL), where a client joins and leaves with
+// the identity its login gives, and polls the members of its channels twice a second to report others coming and
+// going. Only the members src calls, the service's own state readers and LogoutAsync that tests use, and
+// VivoxStandIn (below), by which a test reads what the service was asked and sets a participant's speech.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Unity.Services.Core
 {
@@ -153,13 +160,14 @@ namespace Unity.Services.Vivox
 
     internal sealed class VivoxServiceStandIn : IVivoxService
     {
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         private IVivoxTokenProvider tokenProvider;
         private bool initialized;
+        private bool polling;
         private string userUri;
+        private string playerId;
         private string displayName;
         internal readonly Dictionary<string, List<VivoxParticipant>> Channels = new Dictionary<string, List<VivoxParticipant>>();
-        /// <summary>Others already in a channel this client has not joined yet (the test's side).</summary>
-        internal readonly Dictionary<string, List<VivoxParticipant>> Waiting = new Dictionary<string, List<VivoxParticipant>>();
         internal readonly List<string> TokenActions = new List<string>();
 
         public bool IsLoggedIn { get; private set; }
@@ -190,6 +198,7 @@ namespace Unity.Services.Vivox
             var uri = "sip:." + Option("issuer") + "." + AuthenticationService.Instance.PlayerId + ".@" + Option("domain");
             await RequestTokenAsync("login", null, uri);
             userUri = uri;
+            playerId = AuthenticationService.Instance.PlayerId;
             displayName = options?.DisplayName ?? AuthenticationService.Instance.PlayerId;
             IsLoggedIn = true;
         }
@@ -199,37 +208,76 @@ namespace Unity.Services.Vivox
             if (!IsLoggedIn)
                 throw new InvalidOperationException("Vivox is not logged in.");
             await RequestTokenAsync("join", "sip:confctl-g-" + Option("issuer") + "." + channelName + "@" + Option("domain"), userUri);
-            var members = new List<VivoxParticipant>
-            {
-                new VivoxParticipant(channelName, AuthenticationService.Instance.PlayerId, displayName, true)
-            };
-            if (Waiting.TryGetValue(channelName, out var others))
-                members.AddRange(others);
-            Channels[channelName] = members;
-            foreach (var member in members)
-                ParticipantAddedToChannel?.Invoke(member);
+            var members = await SendAsync(HttpMethod.Post, channelName, "/join");
+            Channels.TryAdd(channelName, new List<VivoxParticipant>());
+            Apply(channelName, members);
+            if (!polling)
+                Poll();
         }
 
         public Task LeaveChannelAsync(string channelName)
         {
-            if (Channels.TryGetValue(channelName, out var members))
-            {
-                Channels.Remove(channelName);
-                foreach (var member in members)
-                    ParticipantRemovedFromChannel?.Invoke(member);
-            }
-            return Task.CompletedTask;
+            if (!Channels.Remove(channelName, out var members))
+                return Task.CompletedTask;
+            foreach (var member in members)
+                ParticipantRemovedFromChannel?.Invoke(member);
+            return SendAsync(HttpMethod.Post, channelName, "/leave");
         }
 
-        public async Task LogoutAsync()
+        public Task LogoutAsync()
         {
-            foreach (var channelName in Channels.Keys.ToList())
-                await LeaveChannelAsync(channelName);
+            var leaving = Channels.Keys.ToList().Select(LeaveChannelAsync).ToList();
             IsLoggedIn = false;
+            return Task.WhenAll(leaving);
         }
 
-        internal void RaiseAdded(VivoxParticipant participant) => ParticipantAddedToChannel?.Invoke(participant);
-        internal void RaiseRemoved(VivoxParticipant participant) => ParticipantRemovedFromChannel?.Invoke(participant);
+        /// <summary>Reports the differences between this client's members of the channel and the server's.</summary>
+        private void Apply(string channelName, JArray members)
+        {
+            if (!Channels.TryGetValue(channelName, out var known))
+                return;
+            var ids = members.Select(m => (string)m["playerId"]).ToList();
+            foreach (var gone in known.Where(p => !ids.Contains(p.PlayerId)).ToList())
+            {
+                known.Remove(gone);
+                ParticipantRemovedFromChannel?.Invoke(gone);
+            }
+            foreach (var member in members.Where(m => known.All(p => p.PlayerId != (string)m["playerId"])))
+            {
+                var participant = new VivoxParticipant(channelName, (string)member["playerId"], (string)member["displayName"],
+                    (string)member["playerId"] == playerId);
+                known.Add(participant);
+                ParticipantAddedToChannel?.Invoke(participant);
+            }
+        }
+
+        /// <summary>On the main thread while this client is in a channel: the members of each, twice a second.</summary>
+        private async void Poll()
+        {
+            polling = true;
+            while (Channels.Count > 0)
+            {
+                await Task.Delay(500);
+                foreach (var channelName in Channels.Keys.ToList())
+                {
+                    try { Apply(channelName, await SendAsync(HttpMethod.Get, channelName, "")); }
+                    catch (Exception exception) { UnityEngine.Debug.LogWarning("Vivox stand-in: " + exception.Message); }
+                }
+            }
+            polling = false;
+        }
+
+        /// <summary>A request to the server stand-in's channel members (off the main thread); the members it answers.</summary>
+        private async Task<JArray> SendAsync(HttpMethod method, string channelName, string action)
+        {
+            var request = new HttpRequestMessage(method, Environment.GetEnvironmentVariable("GAME_SERVER_URL")?.TrimEnd('/')
+                + "/vivox/channels/" + Uri.EscapeDataString(channelName) + action);
+            if (method == HttpMethod.Post)
+                request.Content = new StringContent(JsonConvert.SerializeObject(new { playerId, displayName }), Encoding.UTF8, "application/json");
+            using var response = await Http.SendAsync(request).ConfigureAwait(false);
+            response.EnsureSuccessStatusCode();
+            return JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false))["members"] as JArray ?? new JArray();
+        }
 
         public void MuteInputDevice() => IsInputDeviceMuted = true;
         public void UnmuteInputDevice() => IsInputDeviceMuted = false;
@@ -252,37 +300,11 @@ namespace Unity.Services.Vivox
             UnityServices.Options.Values.TryGetValue("com.unity.services.vivox." + name, out var value) ? value as string : null;
     }
 
-    /// <summary>Stand-in control for tests: other people in a voice channel, and what the service was asked.</summary>
+    /// <summary>Stand-in control for tests: what the service was asked, and a participant's speech.</summary>
     public static class VivoxStandIn
     {
         /// <summary>The actions ("login", "join") for which a token was fetched, in order.</summary>
         public static IReadOnlyList<string> TokenActions => VivoxService.Service.TokenActions;
-
-        /// <summary>Someone else enters the channel; reported at once if this client is in it, else on join.</summary>
-        public static VivoxParticipant AddRemoteParticipant(string channelName, string playerId, string displayName)
-        {
-            var participant = new VivoxParticipant(channelName, playerId, displayName, false);
-            var service = VivoxService.Service;
-            if (!service.Waiting.TryGetValue(channelName, out var waiting))
-                service.Waiting[channelName] = waiting = new List<VivoxParticipant>();
-            waiting.Add(participant);
-            if (service.Channels.TryGetValue(channelName, out var members))
-            {
-                members.Add(participant);
-                service.RaiseAdded(participant);
-            }
-            return participant;
-        }
-
-        /// <summary>Someone else leaves the channel.</summary>
-        public static void RemoveRemoteParticipant(VivoxParticipant participant)
-        {
-            var service = VivoxService.Service;
-            if (service.Waiting.TryGetValue(participant.ChannelName, out var waiting))
-                waiting.Remove(participant);
-            if (service.Channels.TryGetValue(participant.ChannelName, out var members) && members.Remove(participant))
-                service.RaiseRemoved(participant);
-        }
 
         /// <summary>Speech as the service would detect it for that participant.</summary>
         public static void SetSpeech(VivoxParticipant participant, bool speaking, double energy)
