@@ -122,6 +122,7 @@ namespace Tests
             // The server drops the lease; the heartbeat 30 s after the join is refused and voice goes off.
             lock (server.Gate) server.VoiceLeases.Remove(Lease(me.id, matchId).LeaseId);
             Assert.True(Engine.RunUntil(() => !VivoxService.Instance.ActiveChannels.ContainsKey(channel), 45), "voice stayed on");
+            Engine.Run(0.5);                                                   // the leave at the voice service completes
             Assert.True(VivoxService.Instance.IsInputDeviceMuted);
 
             // From then on the microphone button no longer opens the input.
