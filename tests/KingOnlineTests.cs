@@ -323,8 +323,10 @@ namespace Tests
         [Fact]
         public void KingMainMenu_StoredMatch_EndingProposedAcceptedRejected_ThenContinued()
         {
+            server.KingTrickShowSeconds = 0.05;
             var (ids, tokens, groupId) = Players(4);
             string matchId = StartedMatch(ids, groupId);
+            Post($"/api/king-matches/{matchId}/contract", new { playerId = ids[StateFor(matchId, ids[0]).selectorSeat], contract = 6, trumpSuit = 1 });
             StoreKingMatch(ids[0], tokens[0], matchId);
             TestKit.Load("KingMainMenu");
             var menu = Object.FindFirstObjectByType<KingMainMenuController>().transform;
@@ -362,7 +364,7 @@ namespace Tests
             Assert.Equal(0, game.LatestState.playerSeat);
             Assert.False(game.LatestState.isCancelled);
 
-            // MENÜ leaves the table; the menu and DEVAM ET ask for the match again, so no screen keeps this player as gone.
+            // MENÜ leaves the table; neither the menu's polls nor DEVAM ET bring this player back.
             TestKit.Press(ButtonAt(game.transform, "BackButton"));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
             menu = Object.FindFirstObjectByType<KingMainMenuController>().transform;
@@ -371,13 +373,62 @@ namespace Tests
             TestKit.Press(continueButton);
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingGame" &&
                 (game = Object.FindFirstObjectByType<KingGameController>()) != null && game.LatestState?.participants != null, 10));
-            Assert.Empty(game.LatestState.exitedPlayers);
+            Assert.Equal(ids[0], StateFor(matchId, ids[1]).exitedPlayers.Single().playerId);
+
+            // The others play over HTTP until this player's turn; a card from the hand is the return.
+            Assert.True(SpinUntil(() =>
+            {
+                var now = StateFor(matchId, ids[0]);
+                var mover = now.currentPlayerSeat > 0 ? StateFor(matchId, ids[now.currentPlayerSeat]) : null;
+                if (mover?.legalCards.Length > 0) Post($"/api/king-matches/{matchId}/play-card", new { playerId = ids[now.currentPlayerSeat], suit = mover.legalCards[0].suit, rank = mover.legalCards[0].rank });
+                return now.currentPlayerSeat == 0 && now.legalCards.Length > 0;
+            }, 10));
+            var hand = game.transform.Find("LocalHand");
+            Assert.True(Engine.RunUntil(() => game.LatestState.currentPlayerSeat == 0 && game.LatestState.legalCards.Length > 0 &&
+                game.LatestState.hand.Length == hand.Cast<Transform>().Count(c => c.gameObject.activeSelf), 10));
+            Engine.Run(1.5);
+            Assert.NotEmpty(StateFor(matchId, ids[1]).exitedPlayers);
+            var legal = game.LatestState.legalCards[0];
+            TestKit.Press(hand.GetChild(Array.FindIndex(KingLocalMatchTests.Ordered(game.LatestState), c => c.suit == legal.suit && c.rank == legal.rank)).GetComponent<Button>());
+            Assert.True(SpinUntil(() => StateFor(matchId, ids[1]).exitedPlayers.Length == 0, 5));
+
+            // Another player's table no longer warns of the exit.
+            StoreKingMatch(ids[1], tokens[1], matchId);
+            TestKit.Load("KingGame");
+            Assert.True(Engine.RunUntil(() => (game = Object.FindFirstObjectByType<KingGameController>()).LatestState?.participants != null, 10));
+            Engine.Run(1.5);
             Assert.False(game.transform.Find("DisconnectWarningPanel")?.gameObject.activeSelf ?? false);
-            Assert.Empty(StateFor(matchId, ids[1]).exitedPlayers);
 
             // A later leave by another player is the first exit: the match goes on.
             Post($"/api/king-matches/{matchId}/leave", new { playerId = ids[1], reason = "explicit" });
             Assert.False(StateFor(matchId, ids[2]).isCancelled);
+        }
+
+        [Fact]
+        public void KingMainMenu_FirstLeaverWaitsThere_SecondLeaveClosesTheMatch()
+        {
+            var (ids, tokens, groupId) = Players(4);
+            string matchId = StartedMatch(ids, groupId);
+            StoreKingMatch(ids[0], tokens[0], matchId);
+            TestKit.Load("KingGame");
+            var game = Object.FindFirstObjectByType<KingGameController>();
+            Assert.True(Engine.RunUntil(() => game.LatestState?.participants != null, 10));
+
+            // MENÜ, and the King menu polls the match for a few seconds.
+            TestKit.Press(ButtonAt(game.transform, "BackButton"));
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "KingMainMenu", 5));
+            var menu = Object.FindFirstObjectByType<KingMainMenuController>().transform;
+            Assert.True(Engine.RunUntil(() => menu.Find("EndMatchButton")?.gameObject.activeSelf == true, 5));
+            Engine.Run(3);
+
+            // A second leave closes the match; a client at the table shows the notice.
+            Post($"/api/king-matches/{matchId}/leave", new { playerId = ids[1], reason = "explicit" });
+            Assert.True(StateFor(matchId, ids[2]).isCancelled);
+            StoreKingMatch(ids[2], tokens[2], matchId);
+            TestKit.Load("KingGame");
+            game = Object.FindFirstObjectByType<KingGameController>();
+            Assert.True(Engine.RunUntil(() => game.transform.Find("MatchClosedPanel")?.gameObject.activeSelf == true, 10));
+            Assert.StartsWith("İKİ OYUNCU OYUNDAN AYRILDI", game.transform.Find("MatchClosedPanel/Message").GetComponent<TMP_Text>().text);
         }
 
         [Theory]

@@ -1,7 +1,8 @@
 // Stand-in for the game's server, King area: every online King match runs on the project's own
 // KingLocalMatch (its BuildState is the snapshot, SelectContract/PlayCard the moves); this file adds
 // the players' ids, the end and rematch votes, leaving and coming back, and the endpoints under
-// /api/king-matches.
+// /api/king-matches. A player who left is back only when they act at the table again (a contract or
+// a card): the King menu polls the same initial-state as the game screen, so asking for it is no return.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -151,13 +152,11 @@ namespace GameServer
                 }
             }
 
-            // A seated player who had left and asks for the match again is back: off the exited list.
             app.MapGet("/api/king-matches/{id}/initial-state", (string id, string playerId) =>
-                WithMatch(id, playerId, false, (m, seat) =>
-                {
-                    if (seat >= 0 && !m.IsOver(DateTime.UtcNow)) m.Exited.RemoveAll(e => e.playerId == m.PlayerIds[seat]);
-                    return KingJson(KingSnapshot(m, KingId(playerId) ?? "", DateTime.UtcNow));
-                }));
+                WithMatch(id, playerId, false, (m, seat) => KingJson(KingSnapshot(m, KingId(playerId) ?? "", DateTime.UtcNow))));
+
+            // A seated player who had left and acts at the table again is back: off the exited list.
+            void Returned(KingServerMatch m, int seat) => m.Exited.RemoveAll(e => e.playerId == m.PlayerIds[seat]);
 
             app.MapPost("/api/king-matches/{id}/contract", async (string id, HttpRequest request) =>
             {
@@ -165,6 +164,7 @@ namespace GameServer
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
                     if (m.Cancelled) return KingText(409, "Maç iptal edildi.");
+                    Returned(m, seat);
                     string error = m.Match.SelectContract(seat, body.contract, body.trumpSuit, DateTime.UtcNow, out bool redealt);
                     return error != null ? KingText(400, error) : KingJson(new { redealt });
                 });
@@ -176,6 +176,7 @@ namespace GameServer
                 return WithMatch(id, body.playerId, true, (m, seat) =>
                 {
                     if (m.Cancelled) return KingText(409, "Maç iptal edildi.");
+                    Returned(m, seat);
                     string error = m.Match.PlayCard(seat, body.suit, body.rank, DateTime.UtcNow, out bool redealt);
                     // A deal voided because every seat took one queen is reported by its reason.
                     return error != null ? KingText(400, error) : KingJson(new { redealt, redealReason = redealt ? "QueensSplitEqually" : "" });
