@@ -121,7 +121,7 @@ public sealed class Board3DView : MonoBehaviour
     }
 
     /// <summary>
-    /// Brand marks: flat textured discs lying on the board, one on each half.
+    /// Brand marks: flat textured plates lying on the board, one on each half.
     /// </summary>
     private Transform[] brandMarks;
     private Material tintedBrand;
@@ -143,21 +143,21 @@ public sealed class Board3DView : MonoBehaviour
         brandMarks = new Transform[xs.Length];
         for (int i = 0; i < xs.Length; i++)
         {
-            GameObject disc = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-            disc.name = "Brand Mark";
-            Collider discCollider = disc.GetComponent<Collider>();
-            if (discCollider != null)
+            GameObject plate = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            plate.name = "Brand Mark";
+            Collider plateCollider = plate.GetComponent<Collider>();
+            if (plateCollider != null)
             {
-                Object.Destroy(discCollider);
+                Object.Destroy(plateCollider);
             }
 
-            disc.layer = board.gameObject.layer;
-            disc.transform.SetParent(board, false);
-            disc.transform.localPosition = new Vector3(Board3DLayout.X(xs[i]), 0.254f, 0f);
+            plate.layer = board.gameObject.layer;
+            plate.transform.SetParent(board, false);
+            plate.transform.localPosition = new Vector3(Board3DLayout.X(xs[i]), 0.254f, 0f);
             // The plate is 1.35 × 1.5 units so the artwork shows whole.
-            disc.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-            disc.transform.localScale = new Vector3(0.27f * 5f, 0.3f * 5f, 1f);
-            MeshRenderer r = disc.GetComponent<MeshRenderer>();
+            plate.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            plate.transform.localScale = new Vector3(0.27f * 5f, 0.3f * 5f, 1f);
+            MeshRenderer r = plate.GetComponent<MeshRenderer>();
             r.sharedMaterial = brand;
             Color32 tint = GameLooks.CurrentTavla.brandTint;
             // An alpha of 0 means no tint, and the shared brand material is kept unchanged.
@@ -167,13 +167,13 @@ public sealed class Board3DView : MonoBehaviour
             }
 
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            brandMarks[i] = disc.transform;
+            brandMarks[i] = plate.transform;
         }
     }
 
     /// <summary>
-    /// Material for the brand disc, with the skin's brand artwork and tint;
-    /// created once and shared by all discs.
+    /// Material for the brand plate, with the skin's brand artwork and tint;
+    /// created once and shared by all plates.
     /// </summary>
     private Material BrandMaterial(Material source, Color32 tint)
     {
@@ -279,7 +279,7 @@ public sealed class Board3DView : MonoBehaviour
                     Mathf.Abs(Mathf.DeltaAngle(uiBoardRoot.localEulerAngles.z, 180f)) < 1f;
         board.localRotation = flip ? Quaternion.Euler(0f, 180f, 0f) : Quaternion.identity;
 
-        // Brand discs turn with the board.
+        // Brand plates turn with the board.
         if (brandMarks != null)
         {
             Quaternion brand = (flip ? Quaternion.Euler(0f, 180f, 0f) : Quaternion.identity) *
