@@ -76,6 +76,7 @@ public class BoardSetup : MonoBehaviour
     }
 
     private Coroutine remoteBoardRoutine;
+    private bool remoteBoardRoutineRunning;
 
     void Awake()
     {
@@ -142,7 +143,9 @@ public class BoardSetup : MonoBehaviour
         if (remoteBoardRoutine != null)
             StopCoroutine(remoteBoardRoutine);
 
-        remoteBoardRoutine = StartCoroutine(AnimateRemoteBoardState(snapshot));
+        remoteBoardRoutineRunning = true;
+        Coroutine routine = StartCoroutine(AnimateRemoteBoardState(snapshot));
+        remoteBoardRoutine = remoteBoardRoutineRunning ? routine : null;
     }
 
     /// <summary>
@@ -202,10 +205,12 @@ public class BoardSetup : MonoBehaviour
         // cannot be planned, such as a missing ID, still forces a full layout.
         if (plans.Count == 0)
         {
-            bool positionsMatch = existingCheckers.All(checker =>
+            bool positionsMatch = existingCheckers.Count == snapshot.checkers.Count &&
+                snapshot.checkers.All(data => existingCheckers.Any(x => x.checkerId == data.checkerId)) &&
+                existingCheckers.All(checker =>
             {
                 CheckerSaveData data = snapshot.checkers.FirstOrDefault(x => x.checkerId == checker.checkerId);
-                return data == null || checker.currentPointName == data.location;
+                return data != null && checker.currentPointName == data.location;
             });
 
             if (positionsMatch)
@@ -214,6 +219,7 @@ public class BoardSetup : MonoBehaviour
                 // Cleared before every exit, because MoveChecker, HitCheckerAtPoint and
                 // BearOffChecker check it to skip their own animations while this one runs.
                 remoteBoardRoutine = null;
+                remoteBoardRoutineRunning = false;
                 yield break;
             }
 
@@ -227,6 +233,7 @@ public class BoardSetup : MonoBehaviour
             ApplySnapshotLayout(snapshot);
 
             remoteBoardRoutine = null;
+            remoteBoardRoutineRunning = false;
             yield break;
         }
 
@@ -252,6 +259,7 @@ public class BoardSetup : MonoBehaviour
         Debug.Log("Kimlikli pul animasyonu tamamlandı. Hareket eden pul: " + plans.Count);
 
         remoteBoardRoutine = null;
+        remoteBoardRoutineRunning = false;
     }
 
     /// <summary>
@@ -771,10 +779,10 @@ public class BoardSetup : MonoBehaviour
         topChecker.Init("BAR", topChecker.checkerColor);
 
         Vector3 targetWorldPosition = topChecker.transform.position;
-        topChecker.transform.position = checkerStartWorldPosition;
 
         if (remoteBoardRoutine == null)
         {
+            topChecker.transform.position = checkerStartWorldPosition;
             StartCoroutine(AnimateCheckerToPosition(topChecker.transform, checkerStartWorldPosition, targetWorldPosition, false));
         }
 

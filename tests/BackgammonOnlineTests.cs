@@ -156,6 +156,21 @@ namespace Tests
             other.Hub.InvokeAsync("NewHandDiceForMatch", matchId, other.Guid).Wait();
             Assert.True(RunUntil(() => Game.CurrentDie1 > 0 && Game.CurrentTurn == CheckerColor.White, 10));
 
+            // The other player's board comes live and again as its snapshot; this client's hit then takes the
+            // white checker to its bar, not left where it stood.
+            string blots = JsonUtility.ToJson(Position("W:P18:1,W:P19:1,W:P20:1,W:P21:1,W:P22:1,W:P23:1,W:P12:9,B:P24:15", CheckerColor.White, 1, 2));
+            other.Hub.InvokeAsync("SendLiveBoardStateForMatch", matchId, other.Guid, blots).Wait();
+            Assert.True(RunUntil(() => CheckersOn(Point(24)).Count == 15, 10), "the live board was not shown");
+            other.Hub.InvokeAsync("SendBoardSnapshotForMatch", matchId, other.Guid, blots).Wait();
+            other.Hub.InvokeAsync("EndTurnForMatch", matchId, other.Guid).Wait();
+            Assert.True(RunUntil(() => Game.IsLocalPlayersTurn() && Game.CurrentDie1 > 0, 10), "no turn after the blots");
+            Assert.True(MakeAnyMove(CheckerColor.Black));
+            var hit = Assert.Single(CheckersOn(Board.whiteBar));
+            Assert.True(RunUntil(() => hit.GetComponent<RectTransform>().anchoredPosition.magnitude < 1f, 5), "the hit checker stayed on its point");
+            while (Game.HasAvailableMoveDie() && MakeAnyMove(CheckerColor.Black)) { }
+            Press("AcceptButton");
+            Assert.True(RunUntil(() => Game.CurrentTurn == CheckerColor.White && Game.CurrentDie1 > 0, 10));
+
             // With every black checker home, this client bears off by dragging a checker to its bear-off area.
             string home = JsonUtility.ToJson(Position("W:P19:15,B:P01:15", CheckerColor.White, 1, 2));
             other.Hub.InvokeAsync("SendBoardSnapshotForMatch", matchId, other.Guid, home).Wait();
