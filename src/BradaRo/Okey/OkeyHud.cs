@@ -184,7 +184,11 @@ namespace BradaRo.Okey
             }
         }
 
-        public void SetStatus(string text) => status.text = text;
+        public void SetStatus(string text)
+        {
+            status.text = text;
+            status.transform.parent.gameObject.SetActive(!string.IsNullOrEmpty(text));
+        }
 
         public void SetInfo(string text)
         {
