@@ -113,6 +113,8 @@ public class Checker : MonoBehaviour, IPointerClickHandler, IBeginDragHandler, I
 
     public void OnEndDrag(PointerEventData eventData)
     {
+        wasDragged = false;
+
         if (!dragAllowed)
         {
             if (checkerImage != null)
@@ -204,8 +206,8 @@ BoardSetup.Instance.GetClosestPointName(worldPos);
         if (!GameController.Instance.IsLocalPlayersTurn())
             return;
 
-        // The flag is cleared by this click only when the click passes the three checks above, so
-        // an early return here leaves it set until a later click.
+        // The flag is set only between the start and the end of a drag, so a click from that
+        // gesture is ignored here and a later tap is not.
         if (wasDragged)
         {
             wasDragged = false;

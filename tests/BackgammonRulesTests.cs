@@ -71,12 +71,15 @@ namespace Tests
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P11", "P10", 0)]
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P16", "P16", 0)]
         [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "TAP", "P16", 0)]
+        // A refused drag leaves the next tap its move.
+        [InlineData("W:P10:1,W:OFF:14,B:P17:2,B:P05:13", 6, 1, "P10", "P11 TAP", "P16", 0)]
         public void ACheckerDraggedOrTapped_MovesOnlyWhereTheRulesAllow(string stacks, int die1, int die2, string from, string to, string endsOn, int blackOnBar)
         {
             SetUp(stacks, die1, die2);
             var checker = Top(from, CheckerColor.White);
-            if (to == "TAP") checker.OnPointerClick(null);
-            else Drag(checker, to);
+            foreach (string step in to.Split(' '))
+                if (step == "TAP") checker.OnPointerClick(null);
+                else Drag(checker, step);
             Assert.Equal(endsOn, checker.currentPointName);
             Assert.Equal(blackOnBar, CheckersOn(Board.blackBar).Count);
             Assert.Equal(30, AllCheckers());
