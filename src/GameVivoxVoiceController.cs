@@ -233,7 +233,12 @@ public sealed class GameVivoxVoiceController : MonoBehaviour
         VivoxService.Instance.ParticipantRemovedFromChannel += OnParticipantRemoved;
 
         await VivoxService.Instance.JoinGroupChannelAsync(channelName, ChatCapability.AudioOnly);
-        cancellationToken.ThrowIfCancellationRequested();
+        if (cancellationToken.IsCancellationRequested)
+        {
+            // The controller was destroyed while the join was pending, so the channel is left here.
+            await VivoxService.Instance.LeaveChannelAsync(channelName);
+            cancellationToken.ThrowIfCancellationRequested();
+        }
         // This flag is set only after the join. Every handler that touches the input device checks
         // it, so nothing changes the device before the channel exists.
         voiceStarted = true;
