@@ -77,7 +77,7 @@ public static class PushDeviceApi
                 web.downloadHandler.text);
             // A successful reply whose body fails to parse still reports success, with badge 0 and
             // an empty id list.
-            completed?.Invoke(true,
+            completed?.Invoke(response == null || response.success,
                               response != null ? response.badgeCount : 0,
                               response != null && response.activeChallengeIds != null
                                   ? response.activeChallengeIds
