@@ -176,12 +176,13 @@ public class ServerConnection : MonoBehaviour
             return Task.CompletedTask;
         };
 
-        // Reconnected runs on a SignalR thread; RestoreAfterReconnectAsync only touches Unity
-        // objects through Enqueue.
-        connection.Reconnected += async connectionId =>
+        // Reconnected runs on a SignalR thread, so RestoreAfterReconnectAsync is queued to the
+        // main thread, where it can read PlayerPrefs and the device id.
+        connection.Reconnected += connectionId =>
         {
             Debug.Log("SignalR yeniden bağlandı: " + connectionId);
-            await RestoreAfterReconnectAsync();
+            Enqueue(() => _ = RestoreAfterReconnectAsync());
+            return Task.CompletedTask;
         };
 
         // The connection is captured so the Closed handler can tell whether it still belongs to
@@ -383,9 +384,9 @@ public class ServerConnection : MonoBehaviour
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 timeout.CancelAfter(TimeSpan.FromSeconds(10));
                 await connection.StartAsync(timeout.Token);
-                await RestoreAfterReconnectAsync();
-                // Only a successful start and restore ends the loop; a failure in either keeps it
-                // retrying.
+                Enqueue(() => _ = RestoreAfterReconnectAsync());
+                // Only a successful start ends the loop, and a failed start keeps it retrying; the
+                // restore then runs on the main thread.
                 break;
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
