@@ -80,7 +80,6 @@ namespace UnityEngine
 
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {
-            bool engine = IsEngineType(src.GetType());
             foreach (var f in Fields(src.GetType()))
             {
                 if (!Serialized(f, IsEngineType(f.DeclaringType))) continue;

@@ -12,10 +12,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
-    /// <summary>
-    /// Runtime listeners (AddListener) are not copied by Instantiate and RemoveAllListeners clears them;
-    /// persistent ones (the scene file's wiring) are copied and stay, as in Unity.
-    /// </summary>
     /// <summary>A listener as the scene file stores it: a target object and a public method name.</summary>
     [Serializable]
     public partial class PersistentCall
