@@ -59,8 +59,7 @@ namespace Player
 
             var contracts = SceneKit.Panel("ContractPanel", content);
             SceneKit.Text("Title", contracts, "OYUN SEÇ");
-            string[] buttons = { "NoTricks", "NoHearts", "NoQueens", "NoMen", "LastTwo", "Rifki", "Trump" };
-            foreach (var name in buttons)
+            foreach (var name in new[] { "NoTricks", "NoHearts", "NoQueens", "NoMen", "LastTwo", "Rifki", "Trump" })
                 SceneKit.Wire(SceneKit.Button(name, contracts, name), game, "Choose" + name);
             var trumps = SceneKit.Panel("TrumpSuitPanel", content);
             foreach (var suit in new[] { "Clubs", "Diamonds", "Hearts", "Spades" })
