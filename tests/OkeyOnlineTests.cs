@@ -103,7 +103,7 @@ namespace Tests
             Assert.Equal(new[] { 2, 3 }, View().guests);
 
             // The full table takes nobody else.
-            Assert.Equal(404, Send(HttpMethod.Post, "/api/groups/challenges/join", new { challengeId, playerId = late }).Item1);
+            Assert.Equal(404, Send(HttpMethod.Post, "/api/groups/challenges/join", new { challengeId, playerId = late }).status);
 
             // Seat 1 is on turn: a discard from this player is refused with the server's code.
             Assert.Equal(1, View().current);
@@ -353,7 +353,7 @@ namespace Tests
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "GameSelection", 10));
 
             // A search with a session the server does not know is refused.
-            Assert.Equal(401, Send(HttpMethod.Post, "/api/okey-random/search", new { playerId = me, variant = 0 }, "unknown").Item1);
+            Assert.Equal(401, Send(HttpMethod.Post, "/api/okey-random/search", new { playerId = me, variant = 0 }, "unknown").status);
         }
     }
 }
