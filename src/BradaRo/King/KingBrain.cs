@@ -67,11 +67,11 @@ namespace BradaRo.King
                     excluded[seat] |= KingSim.Suit[lead];
                     if (contract == 6 && suit != trump) excluded[seat] |= KingSim.Suit[trump];
                     if (contract == 1 && suit != 2) excluded[seat] |= KingSim.Suit[2];
-                    if (contract == 2 && rank != 10) excluded[seat] |= 563018681287680UL;
-                    if (contract == 3 && rank != 9 && rank != 11) excluded[seat] |= 1407546703219200UL;
+                    if (contract == 2 && rank != 10) excluded[seat] |= KingSim.Queens;
+                    if (contract == 3 && rank != 9 && rank != 11) excluded[seat] |= KingSim.Men;
                     if (contract == 5)
                     {
-                        if (bit != 37) excluded[seat] |= 137438953472UL;
+                        if (bit != KingSim.KingOfHearts) excluded[seat] |= 137438953472UL;
                         if (suit != 2) excluded[seat] |= KingSim.Suit[2];
                     }
                 }
@@ -99,7 +99,7 @@ namespace BradaRo.King
             }
             // Unseen cards are the 52-card deck (low 52 bits) minus the own hand and every card
             // already played.
-            ulong unknown = 0x000FFFFFFFFFFFFFUL & ~own & ~played;
+            ulong unknown = KingSim.All & ~own & ~played;
             // Each opponent still holds 13 cards minus those it has played; our own seat needs
             // none from the deal.
             for (int q = 0; q < 4; q++) need[q] = q == me ? 0 : 13 - playedCount[q];
@@ -273,7 +273,7 @@ namespace BradaRo.King
         public void Evaluate(System.Collections.Generic.List<KingLocalMatch.Card> hand, bool[] available, int worlds,
             out int bestPenalty, out double penaltyEdge, out int bestTrump, out double trumpEdge)
         {
-            ulong own = Mask(hand), unknown = 0x000FFFFFFFFFFFFFUL & ~own;
+            ulong own = Mask(hand), unknown = KingSim.All & ~own;
             for (int i = 0; i < 4; i++) excluded[i] = 0UL;
             for (int i = 0; i < 4; i++) need[i] = i == 0 ? 0 : 13;
             var candidates = new System.Collections.Generic.List<int>(); var suitsList = new System.Collections.Generic.List<int>();
