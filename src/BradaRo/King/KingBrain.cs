@@ -42,7 +42,7 @@ namespace BradaRo.King
             bool anyHeart = false;
             int pen = 0, leader = view.firstLeader, lead = 0, top = -1;
             for (int i = 0; i < 4; i++) { excluded[i] = 0UL; playedCount[i] = 0; }
-            int[] trickSuit = new int[4], trickSeat = new int[4];
+            int[] trickCard = new int[4], trickSeat = new int[4];
             int full = view.history.Count;
             for (int i = 0; i < full; i++)
             {
@@ -87,13 +87,13 @@ namespace BradaRo.King
                 if (suit == 2) anyHeart = true;
                 played |= 1UL << bit;
                 playedCount[seat]++;
-                trickSuit[slot] = bit; trickSeat[slot] = seat;
+                trickCard[slot] = bit; trickSeat[slot] = seat;
                 if (slot == 3)
                 {
                     // In contract 6 any trump in the trick makes trump the winning suit; otherwise
                     // the suit led decides.
-                    int led = trickSuit[0] / 13; if (contract == 6) for (int j = 0; j < 4; j++) if (trickSuit[j] / 13 == trump) led = trump; int winSlot = 0, bestRank = -1;
-                    for (int j = 0; j < 4; j++) { pen += KingSim.PenaltiesIn(contract, trickSuit[j]); if (trickSuit[j] / 13 == led && trickSuit[j] % 13 > bestRank) { bestRank = trickSuit[j] % 13; winSlot = j; } }
+                    int led = trickCard[0] / 13; if (contract == 6) for (int j = 0; j < 4; j++) if (trickCard[j] / 13 == trump) led = trump; int winSlot = 0, bestRank = -1;
+                    for (int j = 0; j < 4; j++) { pen += KingSim.PenaltiesIn(contract, trickCard[j]); if (trickCard[j] / 13 == led && trickCard[j] % 13 > bestRank) { bestRank = trickCard[j] % 13; winSlot = j; } }
                     leader = trickSeat[winSlot];
                 }
             }
@@ -118,16 +118,16 @@ namespace BradaRo.King
             {
                 world.contract = contract; world.trump = trump; world.tricksDone = tricks;
                 world.leader = leader; world.trickCount = n;
-                for (int i = 0; i < n; i++) world.trick[i] = trickSuit[i];
+                for (int i = 0; i < n; i++) world.trick[i] = trickCard[i];
                 world.heartsBroken = anyHeart;
                 world.penaltiesLeft = KingSim.PenaltyCards(contract) - pen;
                 world.cardsLeft = cardsLeftNow;
                 world.score[0] = world.score[1] = world.score[2] = world.score[3] = 0;
                 Deal(unknown, me, world.hand);
                 world.hand[me] = own;
-                for (int o0 = 0; o0 < m; o0++)
+                for (int k = 0; k < m; k++)
                 {
-                    work.CopyFrom(world); work.Play(cand[o0]);
+                    work.CopyFrom(world); work.Play(cand[k]);
                     if (tail)
                     {
                         // In tail mode the current trick is finished by policy first, so the
@@ -138,9 +138,9 @@ namespace BradaRo.King
                         Finish(work, exact);
                         // Example: start 10 and final 40 with weight 0.85 gives 10 + 0.85 * 30 =
                         // 35.5.
-                        sum[o0] += start + FutureWeight * (work.score[me] - start);
+                        sum[k] += start + FutureWeight * (work.score[me] - start);
                     }
-                    else { Finish(work, exact); sum[o0] += work.score[me]; }
+                    else { Finish(work, exact); sum[k] += work.score[me]; }
                 }
             }
             world.hand[me] = own;
@@ -279,8 +279,8 @@ namespace BradaRo.King
             var candidates = new System.Collections.Generic.List<int>(); var suitsList = new System.Collections.Generic.List<int>();
             // A lone heart that is one of these specific cards makes contract 5 not worth
             // offering, so it is skipped.
-            bool noHeart = KingSim.Count(own & KingSim.Suit[2]) == 1 && (own & 412316860416UL) != 0UL;
-            for (int c = 0; c < 6; c++) if (available[c] && !(c == 5 && noHeart)) { candidates.Add(c); suitsList.Add(-1); }
+            bool singletonHeartHonor = KingSim.Count(own & KingSim.Suit[2]) == 1 && (own & 412316860416UL) != 0UL;
+            for (int c = 0; c < 6; c++) if (available[c] && !(c == 5 && singletonHeartHonor)) { candidates.Add(c); suitsList.Add(-1); }
             // Trump contract 6 is evaluated once per suit, each as its own candidate.
             if (available[6]) for (int s = 0; s < 4; s++) { candidates.Add(6); suitsList.Add(s); }
             bestPenalty = -1; bestTrump = -1; penaltyEdge = trumpEdge = double.NegativeInfinity;
@@ -289,17 +289,17 @@ namespace BradaRo.King
             for (int q = 0; q < worlds; q++)
             {
                 Deal(unknown, 0, world.hand); world.hand[0] = own;
-                bool deduceNoHeart = false;
+                bool opponentSingletonHeartHonor = false;
                 for (int seat = 1; seat < 4; seat++)
                 {
                     ulong hearts = world.hand[seat] & KingSim.Suit[2];
-                    if (KingSim.Count(hearts) == 1 && (hearts & 412316860416UL) != 0UL) deduceNoHeart = true;
+                    if (KingSim.Count(hearts) == 1 && (hearts & 412316860416UL) != 0UL) opponentSingletonHeartHonor = true;
                 }
                 for (int c = 0; c < count.Length; c++)
                 {
                     // Contract 5 is not scored in a deal where some opponent holds the same
                     // lone-heart pattern.
-                    if (candidates[c] == 5 && deduceNoHeart) continue;
+                    if (candidates[c] == 5 && opponentSingletonHeartHonor) continue;
                     work.CopyFrom(world); work.contract = candidates[c]; work.trump = suitsList[c];
                     work.tricksDone = 0; work.leader = 0; work.trickCount = 0; work.heartsBroken = false;
                     work.penaltiesLeft = KingSim.PenaltyCards(work.contract); work.cardsLeft = 52;
