@@ -89,17 +89,17 @@ namespace BradaRo.King
                     return -100 * queenRisk + 100;
                 }
                 case 3: {
-                    double lastTrickRisk = 0;
+                    double menRisk = 0;
                     for (int suit = 0; suit < 4; suit++)
                     {
                         var cards = hand.Where(card => card.suit == suit).ToList();
                         double protection = cards.Count(card => card.rank < 11) >= 2 ? 0.6 : 1;
-                        if (cards.Any(card => card.rank == 14)) lastTrickRisk += 0.85 * protection;
-                        if (cards.Any(card => card.rank == 13)) lastTrickRisk += 0.45 * protection;
-                        if (cards.Any(card => card.rank == 12)) lastTrickRisk += 0.35 * protection;
-                        if (cards.Any(card => card.rank == 11) && cards.Count <= 2) lastTrickRisk += 0.25;
+                        if (cards.Any(card => card.rank == 14)) menRisk += 0.85 * protection;
+                        if (cards.Any(card => card.rank == 13)) menRisk += 0.45 * protection;
+                        if (cards.Any(card => card.rank == 12)) menRisk += 0.35 * protection;
+                        if (cards.Any(card => card.rank == 11) && cards.Count <= 2) menRisk += 0.25;
                     }
-                    return -60 * lastTrickRisk + 120;
+                    return -60 * menRisk + 120;
                 }
                 case 4: {
                     int low = hand.Count(card => card.rank <= 6);
