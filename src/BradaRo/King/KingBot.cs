@@ -110,12 +110,12 @@ namespace BradaRo.King
                     return -360 * risk + 90;
                 }
                 default: {
-                    int clubs = Count(hand, 2);
+                    int hearts = Count(hand, 2);
                     double risk;
                     if (hand.Any(card => card.suit == 2 && card.rank == 13))
-                        risk = clubs >= 5 ? 0.15 : clubs == 4 ? 0.3 : clubs == 3 ? 0.5 : 0.8;
+                        risk = hearts >= 5 ? 0.15 : hearts == 4 ? 0.3 : hearts == 3 ? 0.5 : 0.8;
                     else if (hand.Any(card => card.suit == 2 && card.rank == 14))
-                        risk = clubs >= 4 ? 0.25 : 0.45;
+                        risk = hearts >= 4 ? 0.25 : 0.45;
                     else
                         risk = 0.12 + 0.03 * hand.Count(card => card.rank >= 13);
                     return -320 * risk + 80;
