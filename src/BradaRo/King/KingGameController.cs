@@ -1280,11 +1280,11 @@ namespace BradaRo.King
 
             // In the first deal the contract belongs to whoever holds the two of diamonds, not to
             // the server's selector seat. Rank 2 here is the card's face value, not an index.
-            bool hasAceOfDiamonds = System.Array.Exists(
+            bool hasTwoOfDiamonds = System.Array.Exists(
                 state.hand, card => card.suit == Diamonds && card.rank == 2);
             // Spectators can never choose. From deal 2 onward the choice follows selectorSeat.
             bool canChooseContract = !spectating && (state.dealNumber == 1
-                ? hasAceOfDiamonds
+                ? hasTwoOfDiamonds
                 : state.playerSeat == state.selectorSeat);
             highlightedRelativeSeat = RelativeSeat(state.playerSeat, state.selectorSeat);
             SetText(contractText, "OYUN SEÇİLİYOR");
@@ -2524,11 +2524,11 @@ namespace BradaRo.King
             if (localMatch != null)
             {
                 string localError = localMatch.PlayCard(0, card.suit, card.rank,
-                    System.DateTime.UtcNow, out bool played);
+                    System.DateTime.UtcNow, out bool redealt);
                 // In a local match the pending marker is cleared on an error and also after a
                 // successful play. A rejected play must not hide a later card of the same suit and
                 // rank.
-                if (localError != null || played)
+                if (localError != null || redealt)
                 { pendingLocalSuit = -1; pendingLocalRank = -1; }
                 if (localError != null) ShowToast(localError, 2f);
                 RefreshLocalState(letBotsPlay: false);
