@@ -1692,7 +1692,7 @@ namespace BradaRo.King
                         // With the 3D view the top name area is treated as at least 219 wide, so
                         // the row starts clear of it.
                         if (relative == 2 && King3DView.Instance != null)
-                            nameOffset = Mathf.Max(nameOffset, 219f);
+                            nameOffset = Mathf.Max(nameOffset, King3DView.TopFanHalfWidth);
                         stack.anchoredPosition = new Vector2(sourcePosition.x + nameOffset + 12f, top);
                     }
                     else stack.anchoredPosition = new Vector2(
