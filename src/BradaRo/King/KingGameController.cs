@@ -378,7 +378,7 @@ namespace BradaRo.King
         private void RenderRematchPanel(KingInitialStateDto state)
         {
             EnsureRematchPanel();
-            string myId = currentPlayerId.ToString();
+            string myId = currentPlayerId;
             bool localYes = state.rematchYesPlayerIds != null
                 && System.Array.Exists(state.rematchYesPlayerIds, id =>
                 string.Equals(id, myId, System.StringComparison.OrdinalIgnoreCase));
@@ -447,7 +447,7 @@ namespace BradaRo.King
 
         private IEnumerator SendRematchVote(bool accept)
         {
-            var request = new KingRematchVoteRequestDto { playerId = currentPlayerId.ToString(), accept = accept };
+            var request = new KingRematchVoteRequestDto { playerId = currentPlayerId, accept = accept };
             string endpoint = $"{KingMatchesUrl}/{currentMatchId}/rematch-vote";
             using (UnityWebRequest webRequest = new UnityWebRequest(endpoint, "POST"))
             {
