@@ -2100,10 +2100,8 @@ namespace BradaRo.King
                     cardImage.preserveAspect = true;
                     cardImage.color = Color.white;
                 }
-                KingCardDto selectedCard = card;
-                bool selectedCardIsLegal = cardIsLegal;
                 button.onClick.AddListener(() => {
-                    if (selectedCardIsLegal && canPlay) PlayCard(selectedCard, cardObject as RectTransform);
+                    if (cardIsLegal && canPlay) PlayCard(card, cardObject as RectTransform);
                     else ExplainUnavailableCard(state);
                 });
             }
