@@ -55,10 +55,10 @@ namespace BradaRo.King
                 int other = random.Next(index + 1);
                 var temp = cards[index]; cards[index] = cards[other]; cards[other] = temp;
             }
-            var hands = new List<Card>[4];
-            for (int seat = 0; seat < 4; seat++) hands[seat] = new List<Card>(13);
+            var hands = new List<Card>[SeatCount];
+            for (int seat = 0; seat < SeatCount; seat++) hands[seat] = new List<Card>(13);
             // Cards are dealt round-robin, so each of the 4 seats gets exactly 13.
-            for (int index = 0; index < cards.Count; index++) hands[index % 4].Add(cards[index]);
+            for (int index = 0; index < cards.Count; index++) hands[index % SeatCount].Add(cards[index]);
             return hands;
         }
         private void Redeal(int dealNumber, string reason, DateTime now)
@@ -78,7 +78,7 @@ namespace BradaRo.King
         /// Selection rotates one seat per deal. For example, with firstPlayerSeat 2, deal 1 goes to
         /// seat 2, deal 3 to seat 0 and deal 5 to seat 2 again.
         /// </summary>
-        public int SelectorSeat(int dealNumber) => (firstPlayerSeat + dealNumber - 1) % 4;
+        public int SelectorSeat(int dealNumber) => (firstPlayerSeat + dealNumber - 1) % SeatCount;
         private List<Play> DealPlays(int dealNumber)
         {
             List<Play> cards;
@@ -235,7 +235,7 @@ namespace BradaRo.King
                 // If any other seat holds a singleton suit-2 card of rank 13 or 14, the deal is
                 // reshuffled before contract 5 can be stored. The check runs again on the new
                 // hands at the next attempt.
-                for (int playerSeat = 0; playerSeat < 4; playerSeat++)
+                for (int playerSeat = 0; playerSeat < SeatCount; playerSeat++)
                 {
                     if (playerSeat == selectorSeat || !HasSingletonHeartHonor(hands[playerSeat]))
                         continue;
@@ -449,7 +449,7 @@ namespace BradaRo.King
             bool roundComplete = contract != null && IsDealComplete(contract, dealPlays);
             // The next player to act is counted clockwise from the leader of the trick in
             // progress. For example, leader 3 with two cards already down gives seat 1.
-            state.currentPlayerSeat = roundComplete || contract == null ? -1 : (leader + state.currentTrick.Count) % 4;
+            state.currentPlayerSeat = roundComplete || contract == null ? -1 : (leader + state.currentTrick.Count) % SeatCount;
             // Hearts count as broken once any suit-2 card has been played in this deal, whether it
             // was led or discarded.
             bool heartsBroken = dealPlays.Any(play => play.suit == 2);
@@ -464,7 +464,7 @@ namespace BradaRo.King
         /// </summary>
         public static int[] CalculateScores(List<Play> dealPlays, Selection contract)
         {
-            var scores = new int[4];
+            var scores = new int[SeatCount];
             if (contract == null) return scores;
             int tricks = dealPlays.Count / 4;
             for (int trickIndex = 0; trickIndex < tricks; trickIndex++)
@@ -495,7 +495,7 @@ namespace BradaRo.King
         /// </summary>
         public static int[] CalculateTakenCounts(List<Play> dealPlays, Selection contract)
         {
-            var counts = new int[4];
+            var counts = new int[SeatCount];
             if (contract == null) return counts;
             int tricks = dealPlays.Count / 4;
             for (int trickIndex = 0; trickIndex < tricks; trickIndex++)
@@ -518,11 +518,11 @@ namespace BradaRo.King
 
         public int[] TotalScores()
         {
-            var scores = new int[4];
+            var scores = new int[SeatCount];
             foreach (var contract in selections)
             {
                 int[] dealScores = CalculateScores(DealPlays(contract.dealNumber), contract);
-                for (int seat = 0; seat < 4; seat++) scores[seat] += dealScores[seat];
+                for (int seat = 0; seat < SeatCount; seat++) scores[seat] += dealScores[seat];
             }
             return scores;
         }
@@ -557,8 +557,8 @@ namespace BradaRo.King
         private static string Stamp(DateTime time) => time.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
         private OnlineMatchParticipantDto[] Participants()
         {
-            var players = new OnlineMatchParticipantDto[4];
-            for (int seat = 0; seat < 4; seat++) players[seat] = new OnlineMatchParticipantDto
+            var players = new OnlineMatchParticipantDto[SeatCount];
+            for (int seat = 0; seat < SeatCount; seat++) players[seat] = new OnlineMatchParticipantDto
             {
                 playerId = SeatId(seat), displayName = names[seat], seatIndex = seat
             };
@@ -604,7 +604,7 @@ namespace BradaRo.King
             if (IsMatchComplete(now))
             {
                 int best = state.scores.Max();
-                var winners = Enumerable.Range(0, 4).Where(seat => state.scores[seat] == best).ToArray();
+                var winners = Enumerable.Range(0, SeatCount).Where(seat => state.scores[seat] == best).ToArray();
                 state.dealNumber = DealCount; state.isComplete = true;
                 state.winnerSeat = winners.Length == 1 ? winners[0] : -1;
                 state.isDraw = winners.Length != 1;
