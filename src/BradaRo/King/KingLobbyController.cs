@@ -253,7 +253,7 @@ namespace BradaRo.King
             UiFont.Apply(text);
 
             var button = row.GetComponent<Button>();
-            // G3: bu scene runtime King bordo-siyah temasi (satirlar/butonlar burada hesaplaniyor)
+            // bu scene runtime King bordo-siyah temasi (satirlar/butonlar burada hesaplaniyor)
             KingBurgundyTheme.StyleButton(button);
             button.onClick.AddListener(onClick);
         }
