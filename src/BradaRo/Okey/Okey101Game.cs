@@ -421,8 +421,8 @@ namespace BradaRo.Okey
                             // A run slot holding 14 is the ace after the 13, so it is compared as
                             // number 1.
                             int number = meld.Start + i;
-                            int ace = number == 14 ? 1 : number;
-                            if (OkeyTiles.Kind(meld.Color, ace) == effective)
+                            int value = number == 14 ? 1 : number;
+                            if (OkeyTiles.Kind(meld.Color, value) == effective)
                             {
                                 wilds.Add(meld.Tiles[i]);
                                 return new System.Collections.Generic.List<int>() { tile };
@@ -533,21 +533,20 @@ namespace BradaRo.Okey
             }
             System.Collections.Generic.List<int> taken;
             // OkeySwapTiles returns the hand tiles first and puts the meld's wilds in its out
-            // parameter. Here those are named wilds and taken.
-            var wilds = OkeySwapTiles(Current, tile, meldIndex, out taken);
-            if (wilds == null)
+            // parameter. Here those are named handTiles and taken.
+            var handTiles = OkeySwapTiles(Current, tile, meldIndex, out taken);
+            if (handTiles == null)
             {
                 return Okey101Error.DoesNotFit;
             }
             var meld = Melds[meldIndex];
-            var table = Hands[Current];
             // A run or pair swaps one tile for one wild in place, keeping the run's order. A group
             // drops all its wilds, takes the hand tiles, and has its points recomputed as number
             // times count.
             if (meld.Kind != OkeyMeldKind.Set)
             {
                 int idx = meld.Tiles.IndexOf(taken[0]);
-                meld.Tiles[idx] = wilds[0];
+                meld.Tiles[idx] = handTiles[0];
             }
             else
             {
@@ -555,16 +554,16 @@ namespace BradaRo.Okey
                 {
                     meld.Tiles.Remove(wild);
                 }
-                meld.Tiles.AddRange(wilds);
+                meld.Tiles.AddRange(handTiles);
                 meld.Points = meld.Number * meld.Tiles.Count;
             }
-            foreach (int wild in wilds)
+            foreach (int wild in handTiles)
             {
-                table.Remove(wild);
+                hand.Remove(wild);
             }
             foreach (int picked in taken)
             {
-                table.Add(picked);
+                hand.Add(picked);
                 int owner;
                 // A wild with no recorded placer is credited to the meld's owner. With several
                 // wilds, the last one taken wins.
@@ -583,8 +582,7 @@ namespace BradaRo.Okey
             }
             foreach (var meld in Melds)
             {
-                bool pairOnly;
-                if (OkeyMeldRules.CanLayOff(meld, tile, OkeyKind, out pairOnly))
+                if (OkeyMeldRules.CanLayOff(meld, tile, OkeyKind, out _))
                 {
                     return true;
                 }
