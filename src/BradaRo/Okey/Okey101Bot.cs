@@ -6,9 +6,9 @@ namespace BradaRo.Okey
     {
         public static bool WantsDiscard(Okey101Game game, int player)
         {
-            int channel = game.AvailableDiscard();
+            int tile = game.AvailableDiscard();
 
-            if (channel < 0)
+            if (tile < 0)
             {
                 return false;
             }
@@ -23,9 +23,7 @@ namespace BradaRo.Okey
             {
                 foreach (OkeyTableMeld meld in game.Melds)
                 {
-                    bool slot;
-
-                    if (OkeyMeldRules.CanLayOff(meld, channel, kind, out slot))
+                    if (OkeyMeldRules.CanLayOff(meld, tile, kind, out _))
                     {
                         return true;
                     }
@@ -33,7 +31,7 @@ namespace BradaRo.Okey
             }
 
             // The discard is added to a copy so the real hand is left untouched.
-            List<int> hypothetical = new List<int>(hand) {channel};
+            List<int> hypothetical = new List<int>(hand) {tile};
 
             if (opened == Okey101Open.Melds)
             {
@@ -41,14 +39,14 @@ namespace BradaRo.Okey
 
                 // Taking is only worth it if the tile ends up in a meld and at least one loose
                 // tile remains to discard afterwards.
-                return InMelds(arrangement, channel) && arrangement.Loose.Count >= 1;
+                return InMelds(arrangement, tile) && arrangement.Loose.Count >= 1;
             }
 
             if (opened == Okey101Open.Pairs)
             {
                 foreach (List<int> pair in FindPairs(hypothetical, kind))
                 {
-                    if (pair.Contains(channel))
+                    if (pair.Contains(tile))
                     {
                         return true;
                     }
@@ -66,7 +64,7 @@ namespace BradaRo.Okey
 
             OkeyArrangement pooled = OkeyHandSolver.BestArrangement(hypothetical, kind, false, true);
 
-            return pooled.Points >= 101 && InMelds(pooled, channel) && pooled.Loose.Count >= 1;
+            return pooled.Points >= 101 && InMelds(pooled, tile) && pooled.Loose.Count >= 1;
         }
 
         private static bool InMelds(OkeyArrangement arrangement, int tile)
@@ -254,7 +252,7 @@ namespace BradaRo.Okey
 
                     for (int index = 0; index < game.Melds.Count; index++)
                     {
-                        if (OkeyMeldRules.CanLayOff(game.Melds[index], tile, kind, out bool slot))
+                        if (OkeyMeldRules.CanLayOff(game.Melds[index], tile, kind, out _))
                         {
                             bestTile = tile;
                             bestMeld = index;
