@@ -57,14 +57,14 @@ namespace BradaRo.Okey
 
             // A hand that already reaches 101 without the discard has no reason to take it before
             // opening.
-            if (OkeyHandSolver.BestArrangement(hand, kind, false, true).Points >= 101)
+            if (OkeyHandSolver.BestArrangement(hand, kind, false, true).Points >= Okey101Game.OpenThreshold)
             {
                 return false;
             }
 
             OkeyArrangement pooled = OkeyHandSolver.BestArrangement(hypothetical, kind, false, true);
 
-            return pooled.Points >= 101 && InMelds(pooled, tile) && pooled.Loose.Count >= 1;
+            return pooled.Points >= Okey101Game.OpenThreshold && InMelds(pooled, tile) && pooled.Loose.Count >= 1;
         }
 
         private static bool InMelds(OkeyArrangement arrangement, int tile)
@@ -155,14 +155,14 @@ namespace BradaRo.Okey
             {
                 OkeyArrangement arrangement = OkeyHandSolver.BestArrangement(hand, kind, false, true);
 
-                if (arrangement.Points >= 101)
+                if (arrangement.Points >= Okey101Game.OpenThreshold)
                 {
                     List<List<int>> groups = ToGroups(arrangement);
                     // Trimming can drop a whole group, so the points are counted again below and
                     // the opening is abandoned if they fall under 101.
                     KeepOneTile(groups, hand.Count, game.TakenDiscard);
 
-                    if (Points(groups, kind) < 101)
+                    if (Points(groups, kind) < Okey101Game.OpenThreshold)
                     {
                         return null;
                     }
@@ -174,7 +174,7 @@ namespace BradaRo.Okey
 
                 // Opening with pairs is chosen only when at least five pairs exist and the hand's
                 // best meld arrangement is well short of the 101-point mark.
-                if (pairs.Count >= 5 && arrangement.Points < 75)
+                if (pairs.Count >= Okey101Game.MinOpenPairs && arrangement.Points < 75)
                 {
                     return new Move {Action = "pairs", Groups = pairs};
                 }
