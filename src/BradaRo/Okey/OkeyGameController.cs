@@ -343,7 +343,7 @@ namespace BradaRo.Okey
             int order = 0;
             // During a deal each rack tile gets a delay 0.009 s later than the one before,
             // starting at 0.25 s. Otherwise there is no delay.
-            float Node() => deal ? 0.25f + order++ * 0.009f : 0f;
+            float Delay() => deal ? 0.25f + order++ * 0.009f : 0f;
             LayoutPile(game.DrawPile);
             Place(game.IndicatorTile, 1, Okey3DLayout.IndicatorSpot,
                 Okey3DLayout.FaceUp, Okey3DLayout.TableTileScale);
@@ -351,7 +351,7 @@ namespace BradaRo.Okey
                 Place(finishTile, 2, Okey3DLayout.FinishSpot
                         + new Vector3(0f, Okey3DLayout.TileT * Okey3DLayout.TableTileScale, 0f),
                     Okey3DLayout.FaceDown, Okey3DLayout.TableTileScale);
-            LayoutMyRack(Node);
+            LayoutMyRack(Delay);
             for (int seat = 1; seat < 4; seat++)
             {
                 // The winning bot's rack is replaced by its revealed groups. Its tiles are placed
@@ -361,7 +361,7 @@ namespace BradaRo.Okey
                     LayoutReveal();
                     continue;
                 }
-                LayoutBotRack(seat, game.Hands[seat], Node);
+                LayoutBotRack(seat, game.Hands[seat], Delay);
             }
             for (int seat = 0; seat < 4; seat++)
                 LayoutDiscards(seat, game.Discards[seat]);
