@@ -356,14 +356,14 @@ namespace BradaRo.Okey
                 { pairs.Add(new List<int>(group)); usedAfterOpen.UnionWith(group); }
             if (pairs.Count > 0) return pairs;
             int spareWild = -1, spare = -1;            
-            int o = game.TakenDiscard;
+            int taken = game.TakenDiscard;
             foreach (int tile in hand)
             {
                 if (OkeyTiles.IsWild(tile, okey)) { if (spareWild < 0) spareWild = tile; continue; }
                 if (spare < 0 || OkeyMeldRules.TileValue(tile, okey) > OkeyMeldRules.TileValue(spare, okey)) spare = tile;
             }
             // Yerden alınan taş eldeyse okeyin eşi o olur
-            if (o >= 0 && hand.Contains(o) && !OkeyTiles.IsWild(o, okey)) spare = o;
+            if (taken >= 0 && hand.Contains(taken) && !OkeyTiles.IsWild(taken, okey)) spare = taken;
             if (spareWild >= 0 && spare >= 0) pairs.Add(new List<int> { spare, spareWild });
             return pairs;
         }
@@ -464,8 +464,7 @@ namespace BradaRo.Okey
                 if (game.Opened[0] == Okey101Open.None)
                 { hud.ShowToast("Okeyi almak için önce elini açmalısın"); return false; }
                 if (!Apply(game.TakeOkey(tile, meldIndex))) return false;
-                int taken = game.LastOkeyTakenFrom;
-                hud.ShowToast(taken == 0 ? "Okeyini geri aldın" : "Okeyi aldın");
+                hud.ShowToast(game.LastOkeyTakenFrom == 0 ? "Okeyini geri aldın" : "Okeyi aldın");
                 return true;
             }
             // Pere taş işle:
@@ -575,11 +574,11 @@ namespace BradaRo.Okey
             int order = 0;
             // During the deal each rack tile gets a start delay 0.008 later than the previous one,
             // after a 0.25 base; e.g. the tenth tile starts at 0.25 + 9 × 0.008 = 0.322.
-            float Arm() => deal ? 0.25f + order++ * 0.008f : 0f;
+            float Delay() => deal ? 0.25f + order++ * 0.008f : 0f;
             LayoutPile(game.DrawPile);
             Place(game.IndicatorTile, 1, Okey3DLayout.IndicatorSpot101, Okey3DLayout.FaceUp, 1.9f);
-            LayoutMyRack(Arm);
-            for (int bot = 1; bot < 4; bot++) LayoutBotRack(bot, game.Hands[bot], Arm);
+            LayoutMyRack(Delay);
+            for (int bot = 1; bot < 4; bot++) LayoutBotRack(bot, game.Hands[bot], Delay);
             for (int player = 0; player < 4; player++) LayoutDiscards(player, game.Discards[player]);
             LayoutMelds();
         }
