@@ -313,7 +313,7 @@ namespace BradaRo.Okey
             int okey = game.OkeyKind;
             var pairs = Okey101Bot.FindPairs(hand, okey);
             // İlk açılışta çift eksikse boştaki okeyler en değerli tekli taşlarla eşlenir
-            if (game.Opened[0] == Okey101Open.None && pairs.Count < 5)
+            if (game.Opened[0] == Okey101Open.None && pairs.Count < Okey101Game.MinOpenPairs)
             {
                 var used = new HashSet<int>();
                 foreach (var pair in pairs) used.UnionWith(pair);
@@ -331,7 +331,7 @@ namespace BradaRo.Okey
                 if (spare.Remove(game.TakenDiscard)) spare.Insert(0, game.TakenDiscard);
                 // Each spare wild pairs with one of the highest-value singles, stopping at five
                 // pairs; e.g. three pairs and two wilds give five.
-                for (int i = 0; i < spareWilds.Count && i < spare.Count && pairs.Count < 5; i++)
+                for (int i = 0; i < spareWilds.Count && i < spare.Count && pairs.Count < Okey101Game.MinOpenPairs; i++)
                     pairs.Add(new List<int> { spare[i], spareWilds[i] });
             }
             // Perle açtıktan sonra çift yoksa okeyli çift aranır
@@ -386,7 +386,7 @@ namespace BradaRo.Okey
             foreach (var group in groups) taken += group.Count;
             // Laying down every tile but the one to discard opens the hand even below 101 points.
             bool exactHand = taken == MyHand.Count - 1;
-            if (game.Opened[0] == Okey101Open.None && points < 101 && !exactHand)
+            if (game.Opened[0] == Okey101Open.None && points < Okey101Game.OpenThreshold && !exactHand)
             { hud.ShowToast((onlySelected ? "Seçili perlerin" : "Perlerin") + " toplamı " + points + ". Açmak için en az 101 gerekli"); return; }
             Apply(game.LayMelds(groups, pairs: false));
             SetSelectMode(false);
@@ -427,7 +427,7 @@ namespace BradaRo.Okey
             { hud.ShowToast("Masada çift açan yok: elini perle açtığın için çift indiremezsin"); return; }
             var pairs = PairGroups();
             if (pairs.Count == 0) { hud.ShowToast("Elinde çift yok"); return; }
-            if (game.Opened[0] == Okey101Open.None && pairs.Count < 5)
+            if (game.Opened[0] == Okey101Open.None && pairs.Count < Okey101Game.MinOpenPairs)
             { hud.ShowToast(pairs.Count + " çiftin var. Çift açmak için en az 5 çift gerekli"); return; }
             Apply(game.LayMelds(pairs, pairs: true));
         }
@@ -556,7 +556,7 @@ namespace BradaRo.Okey
             // No lay-off preview when it would empty the hand, or when a pairs opener has already
             // laid off two tiles this turn.
             if (game.Hands[0].Count < 2
-                || (game.Opened[0] == Okey101Open.Pairs && game.LayOffsThisTurn >= 2))
+                || (game.Opened[0] == Okey101Open.Pairs && game.LayOffsThisTurn >= Okey101Game.PairOpenerLayOffLimit))
                 return false;
             return LayOffTarget(game.Melds, tile, game.OkeyKind, point, out float screen, out float gap, out position) >= 0
                 && gap <= 0.16f && screen <= 0.30f;
@@ -576,7 +576,7 @@ namespace BradaRo.Okey
             // after a 0.25 base; e.g. the tenth tile starts at 0.25 + 9 × 0.008 = 0.322.
             float Delay() => deal ? 0.25f + order++ * 0.008f : 0f;
             LayoutPile(game.DrawPile);
-            Place(game.IndicatorTile, 1, Okey3DLayout.IndicatorSpot101, Okey3DLayout.FaceUp, 1.9f);
+            Place(game.IndicatorTile, 1, Okey3DLayout.IndicatorSpot101, Okey3DLayout.FaceUp, Okey3DLayout.TableTileScale);
             LayoutMyRack(Delay);
             for (int bot = 1; bot < 4; bot++) LayoutBotRack(bot, game.Hands[bot], Delay);
             for (int player = 0; player < 4; player++) LayoutDiscards(player, game.Discards[player]);
@@ -593,7 +593,7 @@ namespace BradaRo.Okey
                 var meld = game.Melds[m];
                 int p = meld.Owner;
                 var area = Okey3DLayout.MeldAreaOf(p);
-                float width = meld.Tiles.Count * 1.04f;
+                float width = meld.Tiles.Count * Okey3DLayout.MeldPitch;
                 // A meld wraps to the owner's next row when it would pass the area's right edge,
                 // but never when the row is still empty, so an over-wide meld stays on its row.
                 if (cursorX[p] + width > area.XMax + 0.01f && cursorX[p] > area.XMin + 0.01f)
@@ -604,13 +604,13 @@ namespace BradaRo.Okey
                 float z = area.ZFirst + rowIndex[p] * area.ZStep;
                 for (int i = 0; i < meld.Tiles.Count; i++)
                 {
-                    var target = new Vector3(cursorX[p] + (i + 0.5f) * 1.04f, 0f, z);
+                    var target = new Vector3(cursorX[p] + (i + 0.5f) * Okey3DLayout.MeldPitch, 0f, z);
                     // Sort keys from 100 + meld index keep meld tiles apart from the small keys
                     // used for the indicator and racks.
                     Place(meld.Tiles[i], 100 + m, target, Okey3DLayout.FaceUp);
                 }
                 // Each tile is 1.04 wide and melds are separated by a 0.5 gap.
-                cursorX[p] += width + 0.5f;
+                cursorX[p] += width + Okey3DLayout.MeldGap;
             }
         }
 
