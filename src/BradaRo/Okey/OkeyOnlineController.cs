@@ -337,13 +337,13 @@ namespace BradaRo.Okey
             if (view != null && view.handNumber == handNumber && !Is101
                 && std.IndicatorShowers.Count > 0)
             {
-                var names2 = new List<string>();
+                var showerNames = new List<string>();
                 foreach (int shower in std.IndicatorShowers)
                 {
-                    names2.Add(names[shower]);
+                    showerNames.Add(names[shower]);
                 }
 
-                hud.ShowToast("Gösterge elinde: " + string.Join(", ", names2)
+                hud.ShowToast("Gösterge elinde: " + string.Join(", ", showerNames)
                     + " (diğerlerinden 1 puan düştü)");
             }
 
@@ -395,14 +395,14 @@ namespace BradaRo.Okey
                 && votesKey != promptedVotes && !hud.DialogOpen)
             {
                 promptedVotes = votesKey;
-                var names2 = new List<string>();
+                var voterNames = new List<string>();
                 foreach (int seat in votes)
                 {
-                    names2.Add(names[table.ToLocal(seat)]);
+                    voterNames.Add(names[table.ToLocal(seat)]);
                 }
 
                 hud.ShowDialog("Oyunu bitirme önerisi",
-                    string.Join(", ", names2) + " oyunu bitirmek istiyor ("
+                    string.Join(", ", voterNames) + " oyunu bitirmek istiyor ("
                     + votes.Length + "/3 oy).\nÜç oy olunca oyun biter.",
                     "KABUL ET", () => Send("endvote"),
                     "REDDET", () => Send("rejectvote"));
@@ -828,8 +828,7 @@ namespace BradaRo.Okey
                 }
 
                 anyDistance = Mathf.Min(anyDistance, best);
-                bool outside;
-                if (best < nearestDistance && OkeyMeldRules.CanLayOff(candidate, tile, yb.OkeyKind, out outside))
+                if (best < nearestDistance && OkeyMeldRules.CanLayOff(candidate, tile, yb.OkeyKind, out _))
                 {
                     nearestDistance = best;
                     nearest = i;
@@ -1015,25 +1014,25 @@ namespace BradaRo.Okey
         {
             var pairs = new List<List<int>>();
             var used = new HashSet<int>();
-            foreach (List<int> set in RackGroups())
+            foreach (List<int> group in RackGroups())
             {
-                if (set.Count != 2)
+                if (group.Count != 2)
                 {
                     continue;
                 }
 
-                bool hasWild = OkeyTiles.IsWild(set[0], okey) || OkeyTiles.IsWild(set[1], okey);
+                bool hasWild = OkeyTiles.IsWild(group[0], okey) || OkeyTiles.IsWild(group[1], okey);
                 // A tile may belong to only one pair, and only groups containing a wild are taken
                 // here.
-                if (used.Overlaps(set) || !hasWild)
+                if (used.Overlaps(group) || !hasWild)
                 {
                     continue;
                 }
 
-                if (OkeyMeldRules.TryMakePair(set, okey) != null)
+                if (OkeyMeldRules.TryMakePair(group, okey) != null)
                 {
-                    pairs.Add(new List<int>(set));
-                    used.UnionWith(set);
+                    pairs.Add(new List<int>(group));
+                    used.UnionWith(group);
                 }
             }
 
@@ -1331,9 +1330,9 @@ namespace BradaRo.Okey
                     LayoutBotRack(seat, yb.Hands[seat], Delay);
                 }
 
-                for (int area = 0; area < 4; area++)
+                for (int seat = 0; seat < 4; seat++)
                 {
-                    LayoutDiscards(area, yb.Discards[area]);
+                    LayoutDiscards(seat, yb.Discards[seat]);
                 }
 
                 LayoutMelds();
@@ -1376,9 +1375,9 @@ namespace BradaRo.Okey
                 }
             }
 
-            for (int area = 0; area < 4; area++)
+            for (int seat = 0; seat < 4; seat++)
             {
-                LayoutDiscards(area, std.Discards[area]);
+                LayoutDiscards(seat, std.Discards[seat]);
             }
         }
 
