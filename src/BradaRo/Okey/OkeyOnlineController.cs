@@ -758,7 +758,7 @@ namespace BradaRo.Okey
             TryDiscard(tile);
         }
 
-        protected override float TableDragScale => Is101 ? 1f : 1.9f;
+        protected override float TableDragScale => Is101 ? 1f : Okey3DLayout.TableTileScale;
 
         protected override bool HandleDropOnTable(int tile, Vector2 point)
         {
@@ -943,7 +943,7 @@ namespace BradaRo.Okey
             List<int> hand = yb.Hands[0];
             int okey = yb.OkeyKind;
             List<List<int>> pairs = Okey101Bot.FindPairs(hand, okey);
-            if (yb.Opened[0] == Okey101Open.None && pairs.Count < 5)
+            if (yb.Opened[0] == Okey101Open.None && pairs.Count < Okey101Game.MinOpenPairs)
             {
                 // Short of 5 pairs: pair the leftover ordinary tiles (highest
                 // first) with the spare wilds.
@@ -985,7 +985,7 @@ namespace BradaRo.Okey
                 // Each added pair uses one wild and one ordinary tile, stopping at 5 pairs or when
                 // either list runs out.
                 for (int n = 0;
-                    n < extraWild.Count && n < extraOrdinary.Count && pairs.Count < 5;
+                    n < extraWild.Count && n < extraOrdinary.Count && pairs.Count < Okey101Game.MinOpenPairs;
                     n++)
                 {
                     pairs.Add(new List<int> { extraOrdinary[n], extraWild[n] });
@@ -1131,7 +1131,7 @@ namespace BradaRo.Okey
 
             // Melds that leave exactly one tile finish the hand and are allowed under 101 points.
             bool finishing = usedTiles == MyHand.Count - 1;
-            if (yb.Opened[0] == Okey101Open.None && points < 101 && !finishing)
+            if (yb.Opened[0] == Okey101Open.None && points < Okey101Game.OpenThreshold && !finishing)
             {
                 hud.ShowToast((onlySelected ? "Seçili perlerin" : "Perlerin")
                     + " toplamı " + points + ". Açmak için en az 101 gerekli");
@@ -1215,7 +1215,7 @@ namespace BradaRo.Okey
 
             // Once opened with pairs, a single pair is enough; the 5-pair minimum applies only
             // before opening.
-            if (yb.Opened[0] == Okey101Open.None && pairs.Count < 5)
+            if (yb.Opened[0] == Okey101Open.None && pairs.Count < Okey101Game.MinOpenPairs)
             {
                 hud.ShowToast(pairs.Count + " çiftin var. Çift açmak için en az 5 çift gerekli");
                 return;
@@ -1245,7 +1245,7 @@ namespace BradaRo.Okey
                     && std.FinishKind(0, tile) != OkeyHandResult.None)
                 {
                     position = Okey3DLayout.FinishSpot;
-                    scale = 1.9f;
+                    scale = Okey3DLayout.TableTileScale;
                     return true;
                 }
 
@@ -1271,7 +1271,7 @@ namespace BradaRo.Okey
 
             // The preview lands where the lay-off would commit.
             if (yb.Hands[0].Count >= 2
-                && !(yb.Opened[0] == Okey101Open.Pairs && yb.LayOffsThisTurn >= 2)
+                && !(yb.Opened[0] == Okey101Open.Pairs && yb.LayOffsThisTurn >= Okey101Game.PairOpenerLayOffLimit)
                 && LayOffTarget(yb.Melds, tile, yb.OkeyKind, point, out float distance, out float areaDistance, out position) >= 0
                 && areaDistance <= 0.16f
                 && distance <= 0.3f)
@@ -1314,7 +1314,7 @@ namespace BradaRo.Okey
             {
                 LayoutPile(yb.DrawPile);
                 // The indicator lies face up beside the pile.
-                Place(yb.IndicatorTile, 1, Okey3DLayout.IndicatorSpot101, Okey3DLayout.FaceUp, 1.9f, 0f, true);
+                Place(yb.IndicatorTile, 1, Okey3DLayout.IndicatorSpot101, Okey3DLayout.FaceUp, Okey3DLayout.TableTileScale, 0f, true);
 
                 if (watching)
                 {
@@ -1340,12 +1340,12 @@ namespace BradaRo.Okey
             }
 
             LayoutPile(std.DrawPile);
-            Place(std.IndicatorTile, 1, Okey3DLayout.IndicatorSpot, Okey3DLayout.FaceUp, 1.9f, 0f, true);
+            Place(std.IndicatorTile, 1, Okey3DLayout.IndicatorSpot, Okey3DLayout.FaceUp, Okey3DLayout.TableTileScale, 0f, true);
             // A finishing discard lies face down on the finish spot, raised above it.
             if (std.FinishTile >= 0)
             {
                 Place(std.FinishTile, 2, Okey3DLayout.FinishSpot + new Vector3(0f, 0.57f, 0f),
-                    Okey3DLayout.FaceDown, 1.9f, 0f, true);
+                    Okey3DLayout.FaceDown, Okey3DLayout.TableTileScale, 0f, true);
             }
 
             // A spectator's seat 0 shows its revealed winning hand, otherwise
@@ -1405,7 +1405,7 @@ namespace BradaRo.Okey
                 foreach (int tile in group)
                 {
                     Place(tile, 3, Okey3DLayout.RevealCenter + new Vector3(x, 0f, 0f),
-                        Okey3DLayout.FaceUp, 1.3f, 0f, true);
+                        Okey3DLayout.FaceUp, Okey3DLayout.RevealTileScale, 0f, true);
                     x += pitch;
                 }
 
@@ -1427,7 +1427,7 @@ namespace BradaRo.Okey
                 OkeyTableMeld meld = yb.Melds[index];
                 int seat = meld.Owner;
                 var area = Okey3DLayout.MeldAreaOf(seat);
-                float meldWidth = meld.Tiles.Count * 1.04f;
+                float meldWidth = meld.Tiles.Count * Okey3DLayout.MeldPitch;
 
                 // Wrap to the next row when the meld would cross the area's far
                 // edge; a meld alone on its row stays there.
@@ -1440,12 +1440,12 @@ namespace BradaRo.Okey
                 float z = area.ZFirst + rows[seat] * area.ZStep;
                 for (int i = 0; i < meld.Tiles.Count; i++)
                 {
-                    Vector3 meldPosition = new Vector3(cursors[seat] + (i + 0.5f) * 1.04f, 0f, z);
+                    Vector3 meldPosition = new Vector3(cursors[seat] + (i + 0.5f) * Okey3DLayout.MeldPitch, 0f, z);
                     // Each meld gets its own location, 100 plus its index.
                     Place(meld.Tiles[i], 100 + index, meldPosition, Okey3DLayout.FaceUp, 1f, 0f, true);
                 }
 
-                cursors[seat] += meldWidth + 0.5f;
+                cursors[seat] += meldWidth + Okey3DLayout.MeldGap;
             }
         }
 
