@@ -164,9 +164,9 @@ namespace BradaRo.Okey
 					{
 						// The loop runs over a copy, because a successful Discard changes the
 						// hand.
-						foreach (int tile2 in new List<int>(game.Hands[current]))
+						foreach (int handTile in new List<int>(game.Hands[current]))
 						{
-							if (game.Discard(tile2)) { done = true; break; }
+							if (game.Discard(handTile)) { done = true; break; }
 						}
 						if (!done) return false;
 					}
