@@ -86,8 +86,8 @@ namespace BradaRo.Okey
 				PlayerPrefs.Save();
 				RefreshVariantButtons();
 			});
-			TMP_Text caption2 = clone.GetComponentInChildren<TMP_Text>(true);
-			if (caption2 != null) { caption2.text = caption; caption2.rectTransform.sizeDelta = rect.sizeDelta; }
+			TMP_Text label = clone.GetComponentInChildren<TMP_Text>(true);
+			if (label != null) { label.text = caption; label.rectTransform.sizeDelta = rect.sizeDelta; }
 			return button;
 		}
 
