@@ -154,10 +154,10 @@ namespace BradaRo.Okey
             // Distance along the view axis at which my rack, about 8.2 units across, fills
             // MyRackScreenWidth of the design width. It uses the unwidened half, so the rack keeps
             // the same distance on every aspect.
-            float extra = 8.2f / (MyRackScreenWidth * half * DesignAspect);
+            float distance = 8.2f / (MyRackScreenWidth * half * DesignAspect);
             // Drops the rack below the view centre by MyRackScreenBottom of the shown half-height
             // at that distance, so it keeps hugging the bottom edge when the field of view widens.
-            MyRackPosition = CameraPosition + toward * extra + up * (MyRackScreenBottom * extra * shown);
+            MyRackPosition = CameraPosition + toward * distance + up * (MyRackScreenBottom * distance * shown);
         }
 
         /// <summary>The vertical field of view for the aspect last applied.</summary>
