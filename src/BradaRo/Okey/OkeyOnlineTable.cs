@@ -153,7 +153,7 @@ namespace BradaRo.Okey
             }
             var pool = new List<int>();
             // Tile ids run 0 to 105; every id neither visible nor reused goes into the pool.
-            for (int t = 0; t < 106; t++)
+            for (int t = 0; t < OkeyTiles.TileCount; t++)
                 if (!known.Contains(t) && !fixedTiles.Contains(t)) pool.Add(t);
             // The pool is handed out from its end; if it runs dry a slot stays shorter than its
             // size.
