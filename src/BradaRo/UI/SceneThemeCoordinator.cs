@@ -276,8 +276,8 @@ namespace BradaRo.UI
                         image.sprite = null; image.color = new Color(.025f,.160f,.170f,1); image.raycastTarget = true;
                         // If no Outline exists, one is added, so the teal groups list always gets
                         // its border.
-                        Outline bar = image.GetComponent<Outline>(); if (bar == null) bar = image.gameObject.AddComponent<Outline>();
-                        bar.enabled = true; bar.effectColor = new Color(.73f,.45f,.16f,1); bar.effectDistance = new Vector2(3,-3);
+                        Outline outline = image.GetComponent<Outline>(); if (outline == null) outline = image.gameObject.AddComponent<Outline>();
+                        outline.enabled = true; outline.effectColor = new Color(.73f,.45f,.16f,1); outline.effectDistance = new Vector2(3,-3);
                     }
                     else if (image.gameObject.name == "GroupsScrollView")
                     {
