@@ -504,8 +504,7 @@ public sealed class Board3DView : MonoBehaviour
         {
             // Point rects are looked up once by name, P01 to P24, and cached; slot 0 is never
             // used.
-            Transform rect = pointsParent.Find("P" + point.ToString("00"));
-            pointRects[point] = rect as RectTransform;
+            pointRects[point] = pointsParent.Find("P" + point.ToString("00")) as RectTransform;
         }
 
         return pointRects[point];
@@ -1186,10 +1185,10 @@ public sealed class Board3DView : MonoBehaviour
 
             // This is how far the checker currently sits above its rest plane, from tilt lift or
             // an unfinished settle. It is added on top of its height.
-            float visualScale = visual.y - visual.planeY;
+            float lift = visual.y - visual.planeY;
             // Land on top of the checker's body, slightly above its current
             // height.
-            top = Mathf.Max(top, visual.y + visualScale + 0.2f);
+            top = Mathf.Max(top, visual.y + lift + 0.2f);
         }
 
         return top;
