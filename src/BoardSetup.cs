@@ -1712,11 +1712,11 @@ public class BoardSetup : MonoBehaviour
 
         RectTransform rect = checkerObject.GetComponent<RectTransform>();
 
-        int spawnCount = GetCheckerCountOnTransform(point) - 1;
+        int stackIndex = GetCheckerCountOnTransform(point) - 1;
         RectTransform pointRect = point.GetComponent<RectTransform>();
         bool isTopHalf = pointRect != null && pointRect.anchoredPosition.y > 0f;
         // Temporary 38-step placement; RepositionAllCheckers later applies compressed spacing.
-        rect.anchoredPosition = new Vector2(0, isTopHalf ? -spawnCount * 38f : spawnCount * 38f);
+        rect.anchoredPosition = new Vector2(0, isTopHalf ? -stackIndex * 38f : stackIndex * 38f);
         rect.localScale = Vector3.one;
         rect.localRotation = Quaternion.identity;
     }
