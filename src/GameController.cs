@@ -667,9 +667,7 @@ public class GameController : MonoBehaviour
         if (scoreText == null)
             return;
 
-        string playerAText = playerAName + " " + whiteScore + " - " + blackScore + " " + playerBName;
-
-        scoreText.text = playerAText;
+        scoreText.text = playerAName + " " + whiteScore + " - " + blackScore + " " + playerBName;
 
         if (!string.IsNullOrWhiteSpace(PlayerPrefs.GetString("CurrentMatchId", "")))
         {
@@ -2089,14 +2087,14 @@ public class GameController : MonoBehaviour
             return;
         }
 
-        RectTransform rr = reactions.ButtonRect;
-        rr.SetParent(giveUp.transform, false);
-        rr.anchorMin = new Vector2(0f, 1f);
+        RectTransform buttonRect = reactions.ButtonRect;
+        buttonRect.SetParent(giveUp.transform, false);
+        buttonRect.anchorMin = new Vector2(0f, 1f);
         // The anchors span one button height directly above GiveUpButton, lifted 4 units.
-        rr.anchorMax = new Vector2(1f, 2f);
-        rr.pivot = new Vector2(0.5f, 0f);
-        rr.offsetMin = new Vector2(0f, 4f);
-        rr.offsetMax = new Vector2(0f, 4f);
+        buttonRect.anchorMax = new Vector2(1f, 2f);
+        buttonRect.pivot = new Vector2(0.5f, 0f);
+        buttonRect.offsetMin = new Vector2(0f, 4f);
+        buttonRect.offsetMax = new Vector2(0f, 4f);
         reactions.StyleButtonLike(giveUp);
     }
 
@@ -2537,13 +2535,13 @@ public class GameController : MonoBehaviour
             Debug.Log("Lokal pes çalıştı.");
 
             // Bot maçında kazanan her zaman Siyah sayılır.
-            CheckerColor resigningColor = CurrentTurn == CheckerColor.White
+            CheckerColor winnerColor = CurrentTurn == CheckerColor.White
                 ? CheckerColor.Black
                 : CheckerColor.White;
             if (TavlaBotContext.Active)
-                resigningColor = CheckerColor.Black;
+                winnerColor = CheckerColor.Black;
 
-            GameOver(resigningColor, score);
+            GameOver(winnerColor, score);
         }
     }
 }
