@@ -169,10 +169,10 @@ public sealed class GameResponsiveLayout : MonoBehaviour
             Rect physicalSafeArea = Screen.safeArea;
             // Canvas units per physical pixel. For example, a 1920-unit-wide rect over a 2400 px
             // safe area gives 0.8, so a 10 px margin becomes 8 units.
-            float physicalPixelsPerUnitX = physicalSafeArea.width > 0f ? usableWidth / physicalSafeArea.width : 1f;
-            float physicalPixelsPerUnitY = physicalSafeArea.height > 0f ? usableHeight / physicalSafeArea.height : 1f;
-            float leftMarginUnits = edgeMarginPixels * physicalPixelsPerUnitX;
-            float verticalMarginUnits = edgeMarginPixels * physicalPixelsPerUnitY;
+            float unitsPerPhysicalPixelX = physicalSafeArea.width > 0f ? usableWidth / physicalSafeArea.width : 1f;
+            float unitsPerPhysicalPixelY = physicalSafeArea.height > 0f ? usableHeight / physicalSafeArea.height : 1f;
+            float leftMarginUnits = edgeMarginPixels * unitsPerPhysicalPixelX;
+            float verticalMarginUnits = edgeMarginPixels * unitsPerPhysicalPixelY;
             float rightMarginUnits = leftMarginUnits;
             // Example at 1920x1080 units with 8-unit margins: the column is min(500, 864) = 500.
             // Height allows (1080 - 16) / 1400 = 0.76 and width allows (1920 - 16 - 500) / 1900 =
@@ -206,7 +206,7 @@ public sealed class GameResponsiveLayout : MonoBehaviour
             float loadedBannerHeight = GoogleTestBannerController.LoadedBannerHeightPixels;
             // Capped at 60% of the height so a tall banner cannot collapse the column.
             float bannerClearance = Mathf.Min(
-                (loadedBannerHeight + bannerSpacingPixels) * physicalPixelsPerUnitY,
+                (loadedBannerHeight + bannerSpacingPixels) * unitsPerPhysicalPixelY,
                 usableHeight * 0.6f);
             rightPanel.SetParent(safeArea, false);
             rightPanel.anchorMin = new Vector2(1f, 0f);
@@ -220,7 +220,7 @@ public sealed class GameResponsiveLayout : MonoBehaviour
 
             MoveBoardControlsIntoBoard();
             MoveRightPanelContentIntoPanel();
-            LayoutRightPanel(physicalPixelsPerUnitY);
+            LayoutRightPanel(unitsPerPhysicalPixelY);
             lastSafeArea = physicalSafeArea;
             lastScreenSize = new Vector2Int(Screen.width, Screen.height);
             lastRectSize = safeArea.rect.size;
