@@ -157,10 +157,10 @@ public sealed class GroupManagementOverlay : MonoBehaviour
         {
             inviteBusy = false;
             if (link == null) { SetInviteCaption("ALINAMADI • YENİDEN DENE"); return; }
-            var sharedOrCopied = GroupInviteLinks.Share(GroupInviteLinks.ShareText(link.groupName, link.url));
+            var shared = GroupInviteLinks.Share(GroupInviteLinks.ShareText(link.groupName, link.url));
             // A false result from Share means the text went to the clipboard, so the caption says
             // so instead of resetting.
-            SetInviteCaption(sharedOrCopied ? InviteCaption : "PANOYA KOPYALANDI");
+            SetInviteCaption(shared ? InviteCaption : "PANOYA KOPYALANDI");
         }));
     }
 
