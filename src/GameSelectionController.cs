@@ -587,10 +587,10 @@ public class GameSelectionController : MonoBehaviour
     /// </summary>
     static bool HasValidSession()
     {
-        string data = PlayerPrefs.GetString("PlayerId", "");
+        string playerId = PlayerPrefs.GetString("PlayerId", "");
         string token = PlayerPrefs.GetString("AccountSessionToken", "");
         string expiresAt = PlayerPrefs.GetString("AccountSessionExpiresAt", "");
-        return Guid.TryParse(data, out _) &&
+        return Guid.TryParse(playerId, out _) &&
                !string.IsNullOrWhiteSpace(token) &&
                DateTime.TryParse(expiresAt, out DateTime expires) &&
                expires.ToUniversalTime() > DateTime.UtcNow;
@@ -603,8 +603,7 @@ public class GameSelectionController : MonoBehaviour
         // value is missing or unreadable.
         if (!Guid.TryParse(installId, out _))
         {
-            Guid deviceId = Guid.NewGuid();
-            installId = deviceId.ToString();
+            installId = Guid.NewGuid().ToString();
             PlayerPrefs.SetString("GuestInstallId", installId);
             PlayerPrefs.Save();
         }
