@@ -976,15 +976,12 @@ public class GroupLobbyController : MonoBehaviour
 
         button.targetGraphic = image;
 
-        // Holds this call's value for the click handler.
-        int capturedMinutes = minutes;
-
         button.onClick.AddListener(() =>
         {
             // The popup is closed before the request is sent, so a second tap cannot send a second
             // challenge.
             HideChallengeDurationPopup();
-            CreateChallengeWithDuration(capturedMinutes);
+            CreateChallengeWithDuration(minutes);
         });
 
         LayoutElement buttonLayout =
