@@ -245,19 +245,19 @@ public static class ResultCard
             Box(canvas, "Row" + i, 0, y, 840, rowHeight,
                 row.winner ? Mix(bg, Brass, .28f) : Mix(bg, Color.white, .075f));
 
-            var teal = row.winner ? Gold : Bone;
+            var rowTextColor = row.winner ? Gold : Bone;
             // Two rows or fewer use the taller rows and the larger type.
             float size = count <= 2 ? 46 : 38;
             var rank = Label(canvas, "Rank" + i, (i + 1) + ".", -358, y, 80, rowHeight, size,
-                Mix(bg, teal, .75f));
+                Mix(bg, rowTextColor, .75f));
             rank.alignment = TextAlignmentOptions.Left;
-            var name = Label(canvas, "Name" + i, row.name, -78, y, 496, rowHeight, size, teal);
+            var name = Label(canvas, "Name" + i, row.name, -78, y, 496, rowHeight, size, rowTextColor);
             name.alignment = TextAlignmentOptions.Left;
             name.enableAutoSizing = true;
             name.fontSizeMax = size;
             name.fontSizeMin = 22f;
             name.overflowMode = TextOverflowModes.Ellipsis;
-            var value = Label(canvas, "Score" + i, row.score, 290, y, 210, rowHeight, size + 4, teal);
+            var value = Label(canvas, "Score" + i, row.score, 290, y, 210, rowHeight, size + 4, rowTextColor);
             value.alignment = TextAlignmentOptions.Right;
         }
 
