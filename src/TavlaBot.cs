@@ -273,13 +273,13 @@ public static class TavlaBot
     {
         bool white = color == CheckerColor.White;
         int[] mine = new int[25], theirs = new int[25];
-        for (int id = 1; id <= 24; id++)
+        for (int point = 1; point <= 24; point++)
         {
             // White's point 24 becomes index 1, so White's home 19..24 maps to 1..6. Black keeps
             // its numbering.
-            int index = white ? 25 - id : id;
-            mine[index] = white ? position.white[id] : position.black[id];
-            theirs[index] = white ? position.black[id] : position.white[id];
+            int index = white ? 25 - point : point;
+            mine[index] = white ? position.white[point] : position.black[point];
+            theirs[index] = white ? position.black[point] : position.white[point];
         }
         int myBar = white ? position.whiteBar : position.blackBar;
         int theirBar = white ? position.blackBar : position.whiteBar;
@@ -290,14 +290,14 @@ public static class TavlaBot
         // distance is 25 minus the index, because they move the other way in this frame.
         int mySum = myBar * 25;
         int theirSum = theirBar * 25;
-        int mine_max = myBar > 0 ? 25 : 0;
-        int theirs_min = theirBar > 0 ? 0 : 25;
+        int myFarthestPoint = myBar > 0 ? 25 : 0;
+        int theirNearestPoint = theirBar > 0 ? 0 : 25;
         for (int point = 1; point <= 24; point++)
         {
             mySum += mine[point] * point;
             theirSum += theirs[point] * (25 - point);
-            if (mine[point] > 0) mine_max = Mathf.Max(mine_max, point);
-            if (theirs[point] > 0) theirs_min = Mathf.Min(theirs_min, point);
+            if (mine[point] > 0) myFarthestPoint = Mathf.Max(myFarthestPoint, point);
+            if (theirs[point] > 0) theirNearestPoint = Mathf.Min(theirNearestPoint, point);
         }
         // Having all 15 checkers off is a win and overrides every other term.
         if (myOff >= 15) return 10000f;
@@ -306,7 +306,7 @@ public static class TavlaBot
         float score = (theirSum - mySum) * 0.9f + myOff * 3f;
 
         // There is no contact when my farthest checker is already past the opponent's nearest one.
-        if (mine_max < theirs_min)
+        if (myFarthestPoint < theirNearestPoint)
         {
             // Temas kalmadı: saf yarış. Ev dışındaki taşlar ve evde
             // yığılma cezalandırılır.
@@ -321,13 +321,13 @@ public static class TavlaBot
 
         // Temas var: nokta değerleri, art arda tutulan noktalar için bonus,
         // 5+ istif cezası ve açık taşların vurulma riski.
-        int b5 = 0, t5 = 0;
+        int myHomePointsMade = 0, theirHomePointsMade = 0;
         for (int point = 1; point <= 6; point++)
         {
-            if (mine[point] >= 2) b5++;
-            // Indices 24..19 are the opponent's home in this frame. t5 counts their made home
-            // points.
-            if (theirs[25 - point] >= 2) t5++;
+            if (mine[point] >= 2) myHomePointsMade++;
+            // Indices 24..19 are the opponent's home in this frame. theirHomePointsMade counts
+            // their made home points.
+            if (theirs[25 - point] >= 2) theirHomePointsMade++;
         }
         int primes = 0;
         for (int point = 1; point <= 24; point++)
@@ -352,14 +352,14 @@ public static class TavlaBot
             // This is the chance that a blot is hit, multiplied by the cost of the hit. The cost
             // grows with the blot's advancement and the opponent's closed home points.
             float shots = Shots(mine, theirs, theirBar, point) / 36f;
-            float returnRolls = (25 - point) * 0.9f + 4f + t5 * 4f;
-            score -= shots * returnRolls;
+            float hitCost = (25 - point) * 0.9f + 4f + theirHomePointsMade * 4f;
+            score -= shots * hitCost;
         }
-        score += theirBar * (4f + b5 * 3f);
+        score += theirBar * (4f + myHomePointsMade * 3f);
         // This bonus applies when the opponent is on the bar against a closed board of six made
         // points.
-        if (theirBar > 0 && b5 == 6) score += 30f;
-        score -= myBar * (6f + t5 * 3f);
+        if (theirBar > 0 && myHomePointsMade == 6) score += 30f;
+        score -= myBar * (6f + theirHomePointsMade * 3f);
         return score;
     }
 
@@ -568,8 +568,7 @@ public sealed class TavlaBotMatch : MonoBehaviour
         yield return new WaitForSeconds(1.9f);
         if (game.IsGameOver()) yield break;
 
-        TavlaBot.Position source = board.BuildBotPosition();
-        var plies = TavlaBot.ChooseTurn(source, CheckerColor.Black, die1, die2);
+        var plies = TavlaBot.ChooseTurn(board.BuildBotPosition(), CheckerColor.Black, die1, die2);
         if (plies.Count == 0)
             game.ShowBotMessage("Bilgisayar oynayamıyor. Sıra sende.");
 
