@@ -236,8 +236,7 @@ public class MainMenuController : MonoBehaviour
         label.fontSizeMax = label.fontSize;
         label.fontSizeMin = 14f;
         label.textWrappingMode = TextWrappingModes.NoWrap;
-        // The badge interval constant is reused here as a 10-unit left and right text margin.
-        label.margin = new Vector4(BadgeRefreshIntervalSeconds, 0f, BadgeRefreshIntervalSeconds, 0f);
+        label.margin = new Vector4(10f, 0f, 10f, 0f);
     }
 
     private void PlayAgainstComputer()
