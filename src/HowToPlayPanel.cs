@@ -51,13 +51,13 @@ public static class HowToPlayPanel
         var card = panel.AddComponent<Image>();
         // The panel sprite is optional; without the texture the card falls back to a near-opaque
         // dark fill so the text stays readable.
-        var frameSprite = Resources.Load<Texture2D>("GameSelectionTheme/panel_gray");
-        if (frameSprite != null)
+        var panelTexture = Resources.Load<Texture2D>("GameSelectionTheme/panel_gray");
+        if (panelTexture != null)
         {
             // Builds a sprite over the whole texture with a centre pivot at 100 pixels per unit.
             card.sprite = Sprite.Create(
-                frameSprite,
-                new Rect(0, 0, frameSprite.width, frameSprite.height),
+                panelTexture,
+                new Rect(0, 0, panelTexture.width, panelTexture.height),
                 new Vector2(0.5f, 0.5f),
                 100f);
             card.color = Color.white;
