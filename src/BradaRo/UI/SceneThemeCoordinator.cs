@@ -276,7 +276,7 @@ namespace BradaRo.UI
                         image.sprite = null; image.color = new Color(.025f,.160f,.170f,1); image.raycastTarget = true;
                         // If no Outline exists, one is added, so the teal groups list always gets
                         // its border.
-                        Outline outline = image.GetComponent<Outline>(); if (outline == null) outline = image.gameObject.AddComponent<Outline>();
+                        Outline outline = OutlineOf(image);
                         outline.enabled = true; outline.effectColor = new Color(.73f,.45f,.16f,1); outline.effectDistance = new Vector2(3,-3);
                     }
                     else if (image.gameObject.name == "GroupsScrollView")
@@ -284,7 +284,7 @@ namespace BradaRo.UI
                         image.sprite = LoadSprite("GameSelectionTheme/panel_group_management");
                         image.type = Image.Type.Simple; image.preserveAspect = false;
                         image.color = Color.white; image.raycastTarget = true;
-                        Outline outline = image.GetComponent<Outline>(); if (outline == null) outline = image.gameObject.AddComponent<Outline>();
+                        Outline outline = OutlineOf(image);
                         outline.enabled = false;
                     }
                     else if (image.sprite == null && IsPanelName(image.gameObject.name))
@@ -314,7 +314,7 @@ namespace BradaRo.UI
                         {
                             graphic.sprite = null;
                             graphic.color = new Color(.12f,.085f,.06f,.88f);
-                            Outline outline = graphic.GetComponent<Outline>(); if (outline == null) outline = graphic.gameObject.AddComponent<Outline>();
+                            Outline outline = OutlineOf(graphic);
                             outline.effectColor = walnutBorder; outline.effectDistance = new Vector2(2,-2);
                         }
                         else
@@ -333,7 +333,7 @@ namespace BradaRo.UI
                     if (box != null)
                     {
                         box.sprite = null; box.color = walnutPanel;
-                        Outline outline = box.GetComponent<Outline>(); if (outline == null) outline = box.gameObject.AddComponent<Outline>();
+                        Outline outline = OutlineOf(box);
                         outline.effectColor = walnutBorder; outline.effectDistance = new Vector2(2,-2);
                     }
                     if (input.textComponent != null) input.textComponent.color = oatmeal;
@@ -396,6 +396,15 @@ namespace BradaRo.UI
             for (Transform current = target; current != null; current = current.parent)
                 if (current.name == "OkeyVariantPopup") return true;
             return false;
+        }
+
+        /// <summary>
+        /// Compared with == rather than ??, because a missing component can be a fake null in the editor.
+        /// </summary>
+        private static Outline OutlineOf(Component target)
+        {
+            Outline outline = target.GetComponent<Outline>();
+            return outline != null ? outline : target.gameObject.AddComponent<Outline>();
         }
 
         private static bool IsPanelName(string objectName)
