@@ -17,6 +17,9 @@ namespace Tests
             Assert.NotNull(Object.FindFirstObjectByType<PushNotificationManager>());
             // The AfterSceneLoad hook (private) ran too.
             Assert.NotNull(Object.FindFirstObjectByType<BradaRo.UI.SceneThemeCoordinator>());
+            // The start diagnostics' hooks (private) ran: the thread-pool sampling timer and the main-thread heartbeat.
+            Assert.NotNull(typeof(StartupDiagnostics).GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+            Assert.NotNull(GameObject.Find("TaniKalpAtisi"));
             int frame = Time.frameCount;
             TestKit.Frames(3);
             Assert.Equal(frame + 3, Time.frameCount);
